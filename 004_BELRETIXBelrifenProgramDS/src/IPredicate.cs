@@ -1,0 +1,10 @@
+namespace BELRETIX.Belrifen.ProgramDS
+{
+    /// <summary>
+    /// A predicate exposes its formula as an expression.
+    /// </summary>
+    public interface IPredicate
+    {
+        Expr AsExpr { get; }
+    }
+}
