@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Utils;
 
 namespace BELRETIX.Belrifen.ProgramDS
 {

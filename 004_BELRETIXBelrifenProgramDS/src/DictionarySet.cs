@@ -237,3 +237,53 @@ namespace BELRETIX.Belrifen.ProgramDS
         }
     }
 }
+
+namespace BELRETIX.Belrifen.ProgramDS
+{
+    //-- Untyped Set kept as the keys of a non-generic dictionary that the subclass supplies
+    public abstract class DictionarySet : Set
+    {
+        protected IDictionary InternalDictionary = null;
+
+        public override bool Add(Object o)
+        {
+            lock (this)
+            {
+                if (InternalDictionary.Contains(o)) return false;
+                InternalDictionary.Add(o, InternalDictionary);
+                return true;
+            }
+        }
+
+        public override bool Contains(Object o)
+        {
+            lock (this) { return InternalDictionary.Contains(o); }
+        }
+
+        public override bool Remove(Object o)
+        {
+            lock (this)
+            {
+                if (!InternalDictionary.Contains(o)) return false;
+                InternalDictionary.Remove(o);
+                return true;
+            }
+        }
+
+        public override void Clear()
+        {
+            lock (this) { InternalDictionary.Clear(); }
+        }
+
+        public override int Count
+        {
+            get { lock (this) { return InternalDictionary.Count; } }
+        }
+
+        //-- enumerates a snapshot of the keys, so the set may change while it is walked
+        public override IEnumerator GetEnumerator()
+        {
+            lock (this) { return new ArrayList(InternalDictionary.Keys).GetEnumerator(); }
+        }
+    }
+}

@@ -1,5 +1,5 @@
 using System;
-using SynchronizedCollection = System.ICollection;
+using System.Collections;
 using System.Collections.Generic;
 
 namespace BELRETIX.Belrifen.ProgramDS
@@ -301,3 +301,107 @@ namespace BELRETIX.Belrifen.ProgramDS
 		}
 	} // class Set
 } // namespace BELRETIX.Belrifen.ProgramDS
+
+namespace BELRETIX.Belrifen.ProgramDS
+{
+	/// <summary>
+	/// Untyped counterpart of Set&lt;T&gt;: the algebra works on a clone, so neither operand changes.
+	/// </summary>
+	public abstract class Set : ISet {
+		public abstract bool Add(Object o);
+		public abstract bool Contains(Object o);
+		public abstract bool Remove(Object o);
+		public abstract void Clear();
+		public abstract int Count { get; }
+		public abstract System.Collections.IEnumerator GetEnumerator();
+
+		public bool IsEmpty { get { return Count == 0; } }
+		public bool IsSynchronized { get { return false; } }
+		public Object SyncRoot { get { return this; } }
+
+		public bool AddAll(System.Collections.ICollection c)
+		{
+			bool changed = false;
+			lock(this) { foreach(Object o in c) changed |= Add(o); }
+			return changed;
+		}
+
+		public bool ContainsAll(System.Collections.ICollection c)
+		{
+			lock(this) { foreach(Object o in c) if(! Contains(o)) return false; }
+			return true;
+		}
+
+		public bool RemoveAll(System.Collections.ICollection c)
+		{
+			bool changed = false;
+			lock(this) { foreach(Object o in c) changed |= Remove(o); }
+			return changed;
+		}
+
+		public bool RetainAll(System.Collections.ICollection c)
+		{
+			List<Object> removals = new List<Object>();
+			ArrayList kept = new ArrayList(c);
+			lock(this) {
+				foreach(Object o in this)
+					if(! kept.Contains(o)) removals.Add(o);
+				return RemoveAll(removals);
+			}
+		}
+
+		public void CopyTo(Array array, int index)
+		{
+			lock(this) { foreach(Object o in this) array.SetValue(o, index++); }
+		}
+
+		public ISet Union(ISet a)
+		{
+			ISet union = (ISet)Clone();
+			if(a != null) union.AddAll(a);
+			return union;
+		}
+
+		public ISet Intersect(ISet a)
+		{
+			ISet intersection = (ISet)Clone();
+			if(a != null) intersection.RetainAll(a); else intersection.Clear();
+			return intersection;
+		}
+
+		public ISet Minus(ISet a)
+		{
+			ISet difference = (ISet)Clone();
+			if(a != null) difference.RemoveAll(a);
+			return difference;
+		}
+
+		public ISet ExclusiveOr(ISet a)
+		{
+			ISet difference = (ISet)Clone();
+			foreach(Object o in a)
+				if(! difference.Remove(o)) difference.Add(o);
+			return difference;
+		}
+
+		public virtual object Clone()
+		{
+			Set clone = (Set)Activator.CreateInstance(GetType());
+			clone.AddAll(this);
+			return clone;
+		}
+
+		public override bool Equals(object o)
+		{
+			Set other = o as Set;
+			return other != null && other.Count == Count && ContainsAll(other);
+		}
+
+		public override int GetHashCode()
+		{
+			int hash = 0;
+			lock(this) { foreach(Object o in this) if(o != null) hash ^= o.GetHashCode(); }
+			return hash;
+		}
+	}
+}

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BELRETIX.Paras.Utils;
 
 namespace BELRETIX.Belrifen.ProgramDS
 {
