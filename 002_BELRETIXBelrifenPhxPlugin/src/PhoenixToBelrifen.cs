@@ -1059,7 +1059,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
                         } else if (sym.Type.IsInt)
                         { retval.Add((Expr)lookup[st], BELRETIX.Belrifen.ProgramDS.ProgramType.Int); }
                         else if (sym.Type.IsBoolean)
-                        { retval.Add((Expr)lookup[st], BELRETIX.Belrifen.ProgramDS.ProgramType.Bool); }
+                        { retval.Add((Expr)lookup[st], BELRETIX.Belrifen.ProgramDS.ProgramType.Boolean); }
                         else if (sym.Type.IsArray)
                         { retval.Add((Expr)lookup[st], BELRETIX.Belrifen.ProgramDS.ProgramType.Array); }
                         else
@@ -1097,7 +1097,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
                     ProgramType type1 = ProgramType.Unknown;
                     if (field.Type.IsPointerType) type1 = ProgramType.Pointer;
                     else if (field.Type.IsInt) type1 = ProgramType.Int;
-                    else if (field.Type.IsBoolean) type1 = ProgramType.Bool;
+                    else if (field.Type.IsBoolean) type1 = ProgramType.Boolean;
                     else if (field.Type.IsArray) type1 = ProgramType.Array;
                     else
                     {

@@ -1,8 +1,5 @@
 using BELRETIX.Belrifen.ProgramDS;
 
-using BELRETIX.Belrifen.AccessAnalysis;
-using PTAFramework;
-
 namespace BELRETIX.Belrifen.PhxPlugin
 {
     /// <summary>
