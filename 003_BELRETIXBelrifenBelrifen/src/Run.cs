@@ -25,9 +25,9 @@ namespace BELRETIX.Belrifen.Belrifen
 
              
             String pluginInstallDir =
-                Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase).Substring(6);
+                Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-            String c2pluginInstallDir= pluginInstallDir + @"\plugin";
+            String c2pluginInstallDir= Path.Combine(pluginInstallDir, "plugin");
 
             // Installed phoenix directory
             String phoenixinstallDir = @"C:\Program Files\Phoenix SDK April 2008\bin\debug";
@@ -72,9 +72,9 @@ namespace BELRETIX.Belrifen.Belrifen
             Console.WriteLine("Synthesizing from scaffold: {0}",scaffoldFILENAME);
             Console.WriteLine("Attempting to reduce solution space down to {0} solutions.",endCount);
 
-            // Only backslash is treated as a separator; a path written with forward slashes gives
-            // "." as the source folder, and includes are then looked up in the current folder.
-            int sepIndex = scaffoldFILENAME.LastIndexOf('\\');
+            // Only the platform's separator is treated as a separator; on Windows a path written with
+            // forward slashes gives "." as the source folder, and includes are then looked up there.
+            int sepIndex = scaffoldFILENAME.LastIndexOf(Path.DirectorySeparatorChar);
             String currentdir = sepIndex >= 0 ? scaffoldFILENAME.Substring(0, sepIndex) : ".";
 
             Synthesizer syn = new Synthesizer(c2pluginInstallDir, phoenixinstallDir, TempDir);
@@ -91,8 +91,8 @@ namespace BELRETIX.Belrifen.Belrifen
             string filename = p;
             
             // chop off the pathname.
-            if (p.Contains('\\'))
-                filename = p.Substring(p.LastIndexOf('\\') + 1);
+            if (p.Contains(Path.DirectorySeparatorChar))
+                filename = p.Substring(p.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 
             // Ends with '.c', is it? If not fail.
             if (!filename.EndsWith(".c")) throw new Exception("Does not end in .c");

@@ -21,6 +21,7 @@ namespace BELRETIX.Belrifen.Belrifen
         private String _TEMPDIR;
 
         private String _benchmarkCode;
+        private static readonly String SEP = System.IO.Path.DirectorySeparatorChar.ToString();
 
         public int Verbosity
         {
@@ -79,11 +80,11 @@ namespace BELRETIX.Belrifen.Belrifen
             String cdircmd = @"cd """ + _TEMPDIR + @"""";
             // followed by executing the vars setup for phoenix compilation
 
-            String setvars = @"""" + _phoenixInstallDir + @"\phxvars32d.bat"" x86";
+            String setvars = @"""" + _phoenixInstallDir + SEP + @"phxvars32d.bat"" x86";
 
             // then execute the phoenix compiler on the benchmark.
 
-            String cmdstr = @"cl -d2plugin:""" + _c2PluginInstallDir + @"\PhxPlugin.dll"" -d2assertbreak """ + prgname + @".c""";
+            String cmdstr = @"cl -d2plugin:""" + _c2PluginInstallDir + SEP + @"PhxPlugin.dll"" -d2assertbreak """ + prgname + @".c""";
 
             // The three commands are chained with && so that cl runs only after the vars script
             // and the cd have both succeeded; cl must run from the temp folder, where the copied
@@ -136,7 +137,7 @@ namespace BELRETIX.Belrifen.Belrifen
 
             // Publishing the Phoenix Compiler IR file is here.
 
-            String irfilename = _TEMPDIR + @"\" + prgname + @".c.phx";
+            String irfilename = _TEMPDIR + SEP + prgname + @".c.phx";
             // The plugin writes its IR next to the source as "<name>.c.phx" in the temp folder,
             // which is the path built here.
             Program program = DumpToFile.Deserialize(irfilename);
@@ -261,7 +262,7 @@ namespace BELRETIX.Belrifen.Belrifen
             int ctr = 1;
             StreamWriter sw = null;
 
-            string tgt = dir + @"\" + benchmarkName;
+            string tgt = dir + SEP + benchmarkName;
 
             try
             {
@@ -269,7 +270,7 @@ namespace BELRETIX.Belrifen.Belrifen
                 // for example with sum-i.c and sum-i.1.c present the copy becomes sum-i.2.c.
                 while (File.Exists(tgt + ".c"))
                 {
-                    tgt = dir + @"\" + benchmarkName + "." + ctr++;
+                    tgt = dir + SEP + benchmarkName + "." + ctr++;
                 }
 
                 sw = new StreamWriter(tgt + ".c");
@@ -302,8 +303,8 @@ namespace BELRETIX.Belrifen.Belrifen
                         string file = line.Substring(line.IndexOf(@"#include """) + 10);
                         file = file.Substring(0, file.IndexOf('"'));
 
-                        string destfile = dir + @"\" + file;
-                        string origfile = cdir + @"\" + file;
+                        string destfile = dir + SEP + file;
+                        string origfile = cdir + SEP + file;
 
                         Console.WriteLine("Need to copy included file {0} to temp dir. {1} -> {2}", file, origfile, destfile);
 
@@ -329,9 +330,9 @@ namespace BELRETIX.Belrifen.Belrifen
                 // Even if this file does not exists, the result should not stop the algorithm.
 
                 if (copiedCommonH)
-                    if(File.Exists(cdir+@"\common.h")){
+                    if(File.Exists(cdir+SEP + "common.h")){
                         Console.WriteLine("Some file was included and common.h exists. Copying it over."); 
-                        File.Copy(cdir+@"\common.h", dir+@"\common.h", true);}
+                        File.Copy(cdir+SEP + "common.h", dir+SEP + "common.h", true);}
 
                 
             }
@@ -347,11 +348,11 @@ namespace BELRETIX.Belrifen.Belrifen
         }
 
         /// <summary>
-        /// Returns the part after the last backslash, or the whole string if there is none.
+        /// Returns the part after the last path separator, or the whole string if there is none.
         /// </summary>
         private String removePath(String fname)
         {
-            return fname.Substring(fname.LastIndexOf('\\') + 1);
+            return fname.Substring(fname.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1);
         }
 
 
@@ -379,7 +380,7 @@ namespace BELRETIX.Belrifen.Belrifen
             {
                 foreach (String[] p in filesSorts)
                 {
-                    String tgt = dir + @"\" + filename + p[0];
+                    String tgt = dir + SEP + filename + p[0];
                     Console.WriteLine("Deleting {0} --- {1}", tgt, p[1]);
                     // Not every listed file is produced on every run, so each one is checked
                     // before it is deleted.
@@ -391,7 +392,7 @@ namespace BELRETIX.Belrifen.Belrifen
                 Console.WriteLine("OK. Left files alone:");
                 foreach (String[] p in filesSorts)
                 {
-                    String tgt = dir + @"\" + filename + p[0];
+                    String tgt = dir + SEP + filename + p[0];
                     Console.WriteLine("\t{0} --- {1}",tgt, p[1]);
                 }
             }
@@ -401,7 +402,7 @@ namespace BELRETIX.Belrifen.Belrifen
         /// <summary>
         /// Runs the command line through cmd.exe /C and waits for it to finish; the whole command
         /// is wrapped in one extra pair of quotes because cmd /C strips the outer quotes when the
-        /// text starts with a quote.
+        /// text starts with a quote. Where there is no cmd.exe, /bin/sh -c runs it instead.
         /// </summary>
         private void runCommand(string runCmd, out string output, out string error)
         {
@@ -414,6 +415,13 @@ namespace BELRETIX.Belrifen.Belrifen
             Process p = new Process();
             p.StartInfo.FileName = filename;
             p.StartInfo.Arguments = args;
+            if (!File.Exists(filename))
+            {
+                p.StartInfo.FileName = "/bin/sh";
+                p.StartInfo.Arguments = null;
+                p.StartInfo.ArgumentList.Add("-c");
+                p.StartInfo.ArgumentList.Add(runCmd);
+            }
             p.StartInfo.RedirectStandardOutput = true;
             p.StartInfo.RedirectStandardError = true;
             p.StartInfo.CreateNoWindow = true;

@@ -86,7 +86,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
         /// Counts every statement executed, whatever block it is in. Only when the current block is
         /// exhausted does the walker move to another block.
         /// </summary>
-        public void TakeStep(BasicBlock optionalNextBB)
+        public void TakeStep(BasicBlock optionalNextBB = null)
         {
             stmtIndex++;
             steps++;

@@ -4,8 +4,7 @@ using System.Linq;
 using System.Threading;
 using Microsoft.Z3;
 using BELRETIX.Belrifen.ProgramDS;
-using BELRETIX.Belrifen.ProgramDS.Model;
-using BELRETIX.Belrifen.ProgramDS.Utils;
+using static BELRETIX.Belrifen.ProgramDS.Utils;
 using BELRETIX.Belrifen.Domains.QuantifiedDomain;
 
 namespace BELRETIX.Belrifen.Domains.Paths
@@ -373,7 +372,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
                     if (u is UnknownExpression)
                         throw new Exception("No possibilities remaining for expression!");
                     else
-                        possible[u].Add(getTrue());
+                        possible[u].Add(Fact.GetFact(AbstractElementUtils.GetTrue().ToAbstractElement(false)));
                 }
             }
             return possible;

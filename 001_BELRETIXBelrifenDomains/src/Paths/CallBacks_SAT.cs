@@ -4,7 +4,6 @@
  **/
 
 using BELRETIX.Belrifen.ProgramDS;
-using BELRETIX.Belrifen.Domains.Eterm;
 using BELRETIX.Belrifen.Domains.QuantifiedDomain;
 
 

@@ -554,14 +554,14 @@ namespace BELRETIX.Belrifen.Domains.Paths
             if (!singleThreaded)
             {
                 PartialComputer pc = new PartialComputer(CheckPartialEvent, computeDecided);
-                ComputeDecidedThread = new Thread(pc.Spin);
+                ComputeDecidedThread = new Thread(() => { try { pc.Spin(); } catch (ThreadInterruptedException) { } });
                 ComputeDecidedThread.Start();
             }
             // And wait for the threads to terminate.
             EndEvent.WaitOne(-1, true);
             if (!singleThreaded && ComputeDecidedThread != null)
             {
-                ComputeDecidedThread.Abort();
+                ComputeDecidedThread.Interrupt();
                 ComputeDecidedThread.Join();
                 Console.WriteLine("Parent killed partial computer");
             }

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using BELRETIX.Belrifen.ProgramDS;
-using BELRETIX.Belrifen.ProgramDS.Utils;
+using static BELRETIX.Belrifen.ProgramDS.Utils;
 using BELRETIX.Belrifen.Domains.QuantifiedDomain;
 
 namespace BELRETIX.Belrifen.Domains.Paths
@@ -233,7 +233,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
         {
             Expr unversioned = ExprGetter.makeUnversioned(expr);
             // Only an equality with a variable on one side gives a type, looked up first in the
-            // user table and then in the compiler table; any other fact gives VAR.
+            // user table and then in the compiler table; any other fact gives Any.
             if (unversioned is CompoundExpression && ((unversioned as CompoundExpression).Operator is EqualsOperator))
             {
                 Expr var;
@@ -247,7 +247,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 else if (cmplSyms.ContainsKey(var)) return SymbolTable.GetInstance().programTypeToTheoremProverType(cmplSyms[var]);
                 else throw new System.Exception("Symbol table does not contain reference to key.");
             }
-            return Types.VAR;
+            return Types.Any;
         }
         Set<Unknown> eraseVers(List<Unknown> us)
         {

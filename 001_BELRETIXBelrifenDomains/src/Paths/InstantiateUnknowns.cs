@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using BELRETIX.Belrifen.ProgramDS;
-using BELRETIX.Belrifen.Domains.Eterm;
 using BELRETIX.Belrifen.Domains.QuantifiedDomain;
 
 namespace BELRETIX.Belrifen.Domains.Paths

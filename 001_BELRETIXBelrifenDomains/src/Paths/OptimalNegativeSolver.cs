@@ -1,5 +1,5 @@
 using BELRETIX.Belrifen.ProgramDS;
-using BELRETIX.Belrifen.ProgramDS.Utils;
+using static BELRETIX.Belrifen.ProgramDS.Utils;
 using BELRETIX.Belrifen.Domains.QuantifiedDomain;
 using System.Collections.Generic;
 using System;

@@ -63,6 +63,10 @@ namespace BELRETIX.Belrifen.Domains.Paths
         private SymbolicTraverser ParInterpreter;
         private SymbolicTraverser ParIncrInterpreter;
         /// <summary>
+        /// Walks queued and not yet ended in the current run (one counter per run).
+        /// </summary>
+        private int[] Walks;
+        /// <summary>
         /// Facts already known for each unknown. isTrivial uses them to instantiate constraint
         /// left-hand sides.
         /// </summary>
@@ -269,10 +273,10 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 this.NumPathsDesired = numPaths;
                 this.Interpreter = new SymbolicTraverser(maxPathLen, cb, excludePaths);
                 this.EndEvent = new System.Threading.ManualResetEvent(false);
+                this.Walks = new int[1];
             }
             addWorkerAnt(new Ants(new AntPosition(proc.EntryBlock)));
-            // Blocks until addSuccessAnt has counted enough paths. If exploration ends with fewer,
-            // it waits forever.
+            // Blocks until addSuccessAnt has counted enough paths, or every walk has ended.
             EndEvent.WaitOne(Timeout.Infinite, true);
             lock (this) { this.SafetyDone = true; }
             System.Console.WriteLine("Finished SAFETY.");
@@ -296,6 +300,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 this.IncrNumPathsDesired = numPaths;
                 this.IncrInterpreter = new SymbolicTraverser(maxPathLen, cb, excludePaths);
                 this.IncrEndEvent = new System.Threading.ManualResetEvent(false);
+                this.Walks = new int[1];
             }
 
             foreach (Solution m in maps)
@@ -435,7 +440,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
         {
             // The queue call runs under the lock, so walks are never queued for a run that is
             // still being set up.
-            lock (this) { ThreadPool.QueueUserWorkItem(new WaitCallback(Interpreter.WalkAnt), ant); }
+            lock (this) { queueWalk(Interpreter, EndEvent, ant); }
         }
         public void addSuccessAnt(Ants ant)
         {
@@ -443,8 +448,9 @@ namespace BELRETIX.Belrifen.Domains.Paths
             lock (this)
             {
                 // Late reports from walks that were still running when the end event fired are
-                // dropped here.
-                if (this.SafetyDone) return;
+                // dropped here, also before SafetyDone is set: a path kept beyond numPaths would be
+                // excluded from later runs without its constraint.
+                if (this.SafetyDone || SafetyAnts.Count >= NumPathsDesired) return;
                 cnstr = antToSafetyCnstr(ant);
                 // Counts trivial paths as well, for the progress log.
                 ++ExploredCount;
@@ -491,7 +497,17 @@ namespace BELRETIX.Belrifen.Domains.Paths
         }
         public void addIncrWorkerAnt(Ants ant)
         {
-            lock (this) { ThreadPool.QueueUserWorkItem(new WaitCallback(IncrInterpreter.WalkAnt), ant); }
+            lock (this) { queueWalk(IncrInterpreter, IncrEndEvent, ant); }
+        }
+        /// <summary>
+        /// The end event is also set when the run's last walk ends, so a run with fewer paths than
+        /// desired ends. A walk forking another queues it before it ends itself.
+        /// </summary>
+        private void queueWalk(SymbolicTraverser walker, ManualResetEvent end, Ants ant)
+        {
+            int[] walks = Walks;
+            Interlocked.Increment(ref walks[0]);
+            ThreadPool.QueueUserWorkItem(a => { walker.WalkAnt(a); if (Interlocked.Decrement(ref walks[0]) == 0) end.Set(); }, ant);
         }
         public void addIncrSuccessAnt(Ants ant)
         {
@@ -499,7 +515,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
             Map<int, Expr> currSubsts;
             lock (this)
             {
-                if (this.IncrSafetyDone) return;
+                if (this.IncrSafetyDone || IncrSafetyAnts.Count >= IncrNumPathsDesired) return;
                 cnstr = antToSafetyCnstr(ant);
                 ++ExploredCount;
                 if (isTrivial(cnstr))
@@ -634,7 +650,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
             allAnts.Sort(delegate(Ants a, Ants b)
                            { return stepsTaken(a).CompareTo(stepsTaken(b)); });
             List<Cnstr> cnstrs = new List<Cnstr>();
-            for (int i = 0; i < numPaths; i++) {
+            for (int i = 0; i < numPaths && i < allAnts.Count; i++) {
                 ants[allAnts[i]].ID = startID++;
                 cnstrs.Add(ants[allAnts[i]]);
             }
@@ -791,6 +807,17 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 throw new Exception("Array's should be specified as Array[Bound]");
             arr = ce.Arguments[0] as Variable;
             bound = ce.Arguments[1];
+        }
+
+        /// <summary>
+        /// Reads _BOUND(A, lower, upper): the array, its bounds and the operator reading it.
+        /// </summary>
+        private void getArrayAndBound(CompoundExpression ce, out Variable arr, out Expr lower, out Expr upper, out Operator op)
+        {
+            arr = ce.Arguments[0] as Variable;
+            lower = ce.Arguments[1];
+            upper = ce.Arguments[2];
+            op = OperatorsFactory.GetInstance().ArrayReadOp;
         }
 
         private Expr versioned(Expr expr, int ver)

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using BELRETIX.Belrifen.ProgramDS;
 using Microsoft.Z3;
-using BELRETIX.Belrifen.ProgramDS.Utils;
+using static BELRETIX.Belrifen.ProgramDS.Utils;
 
 namespace BELRETIX.Belrifen.Domains.Paths
 {

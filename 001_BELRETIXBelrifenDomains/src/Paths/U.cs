@@ -71,9 +71,9 @@ namespace BELRETIX.Belrifen.Domains.Paths
             Set<Unknown> use = null;
             foreach (Expr expr in all)
                 {
-                // Def and use are passed by ref and assumed to be filled per expression by the
+                // Def and use are out parameters, filled afresh for each expression by the
                 // getter before they are read below.
-                ExprGetter.GetUnknowns(expr, ref def, ref use);
+                ExprGetter.GetUnknowns(expr, out def, out use);
                 // An expression unknown found in either the def or the use set is moved to the
                 // expression group and taken out of both signed groups.
                 Set<Unknown> temp = getAllExprUnknowns(def) | getAllExprUnknowns(use);

@@ -119,10 +119,10 @@ namespace BELRETIX.Belrifen.Domains.Paths
             if (e is Variable && symTab.ContainsKey(e))
                 return SymbolTable.GetInstance().programTypeToTheoremProverType(symTab[e]);
             else if(e is CompoundExpression && (e as CompoundExpression).Operator is ArrayWriteOperator)
-                return Types.INT_ARRAY;
+                return Types.IntArray;
             // Any expression that is neither a known variable nor an array write is treated as an
             // integer.
-            return Types.INT;
+            return Types.Int;
         }
        
         Set<Fact> extractRankingExpr(Set<Fact> loopGuards, Map<Fact, Fact> ranks)

@@ -127,11 +127,11 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             {
                 switch (ret)
                 {
-                    case Types.IntType:
-                        symbolTable.Add(v, ProgramType.SINT);
+                    case Types.Int:
+                        symbolTable.Add(v, ProgramType.Int);
                         break;
-                    case Types.BoolType:
-                        symbolTable.Add(v, ProgramType.BOOL);
+                    case Types.Bool:
+                        symbolTable.Add(v, ProgramType.Boolean);
                         break;
                     default:
                         throw new NotImplementedException();
@@ -148,9 +148,9 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             switch (t)
             {
                 case "int":
-                    return Types.IntType;
+                    return Types.Int;
                 case "bool":
-                    return Types.BoolType;
+                    return Types.Bool;
                 default:
                     throw new NotImplementedException();
             }

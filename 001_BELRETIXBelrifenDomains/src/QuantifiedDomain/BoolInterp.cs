@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BELRETIX.Belrifen.ProgramDS;
-using BELRETIX.Belrifen.ProgramDS.Utils;
-using BELRETIX.Belrifen.DomDef;
+using static BELRETIX.Belrifen.ProgramDS.Utils;
 using System.Threading;
 using System.Linq;
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using BELRETIX.Belrifen.ProgramDS;
-using BELRETIX.Belrifen.ProgramDS.Utils;
+using static BELRETIX.Belrifen.ProgramDS.Utils;
 using Microsoft.Z3;
 
 #endregion

@@ -1,5 +1,6 @@
 using System;
 using BELRETIX.Belrifen.ProgramDS;
+using BELRETIX.Belrifen.Domains.QuantifiedDomain.Linear;
 using System.Collections.Generic;
 
 namespace BELRETIX.Belrifen.Domains.QuantifiedDomain

@@ -375,7 +375,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 {
                     fsepVar = ExpressionFactory.GetInstance().GetFreshVariable() as Variable;
                     map.Add(arg, fsepVar);
-                    QuantifiedCG.AddType(fsepVar, QuantifiedCG.extractType(ExprGetter.changeDerefToArrayRead(arg)));
+                    SymbolTable.GetInstance().AddType(fsepVar, SymbolTable.GetInstance().extractType(ExprGetter.changeDerefToArrayRead(arg)));
                 }
                 else
                 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BELRETIX.Belrifen.ProgramDS;
+using BELRETIX.Belrifen.Domains.QuantifiedDomain.Linear;
 
 namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 {

@@ -91,6 +91,28 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         }
 
         /// <summary>
+        /// As IsVariableEquality, for a binary disequality whose left argument is a variable.
+        /// </summary>
+        public bool IsVariableDisequality(out Variable v, out Expr e)
+        {
+            RelationalCompoundExpression castExpr = mirrorExpr as RelationalCompoundExpression;
+            bool ok = castExpr != null && castExpr.Operator is NotEqualsOperator
+                && castExpr.Arguments.Count == 2 && castExpr.Arguments[0] is Variable;
+            v = ok ? castExpr.Arguments[0] as Variable : null;
+            e = ok ? castExpr.Arguments[1] : null;
+            return ok;
+        }
+
+        /// <summary>
+        /// The relation of this fact; null for a constant or an unknown relation.
+        /// </summary>
+        public Operator Predicate()
+        {
+            RelationalCompoundExpression castExpr = mirrorExpr as RelationalCompoundExpression;
+            return castExpr == null ? null : castExpr.Operator;
+        }
+
+        /// <summary>
         /// Hands back a copy so callers can rewrite the expression without changing this fact.
         /// </summary>
         public Expr ToExpr()

@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BELRETIX.Belrifen.Lattice;
 using BELRETIX.Belrifen.ProgramDS;
-using BELRETIX.Belrifen.ProgramDS.Utils;
+using static BELRETIX.Belrifen.ProgramDS.Utils;
 
 namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 {    
@@ -239,7 +238,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     case Types.Int:
                         literals = intLiterals;
                         break;
-                    case Types.IntPtr:
+                    case Types.IntArray:
                         literals = ptrLiterals;
                         break;
                     default:
@@ -256,13 +255,13 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         {
             // Dereferences are rewritten to array reads first so a *p and its array-read form get
             // the same type.
-            Types type1 = QuantifiedCG.extractType(ExprGetter.changeDerefToArrayRead(a));
-            Types type2 = QuantifiedCG.extractType(ExprGetter.changeDerefToArrayRead(b));
+            Types type1 = SymbolTable.GetInstance().extractType(ExprGetter.changeDerefToArrayRead(a));
+            Types type2 = SymbolTable.GetInstance().extractType(ExprGetter.changeDerefToArrayRead(b));
 
             if (type1 != type2)
                 throw new Exception("Incompatible types");
 
-            if (type1 != Types.Int && type1 != Types.IntPtr)
+            if (type1 != Types.Int && type1 != Types.IntArray)
                 throw new Exception("Unsupported type");
 
             return type1;

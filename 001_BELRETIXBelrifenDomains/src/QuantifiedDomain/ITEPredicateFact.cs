@@ -3,8 +3,6 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
     using System;
     using System.Collections.Generic;
 
-    using BELRETIX.Belrifen.Logic;
-    using BELRETIX.Belrifen.Domains.ZDomain;
 
     /// <summary>
     /// A conditional fact over quantified atoms.

@@ -56,7 +56,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             allTemplates(){
 
             var templates = new Map<TopologyNode, InstantiateUnknowns>();
-            foreach (var node in Program.Nodes){
+            foreach (TopologyNode node in Program.Nodes){
 
                     if (node.IsKnown) continue;
                     templates[node] = new InstantiateUnknowns(Program.InvariantTemplates[node.PrgLoc] as LIAHeapDom);

@@ -3,7 +3,6 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
     using System;
     using System.Collections.Generic;
 
-    using BELRETIX.Belrifen.ProgramDS.Utils;
     using BELRETIX.Belrifen.ProgramDS;
 
     /// <summary>

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using BELRETIX.Belrifen.StaticAnalysis;
-using BELRETIX.Belrifen.ProgramDS.Utils;
-using BELRETIX.Belrifen.ProgramDS.Solvers;
-using BELRETIX.Belrifen.ProgramDS.Solvers.Z3;
+using static BELRETIX.Belrifen.ProgramDS.Utils;
 using BELRETIX.Belrifen.Domains;
 
 namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
@@ -217,7 +214,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             ProgramType t;
             Dictionary<Expr, ProgramType> typeMap;
             Expr name;
-            return QuantifiedCG.isTypable(e, out name, out typeMap, out t);
+            return SymbolTable.GetInstance().isTypable(e, out name, out typeMap, out t);
         }
 
         /// <summary>

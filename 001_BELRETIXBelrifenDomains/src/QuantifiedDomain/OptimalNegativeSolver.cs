@@ -1,6 +1,6 @@
 using Microsoft.Z3;
 using BELRETIX.Belrifen.ProgramDS;
-using BELRETIX.Belrifen.ProgramDS.Utils;
+using static BELRETIX.Belrifen.ProgramDS.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -92,7 +92,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain {
                 Set<IAbstractElement> toAdd = new HybridSet<IAbstractElement>();
                 foreach (string obj in list) {
                     string str = obj;
-                    toAdd.Add(new GDCandUFSAtomicElement(parser.Parse(str)).ToAbstractElement(false).sanitizeArrays());
+                    toAdd.Add(AbstractElementUtils.sanitizeArrays(new GDCandUFSAtomicElement(parser.Parse(str)).ToAbstractElement(false)));
                 }
 
                 lol.Add(toAdd);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BELRETIX.Belrifen.ProgramDS;
-using BELRETIX.Belrifen.Libraries;
 
 namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 {
@@ -108,7 +107,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             // order.
             for (int i = 0; i < orderedPos.Count; i++)
             {
-                posMapInst.Add(orderedPos[i], new HybridSet<IAbstractElement>().Add(tuple[i]));
+                posMapInst.Add(orderedPos[i], new HybridSet<IAbstractElement>() { tuple[i] });
             }
             
             // Bound-variable ordering facts are added before instantiation, so the unknowns can be
@@ -216,7 +215,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         {
             List<Set<IAbstractElement>> pPredsSets = new List<Set<IAbstractElement>>();
             foreach (IAbstractElement pP in pPreds)
-                pPredsSets.Add(new HybridSet<IAbstractElement>().Add(pP));
+                pPredsSets.Add(new HybridSet<IAbstractElement>() { pP });
                 return T.Exists(delegate(Map<TopologyNode, Set<IAbstractElement>> map)
                 {
                     for (int i = 0; i < pPredsSets.Count; i++)
@@ -254,7 +253,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 foreach (Map<TopologyNode, Set<IAbstractElement>> r1 in R)
                 {
                     if (!r.Equals(r1))
-                        pairs.Add(new ListSet().Add(r).Add(r1));
+                        pairs.Add(new ListSet() { r, r1 });
                 }
             }
 
@@ -332,7 +331,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 {
                     // All bound variables must share one type, because one ordering operator is
                     // used for the whole chain.
-                    List<Types> kTypes = quant.K.ConvertAll<Types>(QuantifiedCG.extractType);
+                    List<Types> kTypes = quant.K.ConvertAll<Types>(SymbolTable.GetInstance().extractType);
                     Types commonType = kTypes[0];
                     for (int i = 1; i < kTypes.Count; i++)
                         if (kTypes[i] != commonType)
@@ -340,9 +339,9 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
                     boundVarExprs = new List<IAbstractElement>();
                     for (int i = 0; i < quant.K.Count - 1; i++)
-                        if (commonType == Types.pointer)
+                        if (commonType == Types.Int)
                             boundVarExprs.Add(new GDCandUFSAtomicElement(EF.GetCompoundExpr(OF.LessThanOp, quant.K[i], quant.K[i + 1])).ToAbstractElement(false));
-                        else if (commonType == Types.pointsTo)
+                        else if (commonType == Types.IntArray)
                             boundVarExprs.Add(new GDCandUFSAtomicElement(EF.GetCompoundExpr(OF.StepReachOp, quant.K[i], quant.K[i + 1])).ToAbstractElement(false));
                         else throw new Exception("Unexpected bound variables.");
 

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
 using BELRETIX.Belrifen.ProgramDS;
+using BELRETIX.Belrifen.Domains.QuantifiedDomain.Linear;
 
 namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 {
@@ -104,14 +105,14 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         public bool printRawSolution = false;
         public bool printOnlyClauseSize = false;
 
-        private static string SATSOLVER = "z3.exe";
-        private static string SATSOLVER_ARGS = "/d /m";
-        private static string SMTSOLVER = "z3.exe";
+        private static string SATSOLVER = OperatingSystem.IsWindows() ? "z3.exe" : "z3";
+        private static string SATSOLVER_ARGS = OperatingSystem.IsWindows() ? "/d /m" : "-dimacs";
+        private static string SMTSOLVER = OperatingSystem.IsWindows() ? "z3.exe" : "z3";
         private static string SMTSOLVER_OPTS = "AUTO_CONFIG=true";
         private static string SMTSOLVER_STATS = "-st";
-        private static string SMTSOLVER_ARGS = "/m";
+        private static string SMTSOLVER_ARGS = OperatingSystem.IsWindows() ? "/m" : "-smt2";
 
-        private static string[] SATSOLVER_DELIMITER = { "\r\n"};
+        private static string[] SATSOLVER_DELIMITER = { "\r\n", "\n" };
         private static string z3Suffix = "z3";
         private static string smtlibSuffix = "smt";
         private static string eqnsSuffix = "eqns";
@@ -2210,7 +2211,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
                 SATSolver.Start();
                 // Only standard output is read. Standard error is redirected but never drained.
-                output = SATSolver.StandardOutput.ReadToEnd();
+                // z3's get-value lines, "((c1 (_ bv5 8)))", are read as partitions.
+                output = Regex.Replace(SATSolver.StandardOutput.ReadToEnd(), @"\(\((\S+) \(_ bv(\d+) (\d+)\)\)\)", "*0 {$1} -> ($2:bv($3))");
             }
             else
             {

@@ -6,7 +6,7 @@ using BELRETIX.Belrifen.ProgramDS;
  * This module represents the intermediate branch condition terms using Term of the form coeff*product of variables.
  * 
  */
-namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
+namespace BELRETIX.Belrifen.Domains.QuantifiedDomain.Linear
 {
     public class Term
     {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BELRETIX.Belrifen.ProgramDS;
+using BELRETIX.Belrifen.Domains.QuantifiedDomain.Linear;
 
 namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 {   

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BELRETIX.Belrifen.ProgramDS;
-using BELRETIX.Belrifen.ProgramDS.Utils;
+using static BELRETIX.Belrifen.ProgramDS.Utils;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 

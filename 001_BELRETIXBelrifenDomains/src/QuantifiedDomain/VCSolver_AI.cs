@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using BELRETIX.Belrifen.ProgramDS;
-using BELRETIX.Belrifen.ProgramDS.Utils;
+using static BELRETIX.Belrifen.ProgramDS.Utils;
 using BELRETIX.Belrifen.Domains.Paths;
 
 namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
@@ -76,6 +76,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
     {
       return LeastFixedPointAll();
     }
+
+    public Set<CandidateSolution> OptimalSpecification() { throw new Exception("Not valid in AI mode."); }
 
     private CandidateSolution FixedPointSome(FixedPointType fpType)
     {

@@ -596,7 +596,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         }
         /// <summary>
         /// In multithreaded mode, a separate thread runs computeDecided each time CheckPartialEvent
-        /// is set. It is aborted and joined once the workers signal the end.
+        /// is set. It is interrupted and joined once the workers signal the end.
         /// </summary>
         private void waitForWorkers()
         {
@@ -605,7 +605,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             if (!singleThreaded)
             {
                 PartialComputer pc = new PartialComputer(CheckPartialEvent, computeDecided);
-                decidingWorker = new Thread(pc.Spin);
+                decidingWorker = new Thread(() => { try { pc.Spin(); } catch (ThreadInterruptedException) { } });
                 decidingWorker.Start();
             }
 
@@ -614,7 +614,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
             if (!singleThreaded && decidingWorker != null)
             {
-                decidingWorker.Abort();
+                decidingWorker.Interrupt();
                 decidingWorker.Join();
                 Console.WriteLine("Parent killed partial computer");
             }

@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using BELRETIX.Belrifen.ProgramDS;
-using BELRETIX.Belrifen.ProgramDS.Visitors;
-using BELRETIX.Belrifen.ProgramDS.Utils;
+using static BELRETIX.Belrifen.ProgramDS.Utils;
 using BELRETIX.Belrifen.Domains.Paths;
 
 using System.Reflection;
@@ -1295,8 +1294,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			if (ST.ContainsTableForProc("_axioms"))
 				return ST.GetTableForProc("_axioms");
 			Dictionary<Expr,ProgramType> tbl = new Dictionary<Expr,ProgramType>();
-			tbl.Add(ExpressionFactory.GetInstance().GetVariable("_NULL"), ProgramType.intType);
-			tbl.Add(ExpressionFactory.GetInstance().GetVariable("_INFTY"), ProgramType.intType);
+			tbl.Add(ExpressionFactory.GetInstance().GetVariable("_NULL"), ProgramType.Int);
+			tbl.Add(ExpressionFactory.GetInstance().GetVariable("_INFTY"), ProgramType.Int);
 			ST.AddProcEntry("_axioms", tbl);
 			return ST.GetTableForProc("_axioms");
 		}
@@ -1631,19 +1630,19 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 				if (expr is RelationalCompoundExpression)
 					patterns.Add(ParsePredicate(expr as RelationalCompoundExpression, opFns, bnds));
 				else if (expr is Variable)
-					patterns.Add(ParseTerm(z3, expr, Types.intType, opFns, bnds));
+					patterns.Add(ParseTerm(z3, expr, Types.Int, opFns, bnds));
 
 				// Memory Accesses
 				else if (expr is MemoryAccessExpression &&
 						 ((expr as MemoryAccessExpression).Operator is ArrayReadOperator ||
 						  (expr as MemoryAccessExpression).Operator is ArrayWriteOperator ||
 						  (expr as MemoryAccessExpression).Operator is FieldAccessOperator))
-					patterns.Add(ParseTerm(z3, expr, Types.intType, opFns, bnds));
+					patterns.Add(ParseTerm(z3, expr, Types.Int, opFns, bnds));
 
 				// UserDefOperators (must be a syntactically correct function expression).
 				else if (expr is CompoundExpression &&
 						(expr as CompoundExpression).Operator is UserDefOperator)
-					patterns.Add(ParseTerm(z3, expr, Types.intType, opFns, bnds));
+					patterns.Add(ParseTerm(z3, expr, Types.Int, opFns, bnds));
 				else
 					throw new Exception("Unhandled type");
 			}
@@ -1923,8 +1922,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 				symbols.ContainsKey((v = ExprGetter.makeUnversioned(y) as Variable))))
 				return SymbolTable.GetInstance().programTypeToTheoremProverType(symbols[v]);
 			else if(op is EqualsOperator && ((y is CompoundExpression) && ((y as CompoundExpression).Operator is ArrayWriteOperator)))
-				return Types.arrayType;
-			return Types.intType;
+				return Types.IntArray;
+			return Types.Int;
 		}
 
 		Term ParseTerm(Context z3, Expr expr, Types type, Dictionary<Operator, FuncDecl> opFns, Dictionary<Variable, Term> bnds)
@@ -1941,19 +1940,19 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			}
 			else if (expr is ConstantExpr<Int32>)
 			{
-				if (type != Types.intType)
+				if (type != Types.Int)
 					throw new Exception("Type mismatch");
 				return MakeIntConst(z3, (expr as ConstantExpr<Int32>).Value);
 			}
 			else if (expr is ConstantExpr<Boolean>)
 			{
-				if (type != Types.boolType)
+				if (type != Types.Bool)
 					throw new Exception("Type mismatch");
 				return MakeBoolConst(z3, (expr as ConstantExpr<Boolean>).Value);
 			}
 			else if (expr is ConstantExpr<String>)
 			{
-				if (type != Types.stringType)
+				if (type != Types.String)
 					throw new Exception("Type mismatch");
 				return MakeStringConst(z3, (expr as ConstantExpr<String>).Value);
 			}
@@ -1995,7 +1994,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 				if (op is ArithmeticOperator)
 				{
 					Term[] args = cexp.Arguments.ConvertAll<Term>((arg) => 
-						ParseTerm(z3,arg, Types.intType, opFns, bnds)).ToArray();
+						ParseTerm(z3,arg, Types.Int, opFns, bnds)).ToArray();
 
 					// Each ArithmeticUFS is declared again on every use, under the same name and
 					// argument count, so repeated uses share one function in the solver.
@@ -2038,7 +2037,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 				if (op is BooleanOperator)
 				{
 
-					List<Term> args = cexp.Arguments.ConvertAll<Term>((arg) => ParseTerm(z3, arg, Types.boolType, opFns, bnds));
+					List<Term> args = cexp.Arguments.ConvertAll<Term>((arg) => ParseTerm(z3, arg, Types.Bool, opFns, bnds));
 					// A single-argument negation is handled here. Every other boolean operator
 					// needs exactly two arguments.
 					if (args.Count == 1 && op is NegationOperator)
@@ -2057,9 +2056,9 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 								Dictionary<Operator, FuncDecl> opFns, Dictionary<Variable, Term> bnds)
 		{
 			string arrName = (arr is Variable) ? (arr as Variable).Name : arr.ToString();
-			Term array = ParseTerm(z3, arr, Types.arrayType, opFns, bnds);
-			Term ind = ParseTerm(z3, index, Types.intType, opFns, bnds);
-			Term val = ParseTerm(z3, value, Types.intType, opFns, bnds);
+			Term array = ParseTerm(z3, arr, Types.IntArray, opFns, bnds);
+			Term ind = ParseTerm(z3, index, Types.Int, opFns, bnds);
+			Term val = ParseTerm(z3, value, Types.Int, opFns, bnds);
 			return AssgnArrayVal(z3, array, ind, val);
 		}
 
@@ -2067,8 +2066,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 								Dictionary<Operator, FuncDecl> opFns, Dictionary<Variable, Term> bnds)
 		{
 			string arrName = (arr is Variable) ? (arr as Variable).Name : arr.ToString();
-			Term array = ParseTerm(z3, arr, Types.arrayType, opFns, bnds);
-			Term ind = ParseTerm(z3, index, Types.intType, opFns, bnds);
+			Term array = ParseTerm(z3, arr, Types.IntArray, opFns, bnds);
+			Term ind = ParseTerm(z3, index, Types.Int, opFns, bnds);
 			return GetArrayVal(z3, array, ind);
 		}
 
@@ -2090,17 +2089,17 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			OperatorsFactory opFactory = OperatorsFactory.GetInstance();
 
 			FuncDecl accessFn = z3.MkFuncDecl(funName, IntType(z3), IntType(z3));
-			Term accessVar = ParseTerm(z3, var, Types.intType, opFns, bnds);
+			Term accessVar = ParseTerm(z3, var, Types.Int, opFns, bnds);
 			return MakeUnaryApp(z3, accessFn, accessVar);
 		}
 		
 		Sort convertType(Context z3, Types type)
 		{
-			if (type == Types.intType)
+			if (type == Types.Int)
 				return IntType(z3);
-			else if (type == Types.boolType)
+			else if (type == Types.Bool)
 				return BoolType(z3);
-			else if (type == Types.arrayType)
+			else if (type == Types.IntArray)
 				return ArrayType(z3);
 			throw new Exception("Unsupported type");
 		}
@@ -2184,7 +2183,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 				bT = SymbolTable.GetInstance().extractType(b);
 			if (aT == 0 && bT == 0)
 			{
-				return Types.intType;
+				return Types.Int;
 			}
 			if (aT != 0 && bT != 0 && aT != bT)
 				throw new Exception("Incompatible types being compared");
@@ -2399,7 +2398,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 					bnds.Add(A.Bound[i], terms[i]);
 				CDomElem elem = new GDCandUFSAtomicElement(A.Axiom).ToAbstractElement(false) as CDomElem;
 				prover.getOperatorFunctions(elem, ref opFns);
-				axiomTerm = prover.ParseTerm(z3, A.Axiom, Types.boolType, opFns, bnds);
+				axiomTerm = prover.ParseTerm(z3, A.Axiom, Types.Bool, opFns, bnds);
 
 				List<Pattern> pat = new List<Pattern>();
 				foreach (List<Expr> l in A.Patterns)
@@ -2430,18 +2429,18 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			{
 				if (args.Count == 0)
 					return makeBaseType(ret, z3);
-				if (args.Count == 1 && ret == Types.intType && args[0] == Types.intType)
-					return makeBaseType(Types.arrayType, z3);
+				if (args.Count == 1 && ret == Types.Int && args[0] == Types.Int)
+					return makeBaseType(Types.IntArray, z3);
 				return null;
 			}
 
 			private Sort makeBaseType(Types ret, Context z3)
 			{
-				if (ret == Types.intType)
+				if (ret == Types.Int)
 					return z3.MkIntSort();
-				if (ret == Types.boolType)
+				if (ret == Types.Bool)
 					return z3.MkBoolSort();
-				if (ret == Types.arrayType)
+				if (ret == Types.IntArray)
 					return z3.MkArraySort(z3.MkIntSort(), z3.MkIntSort());
 				throw new Exception("Unrecognized type.");
 			}

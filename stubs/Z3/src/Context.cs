@@ -37,6 +37,10 @@ namespace Microsoft.Z3
 
         public Context(Config cfg)
         {
+            // As the old Z3 did, quantified axioms are used through their patterns only: with model-based
+            // instantiation and auto-configuration on, libz3 refutes the provers' axioms (forall x. x < _INFTY).
+            Native.Z3_global_param_set("auto_config", "false");
+            Native.Z3_global_param_set("smt.mbqi", "false");
             h = Native.Z3_mk_context_rc(cfg.h);
             Native.Z3_set_error_handler(h, IntPtr.Zero);
             solver = Native.Z3_mk_solver(h);

@@ -8,6 +8,7 @@ namespace Microsoft.Z3
     {
         const string L = "libz3.so.4";
         [DllImport(L)] internal static extern IntPtr Z3_mk_config();
+        [DllImport(L)] internal static extern void Z3_global_param_set(string id, string value);
         [DllImport(L)] internal static extern void Z3_del_config(IntPtr cfg);
         [DllImport(L)] internal static extern void Z3_set_param_value(IntPtr cfg, string id, string value);
         [DllImport(L)] internal static extern IntPtr Z3_mk_context_rc(IntPtr cfg);
