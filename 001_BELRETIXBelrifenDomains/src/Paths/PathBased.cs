@@ -137,7 +137,6 @@ namespace BELRETIX.Belrifen.Domains.Paths
             // Every clause stays in the SAT instance, and all its models are enumerated.
             solver.CnstrArithInterpretThreshold = int.MaxValue;
             solver.DoEnumerateSolutions = true;
-            solver.SingleThreaded = true;
             List<Solution> sols = solver.Solve(int.MaxValue, out rednTime, out solvTime, out numClauses);
             while (true)
             {
