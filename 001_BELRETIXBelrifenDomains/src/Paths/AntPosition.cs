@@ -113,7 +113,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 // can report the end.
                 if (nextBB.Successors.Count != 0)
                 {
-                    while (nextBB.Statements.Count == 0)
+                    while (nextBB.Statements.Count == 0 && nextBB.Successors.Count != 0)
                     {
                         // Empty intermediate blocks must also have a single successor. Any branch
                         // inside them cannot be resolved here.
