@@ -105,6 +105,30 @@ namespace Tests
             Directory.Delete(Path.GetDirectoryName(phx), true);
         }
 
+        /// <summary>
+        /// A loop whose guard unknown has a single candidate: there are no other guards to
+        /// exclude, and the solution takes that guard with its rank, x - 1.
+        /// </summary>
+        [Fact]
+        public void SolverRanksALoopWhoseGuardHasOneCandidate()
+        {
+            ExpressionFactory ef = ExpressionFactory.GetInstance();
+            Loop loop = new Loop((UnknownRelationalExpression)ef.GetUnknownPredicate(901), (UnknownExpression)ef.GetUnknownExpression(902),
+                (UnknownRelationalExpression)ef.GetUnknownPredicate(903));
+            Cnstr c = Cnstr.parseCnstr(new GDCandUFSTheory(), "(((_x:0 > 0) && (! U901:0)) => (_x:0 <= 0))", 0, Cnstr.Type.SAFETY);
+            string file = Path.GetTempFileName();
+            CnstrSolver solver = new CnstrSolver(new VCSemantics(file, "loop", new CnstrSet(new List<Cnstr> { c }, new List<Loop> { loop }),
+                new List<IAbstractElement> { GDCandUFSElement.ParseExpr(ExpressionParser.GetInstance().Parse("(_x > 0)")) },
+                new Map<Expr, Types>(), new Map<Unknown, Set<Fact>>()));
+            solver.SingleThreaded = true;
+            solver.CnstrArithInterpretThreshold = int.MaxValue;
+            long rednTime, solvTime, numClauses;
+            Solution s = Assert.Single(solver.Solve(int.MaxValue, out rednTime, out solvTime, out numClauses));
+            Assert.Equal("U901:-1 -> {>(_x,0)}; U902:-1 -> {-(_x,1)}", s.ToString());
+            File.Delete(file);
+            File.Delete(file + ".vc");
+        }
+
         static string findRoot()
         {
             string root = AppContext.BaseDirectory;

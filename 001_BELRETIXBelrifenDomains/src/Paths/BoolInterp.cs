@@ -176,7 +176,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
             validLhs.AddRange(getTrueForPos(posNodes));
 
             // With no unknowns, GetVC runs once on the empty tuple. It either returns a NOT or
-            // adds to validLhs, and in that second case this path throws.
+            // finds the implication valid, which adds nothing to validLhs.
             if (erasedUList.Count == 0)
             {
                 //For RULE 3.
@@ -452,7 +452,8 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 }
                 else
                 {
-                    validLhs.Add(nec);
+                    if (nec != null)
+                        validLhs.Add(nec);
                     return null;
                 }
             }
@@ -644,9 +645,11 @@ namespace BELRETIX.Belrifen.Domains.Paths
             all = new List<Expr>(guardVars.Values);
 
             // Guards must be mutually exclusive: each guard implies that all the others are false.
-            // getExpr needs at least two guards here, or 'others' is empty and it throws.
+            // With a single guard there is nothing to exclude, so no condition is generated.
             foreach (Expr guard in all)
             {
+                if (all.Count < 2)
+                    break;
                 others = new List<Expr>(all);
                 others.Remove(guard);
                 Expr neg = getExpr(AND, others.ConvertAll<Expr>(delegate(Expr a)
