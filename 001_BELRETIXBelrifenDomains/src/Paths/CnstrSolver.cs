@@ -424,7 +424,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 tempCB1[constraints[i]] = EndAllEvents[i];
             }
             // Keyed by Cnstr, so if the same constraint appears twice in the list, only the last
-            // event is reachable. The earlier one would never be set, and WaitAll below would not
+            // event is reachable. The earlier one would never be set, and the wait below would not
             // return.
             BI.EndEventCallback = tempCB1;
             Dictionary<EquivalenceClass.EqClassCnstr, ManualResetEvent> tempCB2 = new Dictionary<EquivalenceClass.EqClassCnstr, ManualResetEvent>();
@@ -450,7 +450,8 @@ namespace BELRETIX.Belrifen.Domains.Paths
             // The wait is in two stages: first for the workers' EndEvent, then for every per-item
             // event. The file is closed only after both, so no worker writes to a closed stream.
             waitForWorkers();
-            WaitHandle.WaitAll(EndAllEvents);
+            foreach (ManualResetEvent ev in EndAllEvents)
+                ev.WaitOne();
             vcOverflowFile.Close();
             return _VCs;
         }
@@ -466,6 +467,9 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 _PRESENT = new Map<Unknown, Set<Fact>>();
                 _OriginVC = new Dictionary<Cnstr, List<Expr>>();
                 _AddEpoch = 0;
+                vcOverflowFile.Close();
+                vcOverflowFile = new StreamWriter(vcFilename);
+                vcOverflowFile.NewLine = "\r\n";
             }
             EndEvent = new ManualResetEvent(false);
             CheckPartialEvent = new ManualResetEvent(false);
