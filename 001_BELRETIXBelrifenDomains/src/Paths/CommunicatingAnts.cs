@@ -127,10 +127,9 @@ namespace BELRETIX.Belrifen.Domains.Paths
             steps++;
             // change pc to next ant that is not at end
             bool found = false;
-            // Starting at pcIndex+1 and adding 1 again before the first test means the first
-            // candidate is pcIndex+2. With 3 processes and pcIndex 0, the checks go 2, 0, 1, 2, so
-            // process 1 is checked only after process 0.
-            int next = (pcIndex + 1) % this.positions.Count;
+            // Starting at pcIndex and adding 1 before each test means the first candidate is
+            // pcIndex+1. With 3 processes and pcIndex 0, the checks go 1, 2, 0.
+            int next = pcIndex;
             for (int i = 0; i < this.positions.Count; i++)
             {
                 next = (next + 1) % this.positions.Count;
