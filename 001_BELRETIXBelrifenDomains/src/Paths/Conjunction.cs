@@ -84,9 +84,9 @@ namespace BELRETIX.Belrifen.Domains.Paths
         internal bool IsTrue()
         {
             GDCandUFSElement f = new GDCandUFSElement(AbstractElementUtils.GetFalse() as GDCandUFSAtomicElement);
-            // The consequent implying false makes the implication hold for every instance,
-            // whatever the antecedent.
-            return cnsq.Implies(cnsq, f);
+            // The antecedent implying false makes the implication hold for every instance,
+            // whatever the consequent.
+            return ante.Implies(ante, f);
         }
         public override string ToString()
         {
@@ -258,7 +258,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
             CDomElem uqF = InstantiateUsing(uqFacts, substMap, true);
             List<Quantified> qF = new List<Quantified>();
             foreach (Quantified q in qFacts)
-                qF.Add(new Quantified(q.GetQuantifiers, InstantiateUsing(q.GetAntecedent, substMap, true), InstantiateUsing(q.GetConsequent, substMap, true)));
+                qF.Add(new Quantified(q.GetQuantifiers, InstantiateUsing(q.GetAntecedent, substMap, true), InstantiateUsing(q.GetConsequent, substMap, true), q.GetPatterns));
             return new ConjunctiveFact(uqF, qF);
         }
         public ConjunctiveFact InstantiateUsing(Map<Unknown, Set<Fact>> substMap)
@@ -266,7 +266,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
             CDomElem uqF = InstantiateUsing(uqFacts, substMap, false);
             List<Quantified> qF = new List<Quantified>();
             foreach (Quantified q in qFacts)
-                qF.Add(new Quantified(q.GetQuantifiers, InstantiateUsing(q.GetAntecedent, substMap, false), InstantiateUsing(q.GetConsequent, substMap, false)));
+                qF.Add(new Quantified(q.GetQuantifiers, InstantiateUsing(q.GetAntecedent, substMap, false), InstantiateUsing(q.GetConsequent, substMap, false), q.GetPatterns));
             return new ConjunctiveFact(uqF, qF);
         }
         private CDomElem InstantiateUsing(CDomElem elem, Map<Unknown, Set<Fact>> substMap, bool retainUnknown)
