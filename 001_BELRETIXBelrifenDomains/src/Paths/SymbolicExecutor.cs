@@ -210,12 +210,19 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 LivenessEndEvent = new System.Threading.ManualResetEvent(false);
             }
 
-            // Must be zero before the first ant is queued, because the end event fires when this
-            // counter returns to zero.
-            NumLivenessAnts = 0;
+            // Starts at one so the counter cannot return to zero while loop ants are still being
+            // queued; that extra count is released once all of them are queued.
+            NumLivenessAnts = 1;
             foreach (Loop l in loops.Keys)
                 addLivenessWorkerAnt(getNewAnt(l, loops[l], vars));
-            // With no loops, nothing is queued and this wait never returns.
+            lock (this)
+            {
+                System.Threading.Interlocked.Decrement(ref NumLivenessAnts);
+                if (NumLivenessAnts == 0)
+                {
+                    LivenessEndEvent.Set();
+                }
+            }
             LivenessEndEvent.WaitOne(Timeout.Infinite, true);
 
             System.Console.WriteLine("Finished LIVENESS.");
@@ -300,11 +307,14 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 this.IncrNumPathsDesired = numPaths;
                 this.IncrInterpreter = new SymbolicTraverser(maxPathLen, cb, excludePaths);
                 this.IncrEndEvent = new System.Threading.ManualResetEvent(false);
-                this.Walks = new int[1];
+                // One count is held while the start walks are queued, so the first cannot end the run.
+                this.Walks = new int[] { 1 };
             }
 
             foreach (Solution m in maps)
                 addIncrWorkerAnt(new BisimulationAnts(new AntPosition(proc.EntryBlock), m.Map));
+            if (Interlocked.Decrement(ref Walks[0]) == 0)
+                IncrEndEvent.Set();
 
             IncrEndEvent.WaitOne(Timeout.Infinite, true);
             lock (this) { this.IncrSafetyDone = true; }
