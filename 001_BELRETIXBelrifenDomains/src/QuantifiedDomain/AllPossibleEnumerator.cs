@@ -61,6 +61,11 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 {
                     for (int i = 0; i < indices.Length; i++)
                     {
+                        if (maxVals[i] == 0)
+                            return false;
+                    }
+                    for (int i = 0; i < indices.Length; i++)
+                    {
                         indices[i] = maxVals[i] - 1;
                     }
                     return true;
@@ -100,7 +105,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 {
                     // Starting each index at the array length marks the state as before the first
                     // element; maxVals keeps these lengths for wrapping. An empty array gives a
-                    // maximum of -1, so Current will fail for it.
+                    // maximum of -1, so the enumeration yields nothing.
                     indices[n] = array.Length;
                     n++;
                 }
