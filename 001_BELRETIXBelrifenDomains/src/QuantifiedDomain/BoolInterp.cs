@@ -414,7 +414,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     return EF.GetCompoundExpr(NOT, blockClause);
                 else
                 {
-                    validLhs.Add(blockClause);
+                    if (blockClause != null)
+                        validLhs.Add(blockClause);
                     return null;
                 }
             }
