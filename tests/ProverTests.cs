@@ -47,6 +47,11 @@ namespace Tests
             Assert.All(sols, s => Assert.Contains(true, s.Values));
 
             Assert.Equal(0, BooleanProver.GetInstance().GetAtmostKSols(new HybridSet<Expr>(new List<Expr> { parser.Parse("(_a && (! _a))") }), 10, out sols));
+
+            // An unsatisfiable partial check leaves no constraints behind for the next check.
+            Assert.Throws<BELRETIX.Belrifen.Domains.QuantifiedDomain.UnsatisfiableException>(() => BooleanProver.GetInstance().CheckPartial(
+                new HybridSet<Expr>(new List<Expr> { parser.Parse("(_a && (! _a))") })));
+            Assert.True(BooleanProver.GetInstance().CheckSAT(new HybridSet<Expr>(new List<Expr> { parser.Parse("(_a || _b)") })));
         }
     }
 }

@@ -344,8 +344,10 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             Model m;
             // The base must be satisfiable before probing, otherwise every variable would look
             // forced both ways.
-            if (!checkState(z3, out m, false))
+            if (!checkState(z3, out m, false)) {
+                z3.Pop();
                 throw new UnsatisfiableException();
+            }
 
             // For each variable, two checks decide it. If asserting v is unsatisfiable, v is
             // forced false; if asserting !v is unsatisfiable, v is forced true. If both are
@@ -380,8 +382,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     decided.Add(v, true);
             }
 
-            // Matches the Push before the base constraints; every early throw above skips this Pop
-            // and leaves a scope on the context.
+            // Matches the Push before the base constraints; the unsatisfiable-base throw pops its
+            // own scope, while the other early throws above skip this Pop and leave a scope on the context.
             z3.Pop();
         }
 
