@@ -62,8 +62,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                               };
 
 		/// <summary>
-		/// Different relations can reuse the same generated name, but the name is derived from the
-		/// expression name, so it is distinct per expression.
+		/// The generated name is derived from the relation and the expression name, so it is
+		/// distinct per relation and expression.
 		/// </summary>
 		private static string[] AssertZero = new string[]
                                    {
@@ -73,8 +73,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
 		private static string[] AssertNotZero = new string[]
                                    {
-                                        "Con conIsZero{0} != {0} 0",
-                                        "Assert conIsZero{0}"
+                                        "Con conIsNotZero{0} != {0} 0",
+                                        "Assert conIsNotZero{0}"
                                    };
 
 		private static string[] AssertGTEZero = new string[]
@@ -85,20 +85,20 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
 		private static string[] AssertGTZero = new string[]
                                    {
-                                        "Con conIsGTEZero{0} > {0} 0",
-                                        "Assert conIsGTEZero{0}"
+                                        "Con conIsGTZero{0} > {0} 0",
+                                        "Assert conIsGTZero{0}"
                                    };
 
 		private static string[] AssertLTEZero = new string[]
                                    {
-                                        "Con conIsGTEZero{0} <= {0} 0",
-                                        "Assert conIsGTEZero{0}"
+                                        "Con conIsLTEZero{0} <= {0} 0",
+                                        "Assert conIsLTEZero{0}"
                                    };
 
 		private static string[] AssertLTZero = new string[]
                                    {
-                                        "Con conIsGTEZero{0} < {0} 0",
-                                        "Assert conIsGTEZero{0}"
+                                        "Con conIsLTZero{0} < {0} 0",
+                                        "Assert conIsLTZero{0}"
                                    };
 
 		/// <summary>
@@ -153,6 +153,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 		public ConstraintsToLinearZ3()
 		{
 			this.DefinedConstants = new Dictionary<int, bool>();
+			this.DefinedConstants.Add(0, true);
+			this.DefinedConstants.Add(1, true);
 		}
 
 		/// <summary>
@@ -189,11 +191,14 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                if (!this.DefinedConstants.ContainsKey(factor))
                {
                     if (!this.DefinedConstants.ContainsKey(Math.Abs(factor)))
+                    {
                          clauses.AddRange(this.instantiateMultipleStrings(Constant, Math.Abs(factor).ToString(),bits));
+                         this.DefinedConstants[Math.Abs(factor)] = true;
+                    }
 				if (factor < 0)
 					clauses.AddRange(this.instantiateMultipleStrings(Negate,
                                                             factor.ToString(), Math.Abs(factor).ToString()));
-                    this.DefinedConstants.Add(factor, true);
+                    this.DefinedConstants[factor] = true;
                }
           }
 
