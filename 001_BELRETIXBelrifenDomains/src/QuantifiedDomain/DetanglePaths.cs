@@ -8,6 +8,9 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain {
         //this must be a set of atoms and must always be so
         private Set<GuardParam> Guards;
 
+        //every guard as it was added, before any positives were moved into A
+        private Set<GuardParam> AddedGuards;
+
         //this must always be non-intersecting sets
         PairOne<Set<T>> ACC;
 
@@ -42,6 +45,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain {
 
         public DetanglePaths() {
             Guards = new HybridSet<GuardParam>();
+            AddedGuards = new HybridSet<GuardParam>();
             AccValid = false;
             ACC = null;
         }
@@ -70,7 +74,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain {
         }
 
         /// <summary>
-        /// Rebuilds A and C from the current guards and rewrites the guards in place, so Count can
+        /// Rebuilds A and C from the added guards and rebuilds the guards from them, so Count can
         /// drop after any call. Example: guards [x|a] and [|a,b] give C={a,b} and A={x}, and the
         /// first guard becomes [|a].
         /// </summary>
@@ -80,7 +84,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain {
             Set<T> C = new HybridSet<T>();
 
             //C is just the union of all the negs in guards
-            foreach (GuardParam g in Guards) {
+            foreach (GuardParam g in AddedGuards) {
                 // C must be complete before the positives are filtered below, because a positive
                 // stays on its guard only if it appears as a negative in some guard.
                 C.AddAll(g.Neg);
@@ -88,11 +92,12 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain {
 
             //A is the union of all positives, but the positives
             //are restricted to not be in C
-            foreach (GuardParam g in Guards) {
+            Guards = new HybridSet<GuardParam>();
+            foreach (GuardParam g in AddedGuards) {
                 A.AddAll(g.Pos.FindAll(delegate(T uc) { return !C.Contains(uc); }));
                 // Each guard keeps only the positives that are also in C, and every other positive
                 // has just been moved into A, so A and C never share an element.
-                g.Pos = new EqList<T>(g.Pos.FindAll(delegate(T uc) { return C.Contains(uc); }));
+                Guards.Add(new GuardParam(new EqList<T>(g.Pos.FindAll(delegate(T uc) { return C.Contains(uc); })), g.Neg));
             }
 
             //we have refined the knowledge base, so we want no empty atoms of the form {[],[]}
@@ -112,7 +117,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain {
         public void Add(EqList<T> pairPos, EqList<T> pairNeg) {
             GuardParam g = new GuardParam(pairPos, pairNeg);
             // A duplicate guard leaves the set unchanged, and the cached A and C stay valid.
-            if (!Guards.Contains(g)) {
+            if (!AddedGuards.Contains(g)) {
+                AddedGuards.Add(g);
                 Guards.Add(g);
                 AccValid = false;
             }
