@@ -131,8 +131,10 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     else
                         spouses &= others;
                 }
-                // If no constraint mentions this guard, both values are still null here and a null
-                // key is passed to Add.
+                // If no constraint mentions this guard, or its atom was never found, the guard is
+                // left out of the map.
+                if (guardAtom == null)
+                    continue;
                 guardMap.Add(guardAtom, spouses);
             }
             return guardMap;
