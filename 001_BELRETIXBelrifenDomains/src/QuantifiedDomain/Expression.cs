@@ -383,6 +383,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             {
                 t.MultiplyInto(tMul);
             }
+            sanitizeTerms();
         }
 
         /// <summary>
