@@ -24,8 +24,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         #region IAtomicFact members
         /// <summary>
         /// Constants flip their value, unknown relations get wrapped in a negation node, and
-        /// relational expressions swap in the negated operator. Any other compound expression, a
-        /// negated unknown included, throws.
+        /// relational expressions swap in the negated operator. A negated unknown relation yields
+        /// the plain unknown relation; any other compound expression throws.
         /// </summary>
         public IAtomicFact Negate()
         {
@@ -45,6 +45,9 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             {
                 CompoundExpression castExpr = mirrorExpr as CompoundExpression;
                 Operator op = castExpr.Operator;
+                if (op is NegationOperator && castExpr.Arguments.Count == 1
+                    && castExpr.Arguments[0] is UnknownRelationalExpression)
+                    return new GDCandUFSAtomicElement(castExpr.Arguments[0]);
                 if(!(op is RelationalOperator))
                     throw new Exception("Negating a non-relation operator");
                 newExpr = ExpressionFactory.GetInstance().GetCompoundExpr((op as RelationalOperator).Negate(), castExpr.Arguments);
