@@ -398,6 +398,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     irrelevantFacts.Add(fact);
             }
 
+            if (relevantFacts.Count == 0)
+                relevantFacts.Add((GDCandUFSAtomicElement)AbstractElementUtils.GetTrue());
             CDomElem relevantElem = new GDCandUFSElement(relevantFacts);
             // Saturation runs only over the relevant facts, so implications that would need an
             // irrelevant fact are not produced.
