@@ -400,9 +400,10 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             if (s.IsAssignmentStmt)
             {
                 AssignmentStatement astmt = s.AsAssignmentStmt;
-                // Only the right-hand side is renamed here. The assignment's left-hand side is not
-                // touched by this method.
+                // Both the right-hand side and a matching left-hand side variable are renamed here.
                 astmt.RValue = renameAllInExpr(v, newV, s.AsAssignmentStmt.RValue);
+                if (astmt.LValue is Variable && (astmt.LValue as Variable).Equals(v))
+                    astmt.LValue = newV;
                 
             }
             else if(s.IsConditionalStmt)
@@ -804,6 +805,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     throw new Exception("Previous tranforms did not maintain the invariant of keeping all returns in a single BB");
                 vs.Add((s.AsAssignmentStmt.LValue as Variable));
             }
+            retBlock.Statements.Clear();
             // Reversed because glbsUpdateCallLocations prepends assignments with
             // AddStatementAtBeginning. After reversal, this list lines up with the order of
             // ReturnVars, which has the original return first, then the globals.
@@ -935,7 +937,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 BasicBlock returnBlockStmt;
 
 
-                if (container.Successors[0].Equals(calledProc.UnwindBlock))
+                if (container.Successors[0].Equals(container.Procedure.UnwindBlock))
                     returnBlockStmt = container.Successors[1];
                 else returnBlockStmt = container.Successors[0];
 
