@@ -208,10 +208,12 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 two = TwosComplement(b.digits, b.sign);
                 sat.TwosComplements.Add(b.ID, two);
             }
-            // smaller is the smaller of the two widths, so the loops below normally add no bits.
-            // With preventOverflows it becomes one more, which sign-extends by buffering the top
-            // bit.
-            int smaller = Math.Min(two.Count, oneComplment.Count);
+            // smaller is the larger of the two widths, so the loops below sign-extend the shorter
+            // operand. With preventOverflows it becomes one more, which sign-extends by buffering
+            // the top bit.
+            oneComplment = new List<int>(oneComplment);
+            two = new List<int>(two);
+            int smaller = Math.Max(two.Count, oneComplment.Count);
             if (preventOverflows) smaller += 1;
             int beteqOneComp = -1;
             for (int i = oneComplment.Count; i < smaller; i++)
@@ -398,8 +400,12 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         {
             int N, C, V;
             GetSubtractionConditionCodes(b, out N, out C, out V);
-            // Returns the raw carry of a + (-b) computed in two's complement.
-            return C;
+            // Returns the inverted carry of a + (-b) computed in two's complement. For b = 0 the
+            // carry of negating b is dropped, so a zero b never gives less.
+            int bNonZero = ToBooleanSAT.ZERO;
+            foreach (int bit in b.digits)
+                bNonZero = sat.Gate_Or(bNonZero, bit);
+            return sat.Gate_And(sat.Gate_Not(C), bNonZero);
         }
 
         /// <summary>
