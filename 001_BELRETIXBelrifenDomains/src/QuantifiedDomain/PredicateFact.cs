@@ -74,7 +74,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         internal PredicateFact Clone(Bijection<UnknownConjunct, UnknownConjunct> b)
         {
             List<QuantifiedAtom> copyAtoms = new List<QuantifiedAtom>();
-            Dictionary<UnknownConjunct, Polarity> copyPolarity = new Dictionary<UnknownConjunct, Polarity>(Polarity);
+            Dictionary<UnknownConjunct, Polarity> copyPolarity = new Dictionary<UnknownConjunct, Polarity>();
             foreach (UnknownConjunct uc in Polarity.Keys)
             {
                 UnknownConjunct fwd = b.LookupFwd(uc);
