@@ -191,9 +191,10 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             if (arrName == null)
                 throw new Exception("Could not find array name");
             QuantifiedAtom q1 = GetCopy();
-            // Assumes Known is a GDCandUFSElement; a null or other known element fails inside the
-            // call.
-            q1.substituteArrIntoKnown(arrName, subst, Dom);
+            // Assumes a non-null Known is a GDCandUFSElement; any other known element fails inside
+            // the call.
+            if (q1.Known != null)
+                q1.substituteArrIntoKnown(arrName, subst, Dom);
             q1.substituteIntoUnknown(subst);
             return q1;
         }
