@@ -48,11 +48,11 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             guardStr = paramAndRem[1];
             factStr = paramAndRem[2];
             List<Variable> paramVars = new List<Variable>();
-            // Parameter names are split on commas only, so surrounding spaces stay in the variable
-            // names.
+            // Parameter names are split on commas, and surrounding spaces are trimmed from the
+            // variable names.
             string[] paramStrArr = paramStr.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string pm in paramStrArr)
-                paramVars.Add(ExpressionFactory.GetInstance().GetVariable(pm) as Variable);
+                paramVars.Add(ExpressionFactory.GetInstance().GetVariable(pm.Trim()) as Variable);
             // The guard and the fact get the same location indices, so identical unknown text in
             // both would be built with the same location.
             QuantifiedAtom QGuard = new QuantifiedAtom(parser, guardStr, prgLoc, disjLoc, cnjLoc);
