@@ -2203,7 +2203,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 SATSolver.StartInfo.FileName = QuantifiedSAT.SMTSOLVER;
                 string args = (this.SMTSolverOptimizations ? QuantifiedSAT.SMTSOLVER_OPTS : "") + " "
                     + (this.SMTSolverStats ? QuantifiedSAT.SMTSOLVER_STATS : "") + " " + QuantifiedSAT.SMTSOLVER_ARGS;
-                SATSolver.StartInfo.Arguments = args + " \"" + fileName_smt + "\"";
+                SATSolver.StartInfo.Arguments = args + " \"" + (this.constraintFormat == "Z3" ? fileName_z3 : fileName_smt) + "\"";
                 SATSolver.StartInfo.RedirectStandardOutput = true;
                 SATSolver.StartInfo.RedirectStandardError = true;
                 SATSolver.StartInfo.CreateNoWindow = true;
