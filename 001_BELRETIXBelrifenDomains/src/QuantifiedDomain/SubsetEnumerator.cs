@@ -76,12 +76,6 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     if (curSubset == -1 || curSubset > maxSubsets)
                         throw new Exception("Current in invalid index state.");
 
-                    // When the empty subset is not wanted, reading Current at counter 0 advances
-                    // to subset 1, so the first MoveNext still reports success and the caller sees
-                    // {elements[0]} first.
-                    if (curSubset == 0 && !returnEmpty)
-                        MoveNext();
-                
                     List<T> subset = new List<T>();
                     for (int i = 0; i < numElems; i++)
                         if ((curSubset & (1 << i)) == (1 << i))
@@ -98,6 +92,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     return false;
 
                 curSubset++;
+                if (curSubset == 0 && !returnEmpty)
+                    curSubset++;
                 if (curSubset > maxSubsets)
                     return false;
                 return true;
