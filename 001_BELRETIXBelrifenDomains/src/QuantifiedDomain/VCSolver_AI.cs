@@ -153,6 +153,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
     {
       lock (this)
       {
+        if (Finished) return;
         if (isValid(s)) // if sampled solution is valid, add to results
         {
           ValidSolutions.Add(s);
