@@ -986,10 +986,10 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
 			foreach (QuantifiedFact f in clauses.Quantified)
 			{
-				// A quantified fact with a true guard and a body that is not true means the whole
+				// A quantified fact with a true guard and a body that is false means the whole
 				// conjunction is false. It is added as a false element, and the other entries
 				// remain.
-				if (f.G.IsTrue(c.DOM) && !f.F.IsTrue(c.DOM))
+				if (f.G.IsTrue(c.DOM) && f.F.IsFalse(c.DOM))
 					temp = falseFacts.Clone() as LIAHeapDom;
 				else if (f.G.IsFalse(c.DOM))
 					temp = trueFacts.Clone() as LIAHeapDom;
@@ -1490,9 +1490,9 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 				// The sort of a quantified variable follows its name: names starting with "Array_"
 				// become integer arrays, and all others become integers.
 				currentType = v.Name.StartsWith("Array_") ? arr : type;
-				// The de Bruijn index grows in list order, so the first quantifier gets index 0.
-				// MakeForall passes the symbols in that same order.
-				bnd = new BoundVariable(z3, v.Name, currentType, index++);
+				// The de Bruijn index counts from the end of the list, so the last quantifier gets
+				// index 0. MakeForall passes the symbols in list order.
+				bnd = new BoundVariable(z3, v.Name, currentType, (uint)bounds.Count - 1 - index++);
 				bnds.Add(bnd);
 				bnd2Term.Add(v, bnd.Variable);
 			}
