@@ -107,8 +107,9 @@ namespace BELRETIX.Belrifen.PhxPlugin
 		// analysis failed has its graph deleted so later phases do not use it.
 		if (unit.FlowGraph != null)
 		  unit.AsFunctionUnit.DeleteFlowGraph();
-		// Breaks into an attached debugger, or may prompt to attach one, on every failed unit.
-		Debug.Break();
+		// Breaks into the debugger on every failed unit, but only when one is already attached.
+		if (Debug.IsAttached)
+		  Debug.Break();
 	  }
 	  // This line also runs after a failure, so a discarded unit is still logged as completed.
 	  log.Info(unit + ": Completed succesfully");
