@@ -130,7 +130,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 				          (int) sourceData.ByteSize);
 		    }
 		}
-	    } else {
+	    } else if (sym.Type.IsArray) {
 	    	return Utility.Utf8Decode(data.GetDataPointer(0),
 		                      (int) data.ByteSize);
 	    }
@@ -297,7 +297,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 		Expr offset = GetExpr(instr.SourceOperand2);
 		// With a constant offset on a pointer to a struct, the byte offset is replaced by the
 		// field name found at that exact offset. For example, base p with offset 8 becomes p +
-		// _fieldAtOffset8. Find returns null when no field starts at that offset.
+		// _fieldAtOffset8. When no field starts at that offset, the byte offset is kept.
 		if (offset is ConstantExpr<int>) {		
 		
 		  Predicate<FieldData> exactoffset = null;
@@ -311,8 +311,10 @@ namespace BELRETIX.Belrifen.PhxPlugin
 			&& sym.Type.AsPointerType.ReferentType is AggregateType) {
 		    List<FieldData> fields = GetFields(sym.Type);
 		    exactoffset = delegate(FieldData fd) { return fd.offset == offsetVal; };
+		    if (fields.Exists(exactoffset)) {
 		    aggr_field_name = fields.Find(exactoffset).fieldname;
 		    offset = ExpressionFactory.GetInstance().GetVariable(aggr_field_name);
+		    }
 		    }
 		  } else if (instr.SourceOperand1.OperandKind == OperandKind.MemoryOperand) {
 		    MemoryOperand mop = instr.SourceOperand1.AsMemoryOperand;
@@ -321,8 +323,10 @@ namespace BELRETIX.Belrifen.PhxPlugin
 			&& enclosing_type.AsPointerType.ReferentType is AggregateType) {
 		    List<FieldData> fields = GetFields(enclosing_type);
 		    withoffset = delegate(FieldData fd) { return fd.offset == offsetVal; };
+		    if (fields.Exists(withoffset)) {
 		    aggr_field_name = fields.Find(withoffset).fieldname;
 		    offset = ExpressionFactory.GetInstance().GetVariable(aggr_field_name);
+		    }
 		    }
 		  }
 		}
@@ -891,8 +895,8 @@ namespace BELRETIX.Belrifen.PhxPlugin
 		// leads to. For example, A -> B (labels only) -> C makes both A and B map to C's block.
 		basicBlockMap[baseBlock] = basicBlockMap[testBaseBlock];
 	    }
-	    // The entry, exit and unwind blocks can resolve to a replacement block, or to null if no
-	    // such instruction was found.
+	    // The entry, exit and unwind blocks can resolve to a replacement block. A function without
+	    // such an instruction makes the lookup throw, and its unit is discarded.
 	    procedure.EntryBlock = basicBlockMap[entry_block];
 	    procedure.ExitBlock = basicBlockMap[exit_block];
 	    procedure.UnwindBlock = basicBlockMap[unwind_block];
