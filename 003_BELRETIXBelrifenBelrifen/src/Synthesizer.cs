@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Text;
 
 using System.IO;
 
@@ -77,7 +78,7 @@ namespace BELRETIX.Belrifen.Belrifen
 
             // Directory change to TempDir.
 
-            String cdircmd = @"cd """ + _TEMPDIR + @"""";
+            String cdircmd = (SEP == @"\" ? @"cd /d """ : @"cd """) + _TEMPDIR + @"""";
             // followed by executing the vars setup for phoenix compilation
 
             String setvars = @"""" + _phoenixInstallDir + SEP + @"phxvars32d.bat"" x86";
@@ -426,13 +427,19 @@ namespace BELRETIX.Belrifen.Belrifen
             p.StartInfo.RedirectStandardError = true;
             p.StartInfo.CreateNoWindow = true;
             p.StartInfo.UseShellExecute = false;
+            StringBuilder errBuf = new StringBuilder();
+            p.ErrorDataReceived += delegate(object sender, DataReceivedEventArgs ev)
+            {
+                if (ev.Data != null) errBuf.AppendLine(ev.Data);
+            };
             p.Start();
+            p.BeginErrorReadLine();
 
-            // Stdout is read to the end before stderr; a child that fills the stderr pipe while
-            // stdout is still open could block both processes.
+            // Stderr is collected in the background while stdout is read to the end, so neither
+            // pipe can fill up and block the child.
             output = p.StandardOutput.ReadToEnd();
-            error = p.StandardError.ReadToEnd();
             p.WaitForExit();
+            error = errBuf.ToString();
 
         }
     }
