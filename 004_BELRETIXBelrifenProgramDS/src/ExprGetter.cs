@@ -1120,8 +1120,8 @@ namespace BELRETIX.Belrifen.ProgramDS
                     CompoundExpression patternCE = pattern as CompoundExpression;
                     CompoundExpression hypoCE = hypo as CompoundExpression;
                     // A strict hypothesis is turned into its non-strict form before matching: x <
-                    // y is matched as x <= y + 1, and x > y as x >= y - 1.
-                    Expr newHypoArg1 = exprFac.GetCompoundExpr((otherop is LessThanOperator) ? opFact.AddOp : opFact.SubOp,
+                    // y is matched as x <= y - 1, and x > y as x >= y + 1.
+                    Expr newHypoArg1 = exprFac.GetCompoundExpr((otherop is LessThanOperator) ? opFact.SubOp : opFact.AddOp,
                         hypoCE.Arguments[1], exprFac.GetConstant(1));
                     if (!tryMatchTemplate(patternCE.Arguments[0], hypoCE.Arguments[0], substitutions)
                          || !tryMatchTemplate(patternCE.Arguments[1], newHypoArg1, substitutions))
