@@ -24,6 +24,7 @@ namespace Tests
             Assert.Equal(Ops.EqualsOp, ((CompoundExpression)and.Arguments[0]).Operator);
             Assert.Equal(F.GetConstant(-2), ((CompoundExpression)and.Arguments[1]).Arguments[1]);
             Assert.Equal("(((_a [] _k) == 0) && (_x <= -2))", parser.ToString(e));
+            Assert.Equal(parser.ToString(e), parser.ToString(parser.Parse("(((_a [] _k) == 0 ) && (_x <= -2) )")));
 
             Assert.Equal("Mismatched operator", Assert.Throws<Exception>(() => parser.Parse("(_a && _b || _c)")).Message);
             Assert.Equal("Not properly bracketted", Assert.Throws<Exception>(() => parser.Parse("(_a + _b")).Message);

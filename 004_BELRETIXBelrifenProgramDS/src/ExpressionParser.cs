@@ -206,7 +206,7 @@ namespace BELRETIX.Belrifen.ProgramDS
                     String compStr = parseStr.Substring(lastTokenEnd, i - lastTokenEnd);
                     components.Add(compStr);
                     if (i != parseStr.Length)
-                        while (Char.IsWhiteSpace(parseStr[i]) && i < parseStr.Length) i++;
+                        while (i < parseStr.Length && Char.IsWhiteSpace(parseStr[i])) i++;
                     if (i> parseStr.Length)
                         throw new Exception("Unexpected End of String");
                     lastTokenEnd = i;
@@ -318,6 +318,8 @@ namespace BELRETIX.Belrifen.ProgramDS
                 String s = "";
                 foreach (Expr child in args)
                     s = s + ((s == "") ? "" : " " + op + " ") + ToString(child);
+                if (args.Count == 1)
+                    s = op + " " + s;
                 return "(" + s + ")";
             }
             else throw new NotImplementedException();
