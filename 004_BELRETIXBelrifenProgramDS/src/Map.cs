@@ -39,6 +39,14 @@ namespace BELRETIX.Belrifen.ProgramDS
             return true;
         }
 
+        public override int GetHashCode()
+        {
+            int h = Count;
+            foreach (KeyValuePair<D, R> kv in this)
+                h = unchecked(h + (Comparer.GetHashCode(kv.Key) ^ (kv.Value == null ? 0 : kv.Value.GetHashCode())));
+            return h;
+        }
+
         public override string ToString()
         {
             return ToString("; ");
