@@ -704,7 +704,7 @@ namespace BELRETIX.Belrifen.ProgramDS
         internal override CompoundExpression GetCompoundExpr(List<Expr> args)
         {
             if (args.Count != 2) throw new ArgumentException("Needs exactly two argument");
-            return new NotReachabilityExpression(this, args);
+            return new ReachabilityExpression(this, args);
         }
 
         #region for all operators
