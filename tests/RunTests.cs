@@ -79,6 +79,14 @@ namespace Tests
             Assert.IsType<UnknownRelationalExpression>(data.Holes["_hole_2"]);
             Assert.Equal("_x := " + data.Holes["_hole_1"], Assert.Single(header.Statements[1].AsConditionalStmt.TrueSuccessor.Statements).ToString());
             Directory.Delete(Path.GetDirectoryName(phx), true);
+
+            // y = x++ copies x into a temporary before x changes; y must read the copy.
+            program = compile("int main() { int x, y; y = x++; return y; }", out phx);
+            PathBased.sanitizeProgramAndGetParams(program, false, ref main, ref data);
+            string[] body = main.BasicBlocks.SelectMany(b => b.Statements).Select(s => s.ToString()).ToArray();
+            Assert.Contains("_x := +(_x,1)", body);
+            Assert.Contains(body, s => s.StartsWith("_y := tmp_"));
+            Directory.Delete(Path.GetDirectoryName(phx), true);
         }
 
         /// <summary>

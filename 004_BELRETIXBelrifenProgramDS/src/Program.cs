@@ -236,6 +236,8 @@ namespace BELRETIX.Belrifen.ProgramDS
             }
 
 
+            forgetExprsReading(callStatement.Output as Variable);
+
             // A call result cannot be expressed as an expression. The temporary is mapped to
             // itself so that later reads keep the variable and drop any older expression.
             if (IsTemporary(callStatement.Output as Expr))
@@ -261,6 +263,8 @@ namespace BELRETIX.Belrifen.ProgramDS
                     assignmentStatement.LValue :
                     TraverseExpr(this, assignmentStatement.LValue as Expr) as ILValue;
 
+            forgetExprsReading(assignmentStatement.LValue as Variable);
+
             if (IsTemporary(assignmentStatement.LValue as Expr))
             {
                 // This is recorded after the right side has been traversed, so "tmp = tmp + 1"
@@ -270,6 +274,31 @@ namespace BELRETIX.Belrifen.ProgramDS
 
             return stmtFactory.GetAssignmentStatement(lvalue, rvalue);
            
+        }
+
+        /// <summary>
+        /// Temporaries whose expression reads the assigned variable keep the variable itself,
+        /// since that expression no longer holds its earlier value.
+        /// </summary>
+        private void forgetExprsReading(Variable assigned)
+        {
+            if (assigned == null)
+                return;
+            foreach (Variable key in new List<Variable>(tmpExprs.Keys))
+                if (Mentions(tmpExprs[key], assigned))
+                    tmpExprs[key] = key;
+        }
+
+        private static bool Mentions(Expr expr, Variable v)
+        {
+            if (expr is Variable)
+                return expr.Equals(v);
+            CompoundExpression cexpr = expr as CompoundExpression;
+            if (cexpr != null)
+                foreach (Expr e in cexpr.Arguments)
+                    if (Mentions(e, v))
+                        return true;
+            return false;
         }
 
         public  Expr TraverseExpr(TemporaryVariableRemover parent, Expr expr)
