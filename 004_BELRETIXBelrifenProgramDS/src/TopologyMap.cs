@@ -172,7 +172,8 @@ namespace BELRETIX.Belrifen.ProgramDS
 		/// </summary>
 		public void removeEdge (IEdge e)
 		{
-			this.EdgeSet.Remove(e);
+			if(this.EdgeSet.Remove(e))
+				NumEdges--;
 			foreach(List<IEdge> lLists in this.Adjacency.Values)
 			{
 				lLists.Remove(e);
