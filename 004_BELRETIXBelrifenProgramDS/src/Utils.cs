@@ -19,7 +19,7 @@ namespace BELRETIX.Belrifen.ProgramDS
             }
             /// <summary>
             /// Sorting by hash code puts equal items side by side; an item is dropped when it
-            /// equals the last kept one. Output is in hash order, not input order; null items
+            /// equals one already kept with the same hash code. Output is in hash order, not input order; null items
             /// throw.
             /// </summary>
             public static List<T> Filter(List<T> nonUniqueList)
@@ -35,16 +35,15 @@ namespace BELRETIX.Belrifen.ProgramDS
                     });
 
                 List<T> uniqueList = new List<T>();
-                T prev = default(T);
+                int runStart = 0;
                 for (int i = 0; i < containerList.Count; ++i)
                 {
                     Container c = containerList[i];
                     T t = c.Data;
-                    if (!t.Equals(prev))
-                    {
-                        prev = c.Data;
-                        uniqueList.Add(prev);
-                    }
+                    if (i > 0 && c.Id != containerList[i - 1].Id)
+                        runStart = uniqueList.Count;
+                    if (uniqueList.FindIndex(runStart, (T u) => t.Equals(u)) < 0)
+                        uniqueList.Add(t);
                 }
                 return uniqueList;
             }
