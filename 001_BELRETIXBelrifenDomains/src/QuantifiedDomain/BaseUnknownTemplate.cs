@@ -109,7 +109,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 	    	if (q.Length != 2 || !q[0].StartsWith ("forall "))
 		    	throw new Exception ("Missing"); 
             string varsStr = q[0].Substring(7);
-			List<Variable> vars = varsStr.Split(',').ToList().ConvertAll(@var => ExpressionFactory.GetInstance().GetVariable(@var) as Variable);
+			List<Variable> vars = varsStr.Split(',').ToList().ConvertAll(@var => ExpressionFactory.GetInstance().GetVariable(@var.Trim()) as Variable);
 
 			CDomElem guard = parser (q[1]) as CDomElem;
 			QuantifiedAtom F = new QuantifiedAtom (guard);
