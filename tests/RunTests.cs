@@ -14,7 +14,7 @@ namespace Tests
     public class RunTests
     {
         static readonly string Root = findRoot();
-        static readonly string Examples = Path.Combine(Root, "003_BELRETIXBelrifenBelrifen/examples");
+        static readonly string Examples = Path.Combine(Root, "BELRETIX.Belrifen.Belrifen/examples");
         static readonly string ClDir = Path.Combine(Root, "stubs/Phoenix/cl");
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace Tests
         {
             string config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
             ProcessStartInfo psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            psi.ArgumentList.Add(Path.Combine(Root, "003_BELRETIXBelrifenBelrifen/bin", config, "net10.0/Run.dll"));
+            psi.ArgumentList.Add(Path.Combine(Root, "BELRETIX.Belrifen.Belrifen/bin", config, "net10.0/Run.dll"));
             foreach (string a in args) psi.ArgumentList.Add(a);
             psi.Environment["PATH"] = ClDir + ":" + Environment.GetEnvironmentVariable("PATH");
             using (Process p = Process.Start(psi))

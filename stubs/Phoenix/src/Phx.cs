@@ -1,5 +1,5 @@
 // Stand-in for the Phoenix compiler framework's types (namespaces Phx, Phx.Controls, Phx.Phases):
-// plain data classes with only what the compiler plug-in (002) uses, filled in by the `cl` stand-in.
+// plain data classes with only what the compiler plug-in (BELRETIX.Belrifen.PhxPlugin) uses, filled in by the `cl` stand-in.
 using System;
 using System.Collections.Generic;
 using System.Text;

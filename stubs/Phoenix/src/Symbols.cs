@@ -1,5 +1,5 @@
 // Stand-in for the Phoenix compiler framework's symbols and types (namespaces Phx.Symbols, Phx.Types,
-// Phx.Targets.Architectures): plain data classes with only what the compiler plug-in (002) reads.
+// Phx.Targets.Architectures): plain data classes with only what the compiler plug-in (BELRETIX.Belrifen.PhxPlugin) reads.
 using System.Collections.Generic;
 using Phx.IR;
 

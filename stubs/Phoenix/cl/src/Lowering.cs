@@ -1,5 +1,5 @@
 // Stand-in for the Phoenix compiler's lowering of C to its IR (part of the `cl` stand-in): each
-// function becomes a FunctionUnit whose instructions are shaped the way the plug-in (002,
+// function becomes a FunctionUnit whose instructions are shaped the way the plug-in (BELRETIX.Belrifen.PhxPlugin,
 // PhoenixToBelrifen.cs) reads them. C names get a leading '_', as the front end decorates them.
 using System;
 using System.Collections.Generic;
