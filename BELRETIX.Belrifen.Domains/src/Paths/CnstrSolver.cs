@@ -417,23 +417,23 @@ namespace BELRETIX.Belrifen.Domains.Paths
 
             // Setup individual events.
             EndAllEvents = new ManualResetEvent[constraints.Count + eqClasses.Count];
-            Dictionary<Cnstr, ManualResetEvent> tempCB1 = new Dictionary<Cnstr, ManualResetEvent>();
+            Dictionary<Cnstr, ManualResetEvent> cnstrEndEvents = new Dictionary<Cnstr, ManualResetEvent>();
             for (int i = 0; i < constraints.Count; ++i)
             {
                 EndAllEvents[i] = new ManualResetEvent(false);
-                tempCB1[constraints[i]] = EndAllEvents[i];
+                cnstrEndEvents[constraints[i]] = EndAllEvents[i];
             }
             // Keyed by Cnstr, so if the same constraint appears twice in the list, only the last
             // event is reachable. The earlier one would never be set, and the wait below would not
             // return.
-            BI.EndEventCallback = tempCB1;
-            Dictionary<EquivalenceClass.EqClassCnstr, ManualResetEvent> tempCB2 = new Dictionary<EquivalenceClass.EqClassCnstr, ManualResetEvent>();
+            BI.EndEventCallback = cnstrEndEvents;
+            Dictionary<EquivalenceClass.EqClassCnstr, ManualResetEvent> eqClassEndEvents = new Dictionary<EquivalenceClass.EqClassCnstr, ManualResetEvent>();
             for (int i = 0; i < eqClasses.Count; ++i)
             {
                 EndAllEvents[constraints.Count + i] = new ManualResetEvent(false);
-                tempCB2[eqClasses.Constraints[i]] = EndAllEvents[constraints.Count + i];
+                eqClassEndEvents[eqClasses.Constraints[i]] = EndAllEvents[constraints.Count + i];
             }
-            BI.EqClassEndEventCallback = tempCB2;
+            BI.EqClassEndEventCallback = eqClassEndEvents;
 
             foreach (EquivalenceClass.EqClassCnstr eqClass in eqClasses.Constraints)
             {
@@ -520,10 +520,10 @@ namespace BELRETIX.Belrifen.Domains.Paths
 
         private void queueLoopClassCnstr(LoopClass lClass, BoolInterp BI)
         {
-            foreach (LoopClass.LoopClassCnstr eqClassCnstr in lClass.Constraints)
+            foreach (LoopClass.LoopClassCnstr loopClassCnstr in lClass.Constraints)
             {
-                Console.WriteLine("Queueing {0} to threadpool", eqClassCnstr.Type);
-                ThreadPool.QueueUserWorkItem(BI.GetLoopClassVC, eqClassCnstr);
+                Console.WriteLine("Queueing {0} to threadpool", loopClassCnstr.Type);
+                ThreadPool.QueueUserWorkItem(BI.GetLoopClassVC, loopClassCnstr);
             }
         }
 
@@ -730,10 +730,10 @@ namespace BELRETIX.Belrifen.Domains.Paths
         private void writeToFile(string filename, string content)
         {
             if (File.Exists(filename)) File.Delete(filename);
-            StreamWriter b = new StreamWriter(filename);
-            b.NewLine = "\r\n";
-            b.WriteLine(content);
-            b.Close();
+            StreamWriter writer = new StreamWriter(filename);
+            writer.NewLine = "\r\n";
+            writer.WriteLine(content);
+            writer.Close();
         }
 
         /// <summary>
@@ -746,16 +746,16 @@ namespace BELRETIX.Belrifen.Domains.Paths
         			ExpressionFactory EF = ExpressionFactory.GetInstance();
         			OperatorsFactory OF = OperatorsFactory.GetInstance();
         			Operator implies = OF.ImpliesOp;
-        			Operator neg = OF.NegOp; // For FUVAR.[not]
+        			Operator neg = OF.NegOp; // For f = [not] ith
         			Operator and = OF.AndOp;
         			List<Expr> small = new List<Expr>();
-        			Expr fuvar, r;
+        			Expr f, r;
         			Variable newBit = EF.GetFreshVariable() as Variable;
         			small.Add (weaken ? EF.GetCompoundExpr(neg, newBit) : newBit);
-        			fuvar = weaken ? ith : EF.GetCompoundExpr(neg, ith);
-        			Expr bin = EF.GetCompoundExpr(and, T.ToList());
-        			Expr repl = ExprGetter.SubstituteExpr(bin, ith, newBit);
-        			small.Add(EF.GetCompoundExpr(implies, fuvar, EF.GetCompoundExpr(neg, repl)));
+        			f = weaken ? ith : EF.GetCompoundExpr(neg, ith);
+        			Expr tConj = EF.GetCompoundExpr(and, T.ToList());
+        			Expr tWithBit = ExprGetter.SubstituteExpr(tConj, ith, newBit);
+        			small.Add(EF.GetCompoundExpr(implies, f, EF.GetCompoundExpr(neg, tWithBit)));
         			return small;
         		}
 
