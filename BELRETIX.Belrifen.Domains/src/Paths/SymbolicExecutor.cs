@@ -389,7 +389,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
             Map<Unknown, Set<Fact>> evalUnknowns;
             // The shared prover instance is held until ReleaseInstance. Callers invoke this under
             // the executor lock, so checks from one executor never overlap.
-            Z3TheoremProver zero = (Z3TheoremProver.GetInstance() as Z3TheoremProver);
+            Z3TheoremProver prover = (Z3TheoremProver.GetInstance() as Z3TheoremProver);
             // Only unknowns that already have known facts are instantiated; the rest are erased
             // below.
             List<int> unk = PRESENT.Keys.ToList().ConvertAll(delegate(Unknown u) { return u.ID; });
@@ -397,7 +397,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
             ConjunctiveFact lInst = new InstantiateUnknowns(cnstr.Lhs).Instantiate(this.PRESENT, intersectUnk(unk, cnstr.Lhs.Unknowns), out evalUnknowns);
             // null out the unknowns
             ConjunctiveFact iPathFacts = eraseUnknownAndQuant(lInst);
-            bool res = zero.CheckImplication(iPathFacts, cnstr.Rhs);
+            bool res = prover.CheckImplication(iPathFacts, cnstr.Rhs);
             Z3TheoremProver.ReleaseInstance();
             if (res)
                 Console.WriteLine("Trivial constraint from Symbolic Executor. Will ignore.");
