@@ -853,8 +853,8 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 }
                 
                 Expr guard =  b.Statements[1].AsConditionalStmt.Predicate.AsExpr;
-                Expr invariant = UnknownsFactory.GetInstance().GetNewUnknownPred()as Expr;
-                Expr rank = UnknownsFactory.GetInstance().GetNewUnknownExpr() as Expr;
+                Expr invariant = UnknownsFactory.GetInstance().GetNewUnknownPred();
+                Expr rank = UnknownsFactory.GetInstance().GetNewUnknownExpr();
                 Loop l = new Loop(guard as UnknownRelationalExpression, rank as UnknownExpression, invariant as UnknownRelationalExpression);
                 dict.Add(l, b);
             }
