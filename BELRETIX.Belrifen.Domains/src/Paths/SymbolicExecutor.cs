@@ -260,9 +260,8 @@ namespace BELRETIX.Belrifen.Domains.Paths
             ParInterpreter.Terminate = true;
             // Records the paths kept in this run in excludePaths, so later runs skip them.
             addPathsAlreadyExplored(ref excludePaths, this.ParSafetyAnts);
-            List<Cnstr> ret = getSafetyCnstrFromAnts(this.ParSafetyCnstr, numPaths, ref startID);
 
-            return ret;
+            return getSafetyCnstrFromAnts(this.ParSafetyCnstr, numPaths, ref startID);
         }
         /// <summary>
         /// Runs from the single entry block until numPaths non-trivial paths exist. Walks may
@@ -352,9 +351,8 @@ namespace BELRETIX.Belrifen.Domains.Paths
             ParIncrInterpreter.Terminate = true;
 
             addPathsAlreadyExplored(ref excludePaths, this.ParIncrSafetyAnts);
-            List<Cnstr> ret = getSafetyCnstrFromAnts(this.ParIncrSafetyCnstr, numPaths, ref startID);
 
-            return ret;
+            return getSafetyCnstrFromAnts(this.ParIncrSafetyCnstr, numPaths, ref startID);
         }
         #endregion
 
