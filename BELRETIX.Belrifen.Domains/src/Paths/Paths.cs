@@ -85,14 +85,14 @@ namespace BELRETIX.Belrifen.Domains.Paths
             List<Expr> rhsQ;
             splitIntoQuantAndQuantFree(impliesExpr.Arguments[1], out rhsUQ, out rhsQ);
 
-            CDomElem lhsDict = GDCandUFSElement.ParseExpr(lhsUQ);
-            CDomElem rhsDict = GDCandUFSElement.ParseExpr(rhsUQ);
+            CDomElem lhsElem = GDCandUFSElement.ParseExpr(lhsUQ);
+            CDomElem rhsElem = GDCandUFSElement.ParseExpr(rhsUQ);
 
             List<Quantified> lhsQuant = getForalls(lhsQ);
             List<Quantified> rhsQuant = getForalls(rhsQ);
 
-            ConjunctiveFact left = new ConjunctiveFact(lhsDict, lhsQuant);
-            ConjunctiveFact right = new ConjunctiveFact(rhsDict, rhsQuant);
+            ConjunctiveFact left = new ConjunctiveFact(lhsElem, lhsQuant);
+            ConjunctiveFact right = new ConjunctiveFact(rhsElem, rhsQuant);
             
             return new Cnstr(left, right, id, t);
         }
@@ -102,9 +102,9 @@ namespace BELRETIX.Belrifen.Domains.Paths
         /// conjuncts whose operator is universal. Each body must be premise =&gt; conclusion, or
         /// this throws.
         /// </summary>
-        private static List<Quantified> getForalls(List<Expr> lhsQ)
+        private static List<Quantified> getForalls(List<Expr> foralls)
         {
-            return lhsQ.ConvertAll<Quantified>(forallE =>
+            return foralls.ConvertAll<Quantified>(forallE =>
             {
                 QuantifiedCompoundExpression forall = forallE as QuantifiedCompoundExpression;
                 if (!(forall.QuantifiedExpr is CompoundExpression) ||
@@ -125,14 +125,14 @@ namespace BELRETIX.Belrifen.Domains.Paths
         /// quantifier-free and gets an empty quantified list.
         /// </summary>
         private static void splitIntoQuantAndQuantFree(Expr expr, 
-            out Expr lhsUQ, out List<Expr> lhsQ)
+            out Expr UQ, out List<Expr> Q)
         {
-            List<Expr> lhsQF = new List<Expr>();
-            List<Expr> lhsQT = new List<Expr>();
+            List<Expr> quantConjuncts = new List<Expr>();
+            List<Expr> quantFreeConjuncts = new List<Expr>();
             if (!(expr is CompoundExpression) || (expr is RelationalCompoundExpression))
             {
-                lhsQ = lhsQF;
-                lhsUQ = expr;
+                Q = quantConjuncts;
+                UQ = expr;
             }
             else
             {
@@ -141,19 +141,19 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 if (!(cExpr.Operator is AndOperator))
                     throw new Exception("Should be an AND");
 
-                // Universally quantified conjuncts go to lhsQF, which becomes lhsQ. All other
-                // conjuncts go to lhsQT.
+                // Universally quantified conjuncts go to quantConjuncts, which becomes Q. All other
+                // conjuncts go to quantFreeConjuncts.
                 foreach (Expr argE in cExpr.Arguments)
                 {
                     if (argE is CompoundExpression && 
                         (argE as CompoundExpression).Operator is UniversalOperator)
-                        lhsQF.Add(argE);
+                        quantConjuncts.Add(argE);
                     else
-                        lhsQT.Add(argE);
+                        quantFreeConjuncts.Add(argE);
                 }
 
-                lhsQ = lhsQF;
-                switch (lhsQT.Count)
+                Q = quantConjuncts;
+                switch (quantFreeConjuncts.Count)
                 {
                     // A conjunction made only of foralls leaves no quantifier-free part and is
                     // rejected.
@@ -161,12 +161,12 @@ namespace BELRETIX.Belrifen.Domains.Paths
                         throw new Exception("We shouldn't have to come here.");
 
                     case 1:
-                        lhsUQ = lhsQT[0];
+                        UQ = quantFreeConjuncts[0];
                         break;
 
                     // Two or more quantifier-free conjuncts are joined back into a single AND.
                     default:
-                        lhsUQ = ExpressionFactory.GetInstance().GetCompoundExpr(OperatorsFactory.GetInstance().AndOp, lhsQT);
+                        UQ = ExpressionFactory.GetInstance().GetCompoundExpr(OperatorsFactory.GetInstance().AndOp, quantFreeConjuncts);
                         break;
                 }
             }
@@ -279,7 +279,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
             string line = null;
             while ((line = fileRead.ReadLine()) != null)
             {
-                if (isWhiteSpace(line))
+                if (isBlankOrComment(line))
                     continue;
 
                 string xLine = line;
@@ -291,7 +291,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
                     {
                         nLine = fileRead.ReadLine().Trim();
                         line = nLine;
-                    } while (isWhiteSpace(nLine));
+                    } while (isBlankOrComment(nLine));
 
                     xLine += line;
                 }
@@ -307,7 +307,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
         /// A comment line needs '%' as its first character, since the check runs before trimming. A
         /// line that is empty after trimming also counts.
         /// </summary>
-        private static bool isWhiteSpace(string line)
+        private static bool isBlankOrComment(string line)
         {
             return line.StartsWith("%") || (line = line.Trim()).Equals("");
         }
@@ -317,7 +317,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
         /// spaces. Only safety and liveness lines take an id. Loop lines and unknown classes take
         /// none, and unknown classes are dropped without an error.
         /// </summary>
-        private static void parseLine(string line, List<Cnstr> cnstrStrs, List<Loop> loops, QuantifiedDomain.CDom dom, ref int id)
+        private static void parseLine(string line, List<Cnstr> cnstrs, List<Loop> loops, QuantifiedDomain.CDom dom, ref int id)
         {
             string[] halfs = line.Split(new string[] { " -> " }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -326,14 +326,14 @@ namespace BELRETIX.Belrifen.Domains.Paths
             switch (fst)
             {
                 case "safety":
-                    cnstrStrs.Add(Cnstr.parseCnstr(dom, halfs[1].Trim(), id++, Cnstr.Type.SAFETY));
+                    cnstrs.Add(Cnstr.parseCnstr(dom, halfs[1].Trim(), id++, Cnstr.Type.SAFETY));
                     break;
 
                 case "loop":
                     loops.Add(Loop.parseLoopInfo(halfs[1].Trim()));
                     break;
                 case "liveness":
-                    cnstrStrs.Add(Cnstr.parseCnstr(dom, halfs[1].Trim(), id++, Cnstr.Type.LIVENESS));
+                    cnstrs.Add(Cnstr.parseCnstr(dom, halfs[1].Trim(), id++, Cnstr.Type.LIVENESS));
                     break;
                 default:
                     break;
