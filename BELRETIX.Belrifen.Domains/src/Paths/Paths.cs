@@ -286,12 +286,10 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 while (xLine.EndsWith("\\"))
                 {
                     xLine = xLine.Remove(xLine.Length - 1);
-                    string nLine;
                     do
                     {
-                        nLine = fileRead.ReadLine().Trim();
-                        line = nLine;
-                    } while (isBlankOrComment(nLine));
+                        line = fileRead.ReadLine().Trim();
+                    } while (isBlankOrComment(line));
 
                     xLine += line;
                 }
