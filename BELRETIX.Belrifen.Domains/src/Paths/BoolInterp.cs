@@ -271,9 +271,8 @@ namespace BELRETIX.Belrifen.Domains.Paths
         /// non-true facts, meaning no predicate is chosen. An unknown with only true facts would
         /// leave an empty list, and getExpr throws on it.
         /// </summary>
-        private List<Expr> getTrueForPos(List<Unknown> pos)
+        private List<Expr> getTrueForPos(List<Unknown> posNodes)
         {
-            List<Unknown> posNodes = pos; 
             List<Expr> trueExprs = new List<Expr>();
             List<Expr> bVars;
 
