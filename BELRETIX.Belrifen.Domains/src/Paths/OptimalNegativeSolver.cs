@@ -79,8 +79,8 @@ namespace BELRETIX.Belrifen.Domains.Paths
             
             // The instantiators are built once and reused for every combination. Each candidate is
             // applied to the same pre-substituted lhs and rhs.
-            var iu = new InstantiateUnknowns(lhsNew);
-            var iv = new InstantiateUnknowns(rhsNew);
+            var lhsInstantiator = new InstantiateUnknowns(lhsNew);
+            var rhsInstantiator = new InstantiateUnknowns(rhsNew);
 
             // Create SubSetEnumerator
             var subsetEnumerator = new SetSubsets<Fact>(getListList(predSets), CardinalityBound);
@@ -101,8 +101,8 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 Map<Unknown,Set<Fact>> junk;
 
                 // The third output of Instantiate is not used here.
-                l = iu.Instantiate(optNeg, origNegs, out junk);
-                r = iv.Instantiate(optNeg, origNegs, out junk);
+                l = lhsInstantiator.Instantiate(optNeg, origNegs, out junk);
+                r = rhsInstantiator.Instantiate(optNeg, origNegs, out junk);
 
             try
             {
@@ -442,21 +442,21 @@ namespace BELRETIX.Belrifen.Domains.Paths
         /// <summary>
         /// Combine solutions to  predicates and terms.
         /// </summary>
-        /// <param name="nodeSets"></param>
+        /// <param name="nodes"></param>
         /// <param name="opt"></param>
         /// <returns></returns>
-        private Map<Unknown, Set<Fact>> combine(List<Unknown> nodeSets, List<Set<Fact>> opt, Set<Fact> trueSet)
+        private Map<Unknown, Set<Fact>> combine(List<Unknown> nodes, List<Set<Fact>> opt, Set<Fact> trueSet)
         {
             Map<Unknown,Set<Fact>> optNeg = new Map<Unknown,Set<Fact>>();
-            for (int i = 0; i < nodeSets.Count; i++)
+            for (int i = 0; i < nodes.Count; i++)
             {
                 // An unknown with no chosen facts is bound to the single fact "true", so the
                 // instantiated formula never gets an empty conjunction. Whitelisted unknowns
                 // always carry their whitelist facts plus the chosen ones.
-                if(!WhiteList.ContainsKey(nodeSets[i]))
-                    optNeg.Add(nodeSets[i], (opt[i].Count == 0 ? trueSet:opt[i]));
+                if(!WhiteList.ContainsKey(nodes[i]))
+                    optNeg.Add(nodes[i], (opt[i].Count == 0 ? trueSet:opt[i]));
                 else 
-                    optNeg.Add(nodeSets[i], WhiteList[nodeSets[i]] | opt[i]);
+                    optNeg.Add(nodes[i], WhiteList[nodes[i]] | opt[i]);
             }
 
             return optNeg;
