@@ -148,8 +148,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
 
             // Positive solutions already chosen are substituted up front. The search then only
             // varies the negative unknowns.
-            var fx = new InstantiateUnknowns(fact).NonDestructiveInstantiate(existing);            
-            return fx;
+            return new InstantiateUnknowns(fact).NonDestructiveInstantiate(existing);
         }
 
         private Set<Fact> eraseVersions(Set<Fact> set)
