@@ -25,12 +25,12 @@ namespace BELRETIX.Belrifen.Domains.Paths
         /// <summary>
         /// Orders unknowns by ID so ToString output is deterministic.
         /// </summary>
-        static Comparison<Unknown> iw /* required for sorting for testing reasons */
+        static Comparison<Unknown> byID /* required for sorting for testing reasons */
                             = (Unknown u1, Unknown u2) => { return (u1.ID.CompareTo(u2.ID)); };
         public override string ToString()
         {
 
-            return (map.ToString(iw));
+            return (map.ToString(byID));
 
 
         }

@@ -135,7 +135,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
 
 
         #region ToExpr
-        private static Expr im(IAtomicFact atom) { return (atom as GDCandUFSAtomicElement).ToExpr(); }
+        private static Expr atomToExpr(IAtomicFact atom) { return (atom as GDCandUFSAtomicElement).ToExpr(); }
         #endregion
         }
     }
