@@ -279,8 +279,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
             Map<Expr, Expr> map = getMap(substMap, retainUnknown);
             foreach (Expr e in originalExpr) newExpr.AddRange(substituted(e,map));
 
-            CDomElem gdc = getGDCElement(newExpr);
-            return gdc;
+            return getGDCElement(newExpr);
         }
         private List<Expr> substituted(Expr e, Map<Expr, Expr> map)
         {

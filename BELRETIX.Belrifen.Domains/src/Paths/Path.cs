@@ -123,8 +123,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 }
             }
 
-            List<Path> newPaths = potentialNewPaths.ConvertAll<Path>(delegate(List<Fact> fList) { return new Path(fList); });
-            return newPaths;
+            return potentialNewPaths.ConvertAll<Path>(delegate(List<Fact> fList) { return new Path(fList); });
             #endregion
         }
 
