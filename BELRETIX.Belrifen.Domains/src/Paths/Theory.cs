@@ -70,9 +70,8 @@ namespace BELRETIX.Belrifen.Domains.Paths {
         private List<LoopClassCnstr> genRankingFnCnstr( VCSemantics program ) {
             List<LoopClassCnstr> cns = new List<LoopClassCnstr>();
             foreach (Loop l in program.Constraints.Loops) {
-                // The guard and rank must be Unknowns, otherwise the cast throws. Erased() is used
-                // as the key into AllFacts, which throws if the key is missing.
-                Unknown g = ((Unknown)l.Guard).Erased(), r = ((Unknown)l.Rank).Erased();
+                // Erased() is used as the key into AllFacts, which throws if the key is missing.
+                Unknown g = l.Guard.Erased(), r = l.Rank.Erased();
                 cns.Add(new RankingFn(g, r, program.AllFacts[g], program.AllFacts[r], program.RanksAndGuards));
             }
             return cns;

@@ -340,10 +340,8 @@ namespace BELRETIX.Belrifen.Domains.Paths
 
             foreach (Loop loop in loops)
             {
-                // The casts assume each loop's Rank and Guard are Unknowns, and throw
-                // InvalidCastException otherwise.
-                ranks.Add(((Unknown)loop.Rank).Erased());
-                guards.Add(((Unknown)loop.Guard).Erased());
+                ranks.Add(loop.Rank.Erased());
+                guards.Add(loop.Guard.Erased());
             }
 
             rankingfn = new Pair<List<Unknown>, List<Unknown>>(ranks, guards);
