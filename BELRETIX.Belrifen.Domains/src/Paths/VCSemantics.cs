@@ -57,24 +57,24 @@ namespace BELRETIX.Belrifen.Domains.Paths
         /// </summary>
         void computeAllFacts(Map<Unknown, Set<Fact>> allFacts, Map<Fact, Fact> ranks, CnstrSet constraints)
         {
-            Set<Unknown> rels, ints;
+            Set<Unknown> exprUnks, predUnks;
 
             {
                 Pair<List<Unknown>, List<Unknown>> rankingInfo;
 
-                Map<Unknown, Types> filterTypes;
-                // Asks GetAllUnknowns to ignore ranking. Ranking unknowns are picked out from the
-                // loops instead.
-                bool ignorerank = true;
-                constraints.GetAllUnknowns(out rels, out filterTypes, out ints, ignorerank);
+                Map<Unknown, Types> exprTypes;
+                // Asks GetAllUnknowns to erase versions. Ranking unknowns are picked out from the
+                // loops separately.
+                bool eraseVersions = true;
+                constraints.GetAllUnknowns(out exprUnks, out exprTypes, out predUnks, eraseVersions);
 
                 getAllRankingFn(constraints.Loops, out rankingInfo);
 
-                // Every integer unknown shares this single set, built from all the given
+                // Every predicate unknown shares this single set, built from all the given
                 // predicates.
-                Set<Fact> defaultIntSet = new HybridSet<Fact>();
+                Set<Fact> defaultPredSet = new HybridSet<Fact>();
                 foreach (IAbstractElement p in predicates)
-                    defaultIntSet.Add(Fact.GetFact(p));
+                    defaultPredSet.Add(Fact.GetFact(p));
 
                 Map<Types, Set<Fact>> exprMap = new Map<Types, Set<Fact>>();
 
@@ -89,24 +89,25 @@ namespace BELRETIX.Belrifen.Domains.Paths
                     exprMap[type].Add(Fact.GetFact(e));
                 }
 
-                foreach (Unknown u in rels)
+                foreach (Unknown u in exprUnks)
                 {
                     // Ranking unknowns are skipped here and filled by the loop below from their
-                    // guards, not from typed expressions. Each remaining relation gets the
-                    // expression set shared by its filter type, and an unknown already present
-                    // keeps its earlier set.
+                    // guards, not from typed expressions. Each remaining expression unknown gets
+                    // the expression set shared by its type, and an unknown already present keeps
+                    // its earlier set.
                     if (!allFacts.ContainsKey(u) && !rankingInfo.L.Contains(u))
-                        allFacts.Add(u, exprMap[filterTypes[u]]);
+                        allFacts.Add(u, exprMap[exprTypes[u]]);
                 }
 
-                foreach (Unknown u in ints)
+                foreach (Unknown u in predUnks)
                 {
                     if (!allFacts.ContainsKey(u))
-                        allFacts.Add(u, defaultIntSet);
+                        allFacts.Add(u, defaultPredSet);
                 }
 
-                // Runs after the relation and integer loops so each loop's guard unknown already
-                // has its fact set, because the lookup below reads allFacts at the guard's index.
+                // Runs after the expression and predicate loops so each loop's guard unknown
+                // already has its fact set, because the lookup below reads allFacts at the guard's
+                // index.
                 // The L and R lists are parallel, one entry per loop.
                 for (int i = 0; i < rankingInfo.L.Count; i++)
                     if (!allFacts.ContainsKey(rankingInfo.L[i])) //In case there are multiple loops.
