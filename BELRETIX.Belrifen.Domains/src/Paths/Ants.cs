@@ -159,33 +159,33 @@ namespace BELRETIX.Belrifen.Domains.Paths
         protected void handleConditional(ConditionalStatement cs, Expr pred, Expr predOld, List<Path> paths, CloneFn clone, out Ants newWorkerAnt)
         {
             bool trueSideFeasible, falseSideFeasible;
-            Fact check, check2;
-            getFeasibleSides(paths, pred, predOld, out trueSideFeasible, out falseSideFeasible, out check, out check2);
+            Fact trueSideFact, falseSideFact;
+            getFeasibleSides(paths, pred, predOld, out trueSideFeasible, out falseSideFeasible, out trueSideFact, out falseSideFact);
             newWorkerAnt = null;
             if (trueSideFeasible && falseSideFeasible)
             {
                 Ants ant = clone();
-                ant.addFact(check);
+                ant.addFact(trueSideFact);
                 ant.position.TakeStep(cs.TrueSuccessor);
                 newWorkerAnt = ant;
-                this.addFact(check2);
+                this.addFact(falseSideFact);
                 this.position.TakeStep(cs.FalseSuccessor);
             }
             else if (trueSideFeasible || falseSideFeasible)
             {
-                this.addFact(trueSideFeasible ? check : check2);
+                this.addFact(trueSideFeasible ? trueSideFact : falseSideFact);
                 this.position.TakeStep(trueSideFeasible ? cs.TrueSuccessor : cs.FalseSuccessor);
             }
             else dead = true;
         }
 
         /// <summary>
-        /// check and check2 are the facts of predOld and of its negation. A side of pred is
-        /// feasible when it is satisfiable with the unknown-free facts of one of the paths; a pred
-        /// that holds an unknown leaves both sides feasible.
+        /// trueSideFact and falseSideFact are the facts of predOld and of its negation. A side of
+        /// pred is feasible when it is satisfiable with the unknown-free facts of one of the paths;
+        /// a pred that holds an unknown leaves both sides feasible.
         /// </summary>
         protected void getFeasibleSides(List<Path> paths, Expr pred, Expr predOld, out bool trueSideFeasible, out bool falseSideFeasible,
-            out Fact check, out Fact check2)
+            out Fact trueSideFact, out Fact falseSideFact)
         {
             trueSideFeasible = falseSideFeasible = true;
             if (ExprGetter.GetUnknowns(pred).Count == 0)
@@ -196,8 +196,8 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 falseSideFeasible = atoms.Exists(a => paths.Exists(p => isFeasible(p, new List<Expr> { negate(a) })));
             }
             Expr old = versioned(predOld);
-            check = Fact.GetFact(GDCandUFSElement.ParseExpr(old));
-            check2 = Fact.GetFact(GDCandUFSElement.ParseExpr(negate(old)));
+            trueSideFact = Fact.GetFact(GDCandUFSElement.ParseExpr(old));
+            falseSideFact = Fact.GetFact(GDCandUFSElement.ParseExpr(negate(old)));
         }
 
         private bool isFeasible(Path p, List<Expr> side)

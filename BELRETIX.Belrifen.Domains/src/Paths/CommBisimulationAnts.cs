@@ -99,27 +99,27 @@ namespace BELRETIX.Belrifen.Domains.Paths
             bool trueSideFeasible;
             bool falseSideFeasible;
 
-            Fact check;
-            Fact check2;
-            getFeasibleSides(paths, pred, predOld, out trueSideFeasible, out falseSideFeasible, out check, out check2);
+            Fact trueSideFact;
+            Fact falseSideFact;
+            getFeasibleSides(paths, pred, predOld, out trueSideFeasible, out falseSideFeasible, out trueSideFact, out falseSideFact);
 
             if (!trueSideFeasible && !falseSideFeasible) throw new Exception("Not possible");
 
             if (trueSideFeasible && falseSideFeasible)
             {
                 CommBisimulationAnts clone = this.Clone();
-                clone.addFact(check);
+                clone.addFact(trueSideFact);
                 // The clone copied pcIndex, so indexing its positions by this ant's pcIndex
                 // addresses the same process.
                 clone.Positions[this.pcIndex].TakeStep(cs.TrueSuccessor);
                 newWorkerAnt = clone;
 
-                this.addFact(check2);
+                this.addFact(falseSideFact);
                 this.positions[this.pcIndex].TakeStep(cs.FalseSuccessor);
             }
             else
             {
-                this.addFact(trueSideFeasible ? check : check2);
+                this.addFact(trueSideFeasible ? trueSideFact : falseSideFact);
                 this.positions[this.pcIndex].TakeStep(trueSideFeasible ? cs.TrueSuccessor : cs.FalseSuccessor);
                 newWorkerAnt = null;
             }

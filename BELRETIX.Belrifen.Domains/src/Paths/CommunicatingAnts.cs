@@ -179,9 +179,9 @@ namespace BELRETIX.Belrifen.Domains.Paths
             bool trueSideFeasible;
             bool falseSideFeasible;
 
-            Fact check;
-            Fact check2;
-            getFeasibleSides(paths, pred, predOld, out trueSideFeasible, out falseSideFeasible, out check, out check2);
+            Fact trueSideFact;
+            Fact falseSideFact;
+            getFeasibleSides(paths, pred, predOld, out trueSideFeasible, out falseSideFeasible, out trueSideFact, out falseSideFact);
 
             // At least one side must be feasible for a path that was reached.
             if (!trueSideFeasible && !falseSideFeasible) throw new Exception("Not possible");
@@ -189,18 +189,18 @@ namespace BELRETIX.Belrifen.Domains.Paths
             if (trueSideFeasible && falseSideFeasible)
             {
                 CommunicatingAnts clone = this.Clone();
-                clone.addFact(check);
+                clone.addFact(trueSideFact);
                 // Only the current process moves; the other processes keep their positions in both
                 // ants.
                 clone.Positions[this.pcIndex].TakeStep(cs.TrueSuccessor);
                 newWorkerAnt = clone;
 
-                this.addFact(check2);
+                this.addFact(falseSideFact);
                 this.positions[this.pcIndex].TakeStep(cs.FalseSuccessor);
             }
             else
             {
-                this.addFact(trueSideFeasible ? check : check2);
+                this.addFact(trueSideFeasible ? trueSideFact : falseSideFact);
                 this.positions[this.pcIndex].TakeStep(trueSideFeasible ? cs.TrueSuccessor : cs.FalseSuccessor);
                 newWorkerAnt = null;
             }
