@@ -33,11 +33,11 @@ namespace BELRETIX.Belrifen.Domains.Paths {
 
         }
 
-        private void writeMessage(string p)
+        private void writeMessage(string message)
         {
             // Carriage return without newline makes each status overwrite the previous one on the
             // console line.
-            Console.Write("\t\t" + p + "\r");
+            Console.Write("\t\t" + message + "\r");
         }
     }
 }
