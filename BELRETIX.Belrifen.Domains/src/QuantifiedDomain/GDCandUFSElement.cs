@@ -58,7 +58,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             CDomElem temp = (CDomElem)oldElem.GetCopy();
             foreach (IAtomicFact atom in addElem.GetAtomicFacts(SaturationFlag.NoSaturation))
             {
-                temp = (CDomElem)((GDCandUFSElement)temp).addAtom((GDCandUFSAtomicElement)atom);
+                temp = ((GDCandUFSElement)temp).addAtom((GDCandUFSAtomicElement)atom);
             }
             return temp;
         }
@@ -78,9 +78,9 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             // True is replaced by a non-True atom, a True atom changes nothing and a False atom
             // replaces everything.
             if (IsFalse()) return new GDCandUFSElement(temp);
-            else if (IsTrue() && !((GDCandUFSAtomicElement)atom).IsTrue()) return new GDCandUFSElement(atom);
-            else if (((GDCandUFSAtomicElement)atom).IsTrue()) return new GDCandUFSElement(temp);
-            else if (((GDCandUFSAtomicElement)atom).IsFalse()) return new GDCandUFSElement(atom);
+            else if (IsTrue() && !atom.IsTrue()) return new GDCandUFSElement(atom);
+            else if (atom.IsTrue()) return new GDCandUFSElement(temp);
+            else if (atom.IsFalse()) return new GDCandUFSElement(atom);
             
             temp.Add(atom);
             // This checks the facts of this element, not temp, so the atom just added takes no
@@ -119,7 +119,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             // If every fact was True, one True atom is kept so the element never ends up with an
             // empty fact list, which sanityCheckForTriviality rejects.
             if (atoms.Count == 0)
-                atoms.Add((IAtomicFact)AbstractElementUtils.GetTrue());
+                atoms.Add(AbstractElementUtils.GetTrue());
             return atoms;
         }
         private bool IsFalse()
@@ -177,7 +177,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             List<IAtomicFact> saturatedFacts = new List<IAtomicFact>();
             // Seeding with True keeps the list non-empty when nothing is implied; cleanseTrivial
             // drops it again once other facts exist.
-            saturatedFacts.Add((IAtomicFact)AbstractElementUtils.GetTrue());
+            saturatedFacts.Add(AbstractElementUtils.GetTrue());
             
             // Pointer literals are only compared with == and !=; order comparisons are enumerated
             // for ints alone.
@@ -282,10 +282,10 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                                        {
                                            Operator op = OperatorsFactory.GetInstance().ArrayAccessOp;
                                            return ExpressionFactory.GetInstance().
-                                                                    GetCompoundExpr(op, (Expr)(arr as Variable), index);
+                                                                    GetCompoundExpr(op, arr as Variable, index);
                                        }));
-                if (literals.Contains((Expr)(arr as Variable)))
-                    literals.Remove((Expr)(arr as Variable));
+                if (literals.Contains(arr as Variable))
+                    literals.Remove(arr as Variable);
             }              
         }
         private List<IAtomicFact> removeDuplicateFacts(List<IAtomicFact> facts)
@@ -339,7 +339,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             // mapped to x, so duplicates are removed and trivial atoms normalised afterwards.
             List<GDCandUFSAtomicElement> newAtoms = atomicFacts.ConvertAll(atom =>
             {
-                Expr oldExpr = ((GDCandUFSAtomicElement)atom).ToExpr();
+                Expr oldExpr = atom.ToExpr();
                 Expr newExpr = ExprGetter.SubstituteVar(oldExpr, map);
                 return GDCandUFSAtomicElement.ParseExpr(newExpr);
             });
@@ -363,7 +363,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         {
             List<GDCandUFSAtomicElement> newAtoms = atomicFacts.ConvertAll(atom =>
             {
-                Expr oldExpr = ((GDCandUFSAtomicElement)atom).ToExpr();
+                Expr oldExpr = atom.ToExpr();
                 Expr newExpr = ExprGetter.SubstituteExpr(oldExpr, x, e);
                 return GDCandUFSAtomicElement.ParseExpr(newExpr);
             });
@@ -452,7 +452,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     newReduced.Add(fact2);
                 }
                 // add it to reduced and loop again
-                reduced = (GDCandUFSElement)((GDCandUFSElement)new GDCandUFSElement(newReduced)).addAtom(fact);                
+                reduced = (GDCandUFSElement)new GDCandUFSElement(newReduced).addAtom(fact);                
             }
             return reduced;
         }
@@ -571,8 +571,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 // Keys are cast to Variable, so every key returned by an atom must be a Variable.
                 foreach (Variable key in tempUFSs.Keys)
                 {
-                    if (!uninstantiatedUFSs.ContainsKey(key as Expr)) uninstantiatedUFSs[key as Expr] = new List<Expr>();
-                    foreach (Expr val in tempUFSs[key as Expr]) if (!uninstantiatedUFSs[key as Expr].Contains(val)) uninstantiatedUFSs[key as Expr].Add(val);
+                    if (!uninstantiatedUFSs.ContainsKey(key)) uninstantiatedUFSs[key] = new List<Expr>();
+                    foreach (Expr val in tempUFSs[key]) if (!uninstantiatedUFSs[key].Contains(val)) uninstantiatedUFSs[key].Add(val);
                 }
             }
 
