@@ -47,8 +47,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                ((GDCandUFSElement)left).IsTrue() && ((GDCandUFSElement)right).IsTrue())
                 return true;
 
-            bool check = Z3TheoremProver.GetInstance().CheckImplication(left, right);
-            return check;
+            return Z3TheoremProver.GetInstance().CheckImplication(left, right);
         }
 
         public CDomElem Meet(CDomElem oldElem, CDomElem addElem)
@@ -138,13 +137,11 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             sanityCheckForTriviality();
             if (saturationFlag == SaturationFlag.NoSaturation)
             {
-                List<IAtomicFact> atoms = this.atomicFacts.ConvertAll(e => { return (IAtomicFact)e; });
-                return atoms;
+                return this.atomicFacts.ConvertAll(e => { return (IAtomicFact)e; });
             }
             else if (saturationFlag == SaturationFlag.FullSaturation)
             {
-                List<IAtomicFact> saturatedFacts = enumerateAllImplied();
-                return saturatedFacts;
+                return enumerateAllImplied();
             }
             else
             {
@@ -352,8 +349,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
             newAtoms = cdomAtoms.ConvertAll(atom => { return atom as GDCandUFSAtomicElement; });
 
-            CDomElem cdomElem = new GDCandUFSElement(newAtoms);
-            return cdomElem;
+            return new GDCandUFSElement(newAtoms);
         }        
         /// <summary>
         /// Unlike SubstituteVariables, the result is neither deduplicated nor normalised for
@@ -419,8 +415,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             finalFacts.AddRange(irrelevantFacts);
             // Saturation adds many redundant facts, so the result is reduced to a set where no
             // kept fact is implied by the others.
-            CDomElem finalElem = new GDCandUFSElement(finalFacts).DiscardNotStrongest();
-            return finalElem;
+            return new GDCandUFSElement(finalFacts).DiscardNotStrongest();
         }
 
         /// <summary>
@@ -648,15 +643,13 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             List<GDCandUFSAtomicElement> filteredFacts = new List<GDCandUFSAtomicElement>();
             foreach (GDCandUFSAtomicElement fact in facts)
             {
-                GDCandUFSAtomicElement tmp = fact;
-                if (!tmp.IsTrue()) filteredFacts.Add(tmp);
+                if (!fact.IsTrue()) filteredFacts.Add(fact);
             }
             facts = filteredFacts;
             foreach (GDCandUFSAtomicElement fact2 in obj2.atomicFacts)
             {
-                GDCandUFSAtomicElement tmp = fact2;
-                if (tmp.IsTrue()) continue;
-                else if (this.atomicFacts.Contains(tmp)) facts.Remove(tmp);
+                if (fact2.IsTrue()) continue;
+                else if (this.atomicFacts.Contains(fact2)) facts.Remove(fact2);
                 else return false;
             }
 
