@@ -161,13 +161,13 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             if (IsFalse()) throw new Exception("The universe is implied");
 
             List<Expr> intLiterals, ptrLiterals;
-            List<Operator> normalOps, unequalityOps;
+            List<Operator> normalOps, equalityOps;
 
             OperatorsFactory opFactory = OperatorsFactory.GetInstance();
             intLiterals = new List<Expr>();
             ptrLiterals = new List<Expr>();
             normalOps = opFactory.GetAllRelationalOperators();
-            unequalityOps = new List<Operator>() { opFactory.EqualsOp, opFactory.NotEqualsOp };
+            equalityOps = new List<Operator>() { opFactory.EqualsOp, opFactory.NotEqualsOp };
             
             getLiteralsFromRelationalFacts(ref intLiterals, ref ptrLiterals);
 
@@ -179,7 +179,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             // Pointer literals are only compared with == and !=; order comparisons are enumerated
             // for ints alone.
             enumerateAcrossOp(intLiterals, normalOps, ref saturatedFacts);
-            enumerateAcrossOp(ptrLiterals, unequalityOps, ref saturatedFacts);
+            enumerateAcrossOp(ptrLiterals, equalityOps, ref saturatedFacts);
 
             saturatedFacts = removeDuplicateFacts(saturatedFacts);
             saturatedFacts = cleanseTrivial(saturatedFacts);
@@ -399,9 +399,9 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             CDomElem relevantElem = new GDCandUFSElement(relevantFacts);
             // Saturation runs only over the relevant facts, so implications that would need an
             // irrelevant fact are not produced.
-            List<IAtomicFact> irrelevantSaturated = relevantElem.GetAtomicFacts(SaturationFlag.FullSaturation);
+            List<IAtomicFact> relevantSaturated = relevantElem.GetAtomicFacts(SaturationFlag.FullSaturation);
             List<GDCandUFSAtomicElement> finalFacts = new List<GDCandUFSAtomicElement>();
-            foreach (IAtomicFact factTmp in irrelevantSaturated)
+            foreach (IAtomicFact factTmp in relevantSaturated)
             {
                 if(!(factTmp is GDCandUFSAtomicElement)){
                     throw new Exception("Class type mismatch");
@@ -559,19 +559,19 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         }
         public Dictionary<Expr, List<Expr>> InstantiatedUFSs()
         {
-            Dictionary<Expr, List<Expr>> uninstantiatedUFSs = new Dictionary<Expr, List<Expr>>();
+            Dictionary<Expr, List<Expr>> instantiatedUFSs = new Dictionary<Expr, List<Expr>>();
             foreach (GDCandUFSAtomicElement atom in atomicFacts)
             {
                 Dictionary<Expr, List<Expr>> tempUFSs = atom.InstantiatedUFSs();
                 // Keys are cast to Variable, so every key returned by an atom must be a Variable.
                 foreach (Variable key in tempUFSs.Keys)
                 {
-                    if (!uninstantiatedUFSs.ContainsKey(key)) uninstantiatedUFSs[key] = new List<Expr>();
-                    foreach (Expr val in tempUFSs[key]) if (!uninstantiatedUFSs[key].Contains(val)) uninstantiatedUFSs[key].Add(val);
+                    if (!instantiatedUFSs.ContainsKey(key)) instantiatedUFSs[key] = new List<Expr>();
+                    foreach (Expr val in tempUFSs[key]) if (!instantiatedUFSs[key].Contains(val)) instantiatedUFSs[key].Add(val);
                 }
             }
 
-            return uninstantiatedUFSs;
+            return instantiatedUFSs;
         }
         public List<Expr> GetConstants()
         {
