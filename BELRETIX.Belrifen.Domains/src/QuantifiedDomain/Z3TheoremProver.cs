@@ -265,7 +265,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 						map1.Add(v, exprFactory.GetFreshVariable());
 				atom = new GDCandUFSAtomicElement(ExprGetter.SubstituteVar(atom.ToExpr(), map1));
 
-				Term t = GetTermFromFact((CDomAtomicFact)atom, new Dictionary<BELRETIX.Belrifen.ProgramDS.Operator, Microsoft.Z3.FuncDecl>(), new Dictionary<Variable, Term>());
+				Term t = GetTermFromFact(atom, new Dictionary<BELRETIX.Belrifen.ProgramDS.Operator, Microsoft.Z3.FuncDecl>(), new Dictionary<Variable, Term>());
 				// For bValue true this checks that the atom is valid, by asking whether true
 				// implies t. For false it asserts t and checks whether t implies false, which
 				// means t is unsatisfiable.
@@ -1830,7 +1830,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			GDCandUFSElement e = elem as GDCandUFSElement;
 			List<IAtomicFact> atoms = e.GetAtomicFacts(SaturationFlag.NoSaturation);
 			foreach (GDCandUFSAtomicElement atom in atoms)
-				terms.Add(GetTermFromFact(atom as CDomAtomicFact, opFns, bnds));
+				terms.Add(GetTermFromFact(atom, opFns, bnds));
 
 			Term ret;
 			// An empty element gives no terms, and then terms[0] throws.
