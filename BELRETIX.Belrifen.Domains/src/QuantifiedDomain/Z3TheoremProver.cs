@@ -858,9 +858,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 				equalities.Add(new Pair<Variable, Expr>(qvar, getAssigned(equ, qvar)), consistent);
 			}
 
-			bool result = equalities.Keys.Count != 0;
-
-			return result;
+			return equalities.Keys.Count != 0;
 		}
 
 		private Expr getAssigned(Expr e,  Variable variable)
@@ -1705,8 +1703,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 				List<Expr> existing = new List<Expr>();
 				foreach (Expr expr1 in toExamine)
 				{
-					Expr tmp = expr1;
-					existing.Add(tmp);
+					existing.Add(expr1);
 				}
 
 				// The candidates are used together as one multi-pattern only when, together, they
@@ -1719,11 +1716,10 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			}
 			foreach (Expr expr2 in toExamine)
 			{
-				Expr tmp = expr2;
 				// Recursion continues only into a sub-expression that covers every quantified
 				// variable, so nested patterns stay complete.
-				if (hasAllBoundVars(tmp, ks))
-					ret.AddRange(PlausiblePatternExprs(tmp, ks));
+				if (hasAllBoundVars(expr2, ks))
+					ret.AddRange(PlausiblePatternExprs(expr2, ks));
 			}
 			if (Verbose > 0 && ret.Count != 0)
 			{
@@ -1813,11 +1809,10 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
 		Term GetTermFromFact(GuardedFact gf, Dictionary<Operator, FuncDecl> opFns, Dictionary<Variable, Term> bnds)
 		{
-			Term term1, term2, T;
+			Term term1, term2;
 			term1 = GetTermFromFact(gf.G, opFns, bnds);
 			term2 = GetTermFromFact(gf.F, opFns, bnds);
-			T = MakeImplication(z3, term1, term2);
-			return T;
+			return MakeImplication(z3, term1, term2);
 		}
 
 		Term GetTermFromFact(CDomElem elem, Dictionary<Operator, FuncDecl> opFns, Dictionary<Variable, Term> bnds)
@@ -2639,9 +2634,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			Term B3 = GetArrayVal(z3, B, two);
 			conseq1 = z3.MkApp(operatorFns[Eq], B1, zero);
 			Term conseq4 = z3.MkApp(operatorFns[Eq], B3, zero);
-			Term quanta3 = conseq1;
 			patts = new Pattern[1] { z3.MkPattern(new Term[] { B1 }) };
-			Term forall3 = MakeForall(z3, new BoundVariable[] { t }, patts, quanta3);
+			Term forall3 = MakeForall(z3, new BoundVariable[] { t }, patts, conseq1);
 
 			Term fact2 = MakeAnd(z3, lessThan, forall3);
 			z3.AssertCnstr(fact2);
