@@ -244,11 +244,11 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
 			z3.Push();
 			bool result;
-			List<Unknown> list1 = atom.GetUnknowns();
+			List<Unknown> unknowns = atom.GetUnknowns();
 
 			// An atom that contains unknowns is never sent to the solver; the result is false for
 			// either bValue.
-			if (list1.Count > 0)
+			if (unknowns.Count > 0)
 			{
 				result = false;
 			}
@@ -789,7 +789,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
 		private List<GDCandUFSAtomicElement> getSingleFacts(List<LIAHeapDom> antecedentsUQ)
 		{
-			CDomElem bottom = null;
+			CDomElem trueElem = null;
 			List<GDCandUFSAtomicElement> singleFacts = new List<GDCandUFSAtomicElement>();
 			foreach(LIAHeapDom l in antecedentsUQ) {
 				LIAHeapDom.TaggedFacts taggedFacts = l.AllFacts;
@@ -805,8 +805,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 				// result is never empty while at least one fact is true.
 				if (taggedFacts.Unquantified[0].F.IsTrue(l.DOM))
 				{
-					if (bottom == null)
-						bottom = taggedFacts.Unquantified[0].F.Known;
+					if (trueElem == null)
+						trueElem = taggedFacts.Unquantified[0].F.Known;
 				}
 				else if (taggedFacts.Unquantified[0].F.IsFalse(l.DOM))
 				{
@@ -818,9 +818,9 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 					singleFacts.AddRange(AbstractElementUtils.extractGDCAtoms(taggedFacts.Unquantified[0].F.Known));
 			}
 			// When all facts are true, the saved element's single atom is returned. With an empty
-			// input, bottom stays null.
+			// input, trueElem stays null.
 			if (singleFacts.Count == 0)
-				singleFacts.Add(AbstractElementUtils.extractSingleAtomFromAE(bottom));
+				singleFacts.Add(AbstractElementUtils.extractSingleAtomFromAE(trueElem));
 			return singleFacts;
 		}
 
@@ -1028,14 +1028,14 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 		List<ConjunctiveFact> split(ConjunctiveFact c)
 		{
 			List<ConjunctiveFact> facts = new List<ConjunctiveFact>();
-			ConjunctiveFact f1Clause = new ConjunctiveFact(true), f2Clause = new ConjunctiveFact(false);
+			ConjunctiveFact trueClause = new ConjunctiveFact(true), falseClause = new ConjunctiveFact(false);
 
 			foreach (Quantified f in c.QuantFacts)
 			{
 				// A false quantified fact makes the whole conjunction false, so a single false
 				// clause replaces everything.
 				if (f.IsFalse())
-					return new List<ConjunctiveFact>() { f2Clause };
+					return new List<ConjunctiveFact>() { falseClause };
 				if (f.IsTrue())
 					continue;
 				else
@@ -1212,15 +1212,15 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			// the meaning does not change.
 			Term Tx = z3.MkBound(0, intType);
 			Term Ty = z3.MkBound(1, intType);
-			Term xadd = z3.MkApp(opFn, Tx, Ty);
+			Term ufApp = z3.MkApp(opFn, Tx, Ty);
 	
-			Term treally = MakeArithmetic(op, new Term[] { Tx, Ty });
-			Term iff = z3.MkEq(xadd, treally);
+			Term builtIn = MakeArithmetic(op, new Term[] { Tx, Ty });
+			Term iff = z3.MkEq(ufApp, builtIn);
 
 			// The pattern is the function application itself, so the axiom is instantiated only
 			// for terms that actually use the function. That keeps instantiation limited to
 			// relevant terms.
-			Pattern pat1 = z3.MkPattern(new Term[] { xadd });
+			Pattern pat1 = z3.MkPattern(new Term[] { ufApp });
 			Term quant = z3.MkForall(0, new Pattern[] { pat1 }, new Sort[] { intType, intType }, new Symbol[] { x, y }, iff);
 			if (verbose > 0)
 				Console.WriteLine("assert axiom {0}", z3.ToString(quant));
@@ -1246,12 +1246,12 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			FuncDecl opFn = z3.MkFuncDecl(opUFS, types, intType);
 			opFns.Add(op, opFn);
 
-			Term xadd = z3.MkApp(opFn, terms);
-			Term treally = MakeArithmetic(op, terms);
+			Term ufApp = z3.MkApp(opFn, terms);
+			Term builtIn = MakeArithmetic(op, terms);
 	
-			Term iff = z3.MkEq(xadd, treally);
+			Term iff = z3.MkEq(ufApp, builtIn);
 
-			Pattern pat1 = z3.MkPattern(new Term[] { xadd });
+			Pattern pat1 = z3.MkPattern(new Term[] { ufApp });
 			Term quant = z3.MkForall(0, new Pattern[] { pat1 }, types, symbols, iff);
 			if (verbose > 0)
 				Console.WriteLine("assert axiom {0}", z3.ToString(quant));
@@ -1271,12 +1271,12 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
 			Term Tx = z3.MkBound(0, intType);
 			Term Ty = z3.MkBound(1, intType);
-			Term xle = z3.MkApp(opFn, Tx, Ty);
-			Term treally = MakePredicate(op, Tx, Ty);
+			Term ufApp = z3.MkApp(opFn, Tx, Ty);
+			Term builtIn = MakePredicate(op, Tx, Ty);
 			// An iff is used rather than an equality, because the function returns a boolean.
-			Term iff = z3.MkIff(xle, treally);
+			Term iff = z3.MkIff(ufApp, builtIn);
 	
-			Pattern pat1 = z3.MkPattern(new Term[] { xle });
+			Pattern pat1 = z3.MkPattern(new Term[] { ufApp });
 			Term quant = z3.MkForall(0, new Pattern[] { pat1 }, new Sort[] { intType, intType }, new Symbol[] { x, y }, iff);
 			if (verbose > 0)
 				Console.WriteLine("assert axiom {0}", z3.ToString(quant));
@@ -1837,9 +1837,9 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			return ret;
 		}
 
-		Term GetTermFromFact(CDomAtomicFact right, Dictionary<Operator, FuncDecl> opFns, Dictionary<Variable, Term> bnds)
+		Term GetTermFromFact(CDomAtomicFact fact, Dictionary<Operator, FuncDecl> opFns, Dictionary<Variable, Term> bnds)
 		{
-			Expr atom = (right as GDCandUFSAtomicElement).ToExpr();
+			Expr atom = (fact as GDCandUFSAtomicElement).ToExpr();
 			
 			if (atom is ConstantExpr<bool>)
 				return MakeBoolConst(z3, (atom as ConstantExpr<bool>).Value);
@@ -2496,19 +2496,19 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			Term gz = MakeUnaryApp(z3, g, z);
 
 			Term zero = MakeIntConst(z3, 0);
-			Term x_m_y = z3.MkSub(gx, gy);
-			Term gx_m_gy = MakeUnaryApp(z3, g, x_m_y);
+			Term gx_m_gy = z3.MkSub(gx, gy);
+			Term g_gx_m_gy = MakeUnaryApp(z3, g, gx_m_gy);
 
-			Term eq = z3.MkEq(gx_m_gy, gz);
+			Term eq = z3.MkEq(g_gx_m_gy, gz);
 			Term not_eq = z3.MkNot(eq);
 			z3.AssertCnstr(not_eq);
 
 			Term x_add_z = z3.MkAdd(new Term[] { x, z, zero });
-			Term hip1 = z3.MkLe(x_add_z, y);
-			z3.AssertCnstr(hip1);
+			Term hyp1 = z3.MkLe(x_add_z, y);
+			z3.AssertCnstr(hyp1);
 
-			Term hip2 = z3.MkLe(y, x);
-			z3.AssertCnstr(hip2);
+			Term hyp2 = z3.MkLe(y, x);
+			z3.AssertCnstr(hyp2);
 
 			Term conclusion;
 			Console.WriteLine("prove: not(g(g(x) - g(y)) = g(z)), x + z <= y <= x implies z < 0");
@@ -2517,9 +2517,9 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
 			// The second check reuses the assertions from the first, which are still in force.
 			// Only the bound in the conclusion changes, from 0 to -1.
-			zero = MakeIntConst(z3, -1);
+			Term minusOne = MakeIntConst(z3, -1);
 			Console.WriteLine("disprove: not(g(g(x) - g(y)) = g(z)), x + z <= y <= x implies z < -1");
-			conclusion = z3.MkLt(z, zero);
+			conclusion = z3.MkLt(z, minusOne);
 			Prove(z3, conclusion);
 		}
 		// Shows how we can deal with precondition where a portion of the facts are in an implication of their own.
@@ -2531,18 +2531,18 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			Sort type = IntType(z3);
 			Sort arrayt = z3.MkArraySort(type, type);
 
-			Operator LE = OF.LessThanOp;
+			Operator LT = OF.LessThanOp;
 			Operator GT = OF.GreaterThanOp;
-			Operator LEs = OF.LessEqualsOp;
-			Operator GTe = OF.GreaterEqualsOp;
+			Operator LE = OF.LessEqualsOp;
+			Operator GE = OF.GreaterEqualsOp;
 			Operator Eq = OF.EqualsOp;
 			Dictionary<Operator, FuncDecl> operatorFns = new Dictionary<Operator, FuncDecl>();
 
 			Set<Operator> rels = new HybridSet<Operator>();
-			rels.Add(LE);
+			rels.Add(LT);
 			rels.Add(GT);
-			rels.Add(LEs);
-			rels.Add(GTe);
+			rels.Add(LE);
+			rels.Add(GE);
 			rels.Add(Eq);
 			operatorsToUFS(rels, ref operatorFns);
 
@@ -2550,17 +2550,17 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			Term zero = MakeIntConst(z3, 0);
 			Term one = MakeIntConst(z3, 1);
 			Term two = MakeIntConst(z3, 2);
-			Term contant = MakeIntConst(z3, 23);
+			Term twentyThree = MakeIntConst(z3, 23);
 
 			BoundVariable k = new BoundVariable(z3, "k", type, 0);
 			Term A = MakeVariable(z3, "A", arrayt, dummy);
 
 			Term A1 = GetArrayVal(z3, A, one);
 
-			Term lessEq = z3.MkApp(operatorFns[GT], k.Variable, zero);
-			Term lesss = z3.MkApp(operatorFns[LE], k.Variable, two);
-			Term antecedent = MakeAnd(z3, lessEq, lesss);
-			Term A2s = AssgnArrayVal(z3, A, zero, contant);
+			Term kAboveZero = z3.MkApp(operatorFns[GT], k.Variable, zero);
+			Term kBelowTwo = z3.MkApp(operatorFns[LT], k.Variable, two);
+			Term antecedent = MakeAnd(z3, kAboveZero, kBelowTwo);
+			Term A2s = AssgnArrayVal(z3, A, zero, twentyThree);
 
 			Term A2 = GetArrayVal(z3, A2s, k.Variable);
 			Term consequent = z3.MkApp(operatorFns[Eq], A2, zero);
@@ -2588,7 +2588,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			BoundVariable t1 = new BoundVariable(z3, "t", type, 0);
 			Term i = MakeIntVariable(z3, "i", dummy);
 			Term n = MakeIntVariable(z3, "n", dummy);
-			Term lessThan = z3.MkApp(operatorFns[GTe], i, n);
+			Term iAtLeastN = z3.MkApp(operatorFns[GE], i, n);
 			Term T1LowBnd = z3.MkApp(operatorFns[GT], t.Variable, zero);
 			Term T2LowBnd = z3.MkApp(operatorFns[GT], t1.Variable, zero);
 			Term T1UpBnd = z3.MkApp(operatorFns[GT], n, t1.Variable);
@@ -2611,7 +2611,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			Term forall1 = MakeForall(z3, new BoundVariable[] { t }, patts, quanta1);
 			Term forall2 = MakeForall(z3, new BoundVariable[] { t1 }, patts1, quanta2);
 
-			Term fact1 = MakeAnd(z3, lessThan, forall1);
+			Term fact1 = MakeAnd(z3, iAtLeastN, forall1);
 			z3.AssertCnstr(fact1);
 			Console.WriteLine("\n\n");
 			if (CheckImplication(z3, forall2))
@@ -2629,7 +2629,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			t = new BoundVariable(z3, "t'", type, 0);
 			i = MakeIntVariable(z3, "i", dummy);
 			n = MakeIntVariable(z3, "n", dummy);
-			lessThan = z3.MkApp(operatorFns[GTe], i, n);
+			iAtLeastN = z3.MkApp(operatorFns[GE], i, n);
 			B1 = GetArrayVal(z3, B, t.Variable);
 			Term B3 = GetArrayVal(z3, B, two);
 			conseq1 = z3.MkApp(operatorFns[Eq], B1, zero);
@@ -2637,7 +2637,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			patts = new Pattern[1] { z3.MkPattern(new Term[] { B1 }) };
 			Term forall3 = MakeForall(z3, new BoundVariable[] { t }, patts, conseq1);
 
-			Term fact2 = MakeAnd(z3, lessThan, forall3);
+			Term fact2 = MakeAnd(z3, iAtLeastN, forall3);
 			z3.AssertCnstr(fact2);
 			Console.WriteLine("\n\n");
 			if (CheckImplication(z3, conseq4))
@@ -2658,26 +2658,26 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
 			Dictionary<Variable, Term> dummy = new Dictionary<Variable, Term>();
 
-			Operator LE = BELRETIX.Belrifen.ProgramDS.OperatorsFactory.GetInstance().LessThanOp;
+			Operator LT = BELRETIX.Belrifen.ProgramDS.OperatorsFactory.GetInstance().LessThanOp;
 			Operator GT = BELRETIX.Belrifen.ProgramDS.OperatorsFactory.GetInstance().GreaterThanOp;
-			Operator LEs = BELRETIX.Belrifen.ProgramDS.OperatorsFactory.GetInstance().LessEqualsOp;
-			Operator GTe = BELRETIX.Belrifen.ProgramDS.OperatorsFactory.GetInstance().GreaterEqualsOp;
+			Operator LE = BELRETIX.Belrifen.ProgramDS.OperatorsFactory.GetInstance().LessEqualsOp;
+			Operator GE = BELRETIX.Belrifen.ProgramDS.OperatorsFactory.GetInstance().GreaterEqualsOp;
 			Operator Eq = BELRETIX.Belrifen.ProgramDS.OperatorsFactory.GetInstance().EqualsOp;
 			
 			Dictionary<Operator, FuncDecl> operatorFns = new Dictionary<Operator, FuncDecl>();
 
 			Set<Operator> rels = new HybridSet<Operator>();
-			rels.Add(LE);
+			rels.Add(LT);
 			rels.Add(GT);
-			rels.Add(LEs);
-			rels.Add(GTe);
+			rels.Add(LE);
+			rels.Add(GE);
 			rels.Add(Eq);
 			operatorsToUFS(rels, ref operatorFns);
 
 			Term zero = MakeIntConst(z3, 0);
 			Term one = MakeIntConst(z3, 1);
 			Term two = MakeIntConst(z3, 2);
-			Term contant = MakeIntConst(z3, 23);
+			Term twentyThree = MakeIntConst(z3, 23);
 			Term A = MakeVariable(z3, "A", arrayt, dummy);
 			Term B = MakeVariable(z3, "B", arrayt, dummy);
 			Term n = MakeVariable(z3, "n", type, dummy);
@@ -2690,22 +2690,22 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 			BoundVariable y = new BoundVariable(z3, "y", type, 0);
 		
 			Term A0 = GetArrayVal(z3, A, zero);
-			Term Ay = GetArrayVal(z3, A, x.Variable);
+			Term Ax = GetArrayVal(z3, A, x.Variable);
 			Term By = GetArrayVal(z3, B, y.Variable);
 
-			Term xlow = z3.MkApp(operatorFns[GTe], x.Variable, zero); 
-			Term xhigh = z3.MkApp(operatorFns[LE], x.Variable, n);
-			Term ilow = z3.MkApp(operatorFns[GTe], i, zero);
-			Term ihigh = z3.MkApp(operatorFns[LE], i, n);
-			Term minlow = z3.MkApp(operatorFns[GTe], min, zero);
-			Term minhigh = z3.MkApp(operatorFns[LE], min, n);
+			Term xlow = z3.MkApp(operatorFns[GE], x.Variable, zero); 
+			Term xhigh = z3.MkApp(operatorFns[LT], x.Variable, n);
+			Term ilow = z3.MkApp(operatorFns[GE], i, zero);
+			Term ihigh = z3.MkApp(operatorFns[LT], i, n);
+			Term minlow = z3.MkApp(operatorFns[GE], min, zero);
+			Term minhigh = z3.MkApp(operatorFns[LT], min, n);
 			Term conj1 = MakeAnd(z3, new List<Term>(){ilow, ihigh, minlow, minhigh});
 			Term conj2 = MakeAnd(z3, xlow, xhigh);
 		
-			checkBasic(operatorFns, x, y, A0, Ay, By);
+			checkBasic(operatorFns, x, y, A0, Ax, By);
 		
 			Term assgnMin = AssgnArrayVal(z3, A, i, GetArrayVal(z3, A, min));
-			checkGuarded(operatorFns, x, y, Ay, By, conj1, conj2, AssgnArrayVal(z3, assgnMin, min, GetArrayVal(z3, A, i)));
+			checkGuarded(operatorFns, x, y, Ax, By, conj1, conj2, AssgnArrayVal(z3, assgnMin, min, GetArrayVal(z3, A, i)));
 		}
 
 		void checkBasic(Dictionary<Operator,FuncDecl> opFns, BoundVariable x, BoundVariable y, Term A0, Term Ax, Term By)
