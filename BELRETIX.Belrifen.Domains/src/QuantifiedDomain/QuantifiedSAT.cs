@@ -503,7 +503,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
                 foreach (BaseElement alpha in lhsList)
                 {
-                    predicate = (BaseElement)alpha;
+                    predicate = alpha;
                     LHSTemp.Meet(predicate.Clone());
                     containsAlphas.Add(predicate.Clone());
                 }
@@ -2370,7 +2370,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
         private int logBase2Int(int c)
         {
-            return Convert.ToInt32(Math.Ceiling(Math.Log((double)c, 2.0)));
+            return Convert.ToInt32(Math.Ceiling(Math.Log(c, 2.0)));
         }
 
         void getAllVariables(Formula formula, List<Variable> allVars)
