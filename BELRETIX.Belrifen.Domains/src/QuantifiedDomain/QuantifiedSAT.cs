@@ -433,8 +433,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 defaultVars += vList.Count;
             defaultVars++;//+1 for the constant in the inequalities (Axc <= b) Here b is the constant   
             defaultVars *= this.maxConjunctsInEachUnknown; //k disjuncts in one successor
-            int beginID = defaultVars * id;
-            return beginID;
+            return defaultVars * id;
         }
         #endregion
         #region Util Functions
@@ -503,9 +502,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
                 foreach (BaseElement alpha in lhsList)
                 {
-                    predicate = alpha;
-                    LHSTemp.Meet(predicate.Clone());
-                    containsAlphas.Add(predicate.Clone());
+                    LHSTemp.Meet(alpha.Clone());
+                    containsAlphas.Add(alpha.Clone());
                 }
             }
             #endregion
@@ -887,11 +885,9 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             Expression eFarkas;
             List<BaseElement> bes = new List<BaseElement>();
             bes.Add(e);
-            BaseElement be;
             foreach (BaseElement x in eis)
             {
-                be = x;
-                bes.Add(be);
+                bes.Add(x);
             }
             
             Dictionary<Variable, int> constantMap = new Dictionary<Variable, int>();
@@ -901,10 +897,9 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             List<BooleanConstraint> antecedentBCs = new List<BooleanConstraint>();
             foreach (BaseElement ei in eis)
             {
-                be = ei;
                 // Elements that expand to TRUE are dropped from the antecedent. If everything
                 // drops, an exception is thrown instead of an empty conjunction being built.
-                if (this.expandOutBaseElement(be, renameMap, constantMap, out eFarkas))
+                if (this.expandOutBaseElement(ei, renameMap, constantMap, out eFarkas))
                     antecedentBCs.Add(this.bcFromExp(eFarkas));
             }
             if (antecedentBCs.Count == 0)
@@ -918,8 +913,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 throw new Exception("e in ( e1 & e2 => e ) is true");
 
             BooleanConstraint idBC = new BooleanConstraint(BooleanConstraint.Operator.implies, antecedentBC, impliedBC);
-            BooleanConstraint implication = new BooleanConstraint(BooleanConstraint.Operator.implies, idBC, this.invariantIsTrue(e, renameMap, constantMap));
-            return implication;
+            return new BooleanConstraint(BooleanConstraint.Operator.implies, idBC, this.invariantIsTrue(e, renameMap, constantMap));
         }
 
         /// <summary>
@@ -964,17 +958,14 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             for (int j = 0; j < this.SystemUnknowns.Count; j++)
             {
                 List<int> ints = new List<int>();
-                int i;
-                foreach (int x in inEq.Keys)
+                foreach (int i in inEq.Keys)
                 {
-                    i = x;
                     if (inEq[i] == j)
                         ints.Add(i);
                 }
                 List<List<BaseElement>> o = new List<List<BaseElement>>();
-                foreach (int x in ints)
+                foreach (int i in ints)
                 {
-                    i = x;
                     BaseElement fo = getConstantBase(i);
                     Dictionary<BaseElement, Variable> lambdaMap = lambdas[i];
                     List<BaseElement> allTemplates = this.SystemUnknowns[j].getTemplatesForUnknown();
@@ -1082,15 +1073,11 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         private BooleanConstraint getWitnessForStrengthOf(BaseElement unBE, List<List<BaseElement>> others, List<Variable> allVariables)
         {
             List<BaseElement> allElements = new List<BaseElement>();
-            List<BaseElement> l;
-            BaseElement element;
             foreach(List<BaseElement> x in others)
             {
-                l = x;
-                foreach(BaseElement y in l)
+                foreach(BaseElement y in x)
                 {
-                    element = y;
-                    allElements.Add(element);
+                    allElements.Add(y);
                 }
             }
 
@@ -1122,9 +1109,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 innerClauses = new List<BooleanConstraint>();
                 foreach (BaseElement bei in be)
                 {
-                    element = bei;
                     Expression newElement;
-                    if (this.expandOutBaseElement(element, renameMap, altMap, out newElement))
+                    if (this.expandOutBaseElement(bei, renameMap, altMap, out newElement))
                         innerClauses.Add(this.bcFromExp(newElement));
                 }
                 if (innerClauses.Count == 0)
@@ -1149,20 +1135,15 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         {
             List<BaseElement> allElements = new List<BaseElement>();
             allElements.Add(unBE);
-            BaseElement element;
-            List<BaseElement> l;
             foreach (BaseElement x in unBEothers)
             {
-                element = x;
-                allElements.Add(element);
+                allElements.Add(x);
             }
             foreach (List<BaseElement> x in others)
             {
-                l = x;
-                foreach (BaseElement y in l)
+                foreach (BaseElement y in x)
                 {
-                    element = y;
-                    allElements.Add(element);
+                    allElements.Add(y);
                 }
             }
             // The witness relies on the constant term being exactly one unknown variable. A
@@ -1204,9 +1185,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 List<BooleanConstraint> innerClauses = new List<BooleanConstraint>();
                 foreach(BaseElement bei in be)
                 {
-                    element = bei;
                     Expression newElement;
-                    if (this.expandOutBaseElement(element, renameMap, altMap, out newElement))
+                    if (this.expandOutBaseElement(bei, renameMap, altMap, out newElement))
                         innerClauses.Add(this.bcFromExp(newElement));
                 }
                 {
@@ -1216,9 +1196,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 }
                 foreach(BaseElement bei in unBEothers)
                 {
-                    element = bei;
                     Expression newElement;
-                    if (this.expandOutBaseElement(element, renameMap, altMap, out newElement))
+                    if (this.expandOutBaseElement(bei, renameMap, altMap, out newElement))
                         innerClauses.Add(this.bcFromExp(newElement));
                 }
                 if(innerClauses.Count == 0)
@@ -1376,13 +1355,11 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             //if there are no unknowns we can skip the rest and start directly from generating the SAT constraints
             
             List<BaseElement> curU;
-            BaseElement ul;
             List<Pair<Variable, int>> unknownEntries;
             int startUnknown;
             BaseElement constBE;
             int[] isUnknown;
             bool negated;
-            Pair<Variable, int> pj;
             List<int> ends;
             /*Dict Format
                 <Unknown : List<Minifacts i.e. a lambda and its constituent unknown templates>> 
@@ -1399,8 +1376,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 curU = new List<BaseElement>();
                 foreach (BaseElement x in td.getTemplatesForUnknown())
                 {
-                    ul = x;
-                    curU.Add(ul);
+                    curU.Add(x);
                 }
                 unknowns.Add(curU);
                 // The index of curU equals the count of unknowns so far. Keys of
@@ -1420,9 +1396,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     if (print)
                         Console.Write("C{0}:", i);
                     constBE = getConstantBase(i);
-                    foreach (BaseElement x in lambdas[i].Keys)
+                    foreach (BaseElement ul in lambdas[i].Keys)
                     {
-                        ul = x;
                         if ((ul as Expression).SyntacticallyEquals(constBE))
                         {                       
                             unknownEntries.Add(new Pair<Variable,int>(lambdas[i][ul], -1));
@@ -1475,11 +1450,9 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 {
                     foreach (List<BaseElement> li in unknowns)
                     {
-                        curU = li;
-                        foreach (BaseElement x in curU)
+                        foreach (BaseElement x in li)
                         {
-                            ul = x;
-                            Console.WriteLine("U{2},{1}: {0}", ul, curU.IndexOf(ul), unknowns.IndexOf(curU));
+                            Console.WriteLine("U{2},{1}: {0}", x, li.IndexOf(x), unknowns.IndexOf(li));
                         }
                     }
                     foreach (int unkInd in invertedLambdasStarts.Keys)
@@ -1489,8 +1462,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                         {
                             foreach (Pair<Variable, int> x in li)
                             {
-                                pj = x;
-                                Console.Write(" {0}:{1}", pj.L, pj.R);
+                                Console.Write(" {0}:{1}", x.L, x.R);
                             }
                             Console.WriteLine();
                         }
@@ -1513,9 +1485,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 List<TypedDisjunct> tdl = this.SystemUnknowns;
                 foreach (TypedDisjunct td in tdl)
                 {
-                    foreach (BaseElement x in td.getTemplatesForUnknown())
+                    foreach (BaseElement tempElem in td.getTemplatesForUnknown())
                     {
-                        BaseElement tempElem = x;
                         List<Variable> constTemps = getVarsInConstantTerm(tempElem);
                         if (constTemps.Count == 0)
                             continue;
@@ -1528,10 +1499,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             
             BaseElement returnUnknown = null;
             List<Variable> currConstants = getVarsInConstantTerm(be);
-            BaseElement unkToCheckAgainst;
-            foreach (BaseElement x in DistinguishingConsts.Keys)
+            foreach (BaseElement unkToCheckAgainst in DistinguishingConsts.Keys)
             {
-                unkToCheckAgainst = x;
                 // If two templates share a constant that appears in be, no unique owner exists and
                 // an exception is thrown. If none match, null is returned.
                 if (currConstants.Contains(DistinguishingConsts[unkToCheckAgainst]))
@@ -1551,15 +1520,11 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         {
             isUnknown = null;
             negated = false;
-            List<BaseElement> li;
-            BaseElement currEl;
             List<Variable> constTerms;
-            foreach (List<BaseElement> l in unknowns)
+            foreach (List<BaseElement> li in unknowns)
             {
-                li = l;
-                foreach (BaseElement x in li)
+                foreach (BaseElement currEl in li)
                 {
-                    currEl = x;
                     if (getVarsInConstantTerm(currEl).Count != 0)
                         if ((currEl as Expression).SyntacticallyEquals(testBE))
                         {
@@ -1572,12 +1537,10 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             
             // v_x0 - ck <= 0 is a negated unknown await; the constant has to match up though
             Dictionary<BaseElement, Variable> consts = new Dictionary<BaseElement, Variable>();
-            foreach (List<BaseElement> l in unknowns)
+            foreach (List<BaseElement> li in unknowns)
             {
-                li = l;
-                foreach (BaseElement x in li)
+                foreach (BaseElement currEl in li)
                 {
-                    currEl = x;
                     constTerms = getVarsInConstantTerm(currEl);
                     if (constTerms.Count == 0)
                         continue;
@@ -1587,13 +1550,10 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 }
             }
             constTerms = getVarsInConstantTerm(testBE);
-            BaseElement testElem;
-            foreach(List<BaseElement> l in unknowns)
+            foreach(List<BaseElement> li in unknowns)
             {
-                li = l;
-                foreach(BaseElement x in li)
+                foreach(BaseElement testElem in li)
                 {
-                    testElem = x;
                     if (consts.ContainsKey(testElem) && constTerms.Contains(consts[testElem]))
                     {
                         isUnknown = new int[] { unknowns.IndexOf(li), li.IndexOf(testElem) };
@@ -1784,10 +1744,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 #region Opt 1 - i.e if an lat element implies eLi
                 /*i.e if one of the lists elems implies eLi then ignore eLi*/
                 bool iAdd = false;
-                BaseElement temp;
-                foreach (BaseElement x in constrPrime.GetBaseElements())
+                foreach (BaseElement temp in constrPrime.GetBaseElements())
                 {
-                    temp = x;
                     if (implies(temp, eLi))
                         iAdd = true;
                 }
@@ -1798,9 +1756,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 if (!iAdd)
                 {
                     latPrime = this.TOP;
-                    foreach (BaseElement x in constrPrime.GetBaseElements())
+                    foreach (BaseElement temp in constrPrime.GetBaseElements())
                     {
-                        temp = x;
                         if (!implies(eLi, temp))
                             latPrime.Meet(temp);
                     }
@@ -2319,8 +2276,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             file.NewLine = "\r\n";
             foreach (string x in content)
             {
-                string s = x;
-                file.WriteLine(s);
+                file.WriteLine(x);
             }
             file.Close();
         }
@@ -2378,15 +2334,12 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             foreach (Variable v in formula.RangeConstraints.Keys)
                 if (!allVars.Contains(v))
                     allVars.Add(v);
-            Clause c;
-            foreach (Clause cc in formula.SatClauses)
+            foreach (Clause c in formula.SatClauses)
             {
-                c = cc;
                 updateAllVars(c, allVars);
             }
-            foreach (Clause cc in formula.UnsatClauses)
+            foreach (Clause c in formula.UnsatClauses)
             {
-                c = cc;
                 updateAllVars(c, allVars);
             }
             foreach (BooleanConstraint b in formula.RawBooleanClauses)
@@ -2474,8 +2427,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 int infinityMask = 0;
                 for (int i = 0; i < bvsize; i++)
                     infinityMask |= ( 1 << i);
-                int retVal = -(infinityMask & (~num + 1));
-                return retVal;
+                return -(infinityMask & (~num + 1));
 
             }
         }
@@ -2905,21 +2857,18 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             BooleanConstraint result;
             BooleanConstraint flat = removeRedundantConnectors(bc);
             List<BooleanConstraint> normalizedArgs = new List<BooleanConstraint>();
-            BooleanConstraint arg;
             List<BooleanConstraint> newArgs;
             List<BooleanConstraint[]> argLists;
             AllPossibleEnumerator<BooleanConstraint> iter;
-            foreach (BooleanConstraint x in flat.GetArgs)
+            foreach (BooleanConstraint arg in flat.GetArgs)
             {
-                arg = x;
                 normalizedArgs.Add(doNormalize(arg, OPERATOR, NEG_OPER));
             }
             if (flat.GetOp == OPERATOR)
             {
                 newArgs = new List<BooleanConstraint>();
-                foreach (BooleanConstraint x in normalizedArgs)
+                foreach (BooleanConstraint arg in normalizedArgs)
                 {
-                    arg = x;
                     // Lone atoms are wrapped in the inner operator so that every argument of the
                     // outer node has the same two-level shape.
                     if (arg.IsAtomic)
@@ -2932,9 +2881,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             else
             {
                 argLists = new List<BooleanConstraint[]>();
-                foreach (BooleanConstraint x in normalizedArgs)
+                foreach (BooleanConstraint arg in normalizedArgs)
                 {
-                    arg = x;
                     if (arg.IsAtomic)
                         argLists.Add(new BooleanConstraint[] { new BooleanConstraint(arg.GetAtom) });
                     else
