@@ -1090,14 +1090,14 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             Variable aj1Var = varsInConst[0];
             Variable aj2Var = ExpressionFactory.GetInstance().GetVariable(aj1Var + "x1") as Variable;
 
-            List<Term> zeroThanXX = new List<Term>();
-            zeroThanXX.Add(new Term(-1));
-            zeroThanXX.Add(new Term(1, aj1Var));
-            zeroThanXX.Add(new Term(-1, aj2Var));
+            List<Term> constantLinkTerms = new List<Term>();
+            constantLinkTerms.Add(new Term(-1));
+            constantLinkTerms.Add(new Term(1, aj1Var));
+            constantLinkTerms.Add(new Term(-1, aj2Var));
 
             Dictionary<Variable, int> altMap = new Dictionary<Variable, int>();
             List<BooleanConstraint> notOuterClauses = new List<BooleanConstraint>();
-            notOuterClauses.Add(new BooleanConstraint(new Clause(new Expression(zeroThanXX), Clause.ClauseType.Equality)));
+            notOuterClauses.Add(new BooleanConstraint(new Clause(new Expression(constantLinkTerms), Clause.ClauseType.Equality)));
             List<BooleanConstraint> witnessClauses = new List<BooleanConstraint>();
             List<BooleanConstraint> innerClauses;
             foreach (List<BaseElement> be in others)
@@ -1160,14 +1160,14 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             // share this copy.
             Variable aj2Var = ExpressionFactory.GetInstance().GetVariable(aj1Var + "x1") as Variable;
             
-            List<Term> zeroThanXX = new List<Term>();
-            zeroThanXX.Add(new Term(1));
-            zeroThanXX.Add(new Term(1, aj1Var));
-            zeroThanXX.Add(new Term(-1, aj2Var));
+            List<Term> constantLinkTerms = new List<Term>();
+            constantLinkTerms.Add(new Term(1));
+            constantLinkTerms.Add(new Term(1, aj1Var));
+            constantLinkTerms.Add(new Term(-1, aj2Var));
  
             Dictionary<Variable, int> altMap = new Dictionary<Variable, int>();
             List<BooleanConstraint> notOuterClauses = new List<BooleanConstraint>();
-            notOuterClauses.Add(new BooleanConstraint(new Clause(new Expression(zeroThanXX), Clause.ClauseType.Equality)));
+            notOuterClauses.Add(new BooleanConstraint(new Clause(new Expression(constantLinkTerms), Clause.ClauseType.Equality)));
             if (notOuterClauses.Count == 0)
                 throw new Exception("Outer Clause does not have any elements");
             List<BooleanConstraint> witnessClauses = new List<BooleanConstraint>();
@@ -1247,19 +1247,19 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         {
             int rows;
             int cols;
-            Pair<Variable, int>[,] useLambdas;
+            Pair<Variable, int>[,] lambdaMatrix;
             Variable[] labels;
             foreach (int i in invertedLambdas.Keys)
             {
                 if (invertedLambdas[i].Count == 0)
                     continue;
                 
-                useLambdas = this.checkSanityAndTranspose(invertedLambdas[i], out rows, out cols);
+                lambdaMatrix = this.checkSanityAndTranspose(invertedLambdas[i], out rows, out cols);
                 
                 labels = new Variable[cols];
                 for (int k = 0; k < cols; k++)
-                    if (useLambdas[rows - 1, k].R == -1)
-                        labels[k] = useLambdas[rows - 1, k].L;
+                    if (lambdaMatrix[rows - 1, k].R == -1)
+                        labels[k] = lambdaMatrix[rows - 1, k].L;
                     else
                         throw new Exception("The last row does not contain constants");
 
@@ -1271,10 +1271,10 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     for (int k = 0; k < cols; k++)
                     {
                         List<BooleanConstraint> andOfColumn = new List<BooleanConstraint>();
-                        andOfColumn.Add(equalVariables(useLambdas[j, k].L, labels[k]));
+                        andOfColumn.Add(equalVariables(lambdaMatrix[j, k].L, labels[k]));
                         for (int r = 0; r < rows - 1; r++)//all the other rows must be zero
                             if (r != j)
-                                andOfColumn.Add(equalToZero(useLambdas[r, k].L));
+                                andOfColumn.Add(equalToZero(lambdaMatrix[r, k].L));
                         colwiseEqual.Add(new BooleanConstraint(BooleanConstraint.Operator.and, andOfColumn)); 
                     }
                     formula.addRawBoolClause(new BooleanConstraint(BooleanConstraint.Operator.or, colwiseEqual));
@@ -1743,17 +1743,17 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 BaseElement eLi = elems[i];
                 #region Opt 1 - i.e if an lat element implies eLi
                 /*i.e if one of the lists elems implies eLi then ignore eLi*/
-                bool iAdd = false;
+                bool alreadyImplied = false;
                 foreach (BaseElement temp in constrPrime.GetBaseElements())
                 {
                     if (implies(temp, eLi))
-                        iAdd = true;
+                        alreadyImplied = true;
                 }
                 #endregion
                 #region Opt 2 - i.e if an lat element implied by eLi
                 /*i.e, if some element in lat is implied by eLi, delete it.*/
                 CompositeDomain latPrime;
-                if (!iAdd)
+                if (!alreadyImplied)
                 {
                     latPrime = this.TOP;
                     foreach (BaseElement temp in constrPrime.GetBaseElements())
