@@ -2169,20 +2169,20 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
 		Types getEqualType(Expr a, Expr b)
 		{
-			// Zero means the type is unknown. If neither side is known, the result is integer; if
+			// Any means the type is unknown. If neither side is known, the result is integer; if
 			// both are known and they differ, the call throws.
-			Types aT = 0, bT = 0;
+			Types aT = Types.Any, bT = Types.Any;
 			if (a is Variable)
 				aT = SymbolTable.GetInstance().extractType(a);
 			if (b is Variable)
 				bT = SymbolTable.GetInstance().extractType(b);
-			if (aT == 0 && bT == 0)
+			if (aT == Types.Any && bT == Types.Any)
 			{
 				return Types.Int;
 			}
-			if (aT != 0 && bT != 0 && aT != bT)
+			if (aT != Types.Any && bT != Types.Any && aT != bT)
 				throw new Exception("Incompatible types being compared");
-			if (aT == 0)
+			if (aT == Types.Any)
 				return bT;
 			else
 				return aT;
