@@ -577,8 +577,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 IAbstractElement tTop = (TOP as CDomElem).PostPredicate(constr3).PostPredicate(constr4);
 
                 List<IAtomicFact> tfacts2 = (tTop as CDomElem).GetAtomicFacts(SaturationFlag.FullSaturation);
-                List<IAtomicFact> tfacts = (T as CDomElem).GetAtomicFacts(SaturationFlag.FullSaturation);
-                List<IAtomicFact> tfacts3 = (T as CDomElem).GetAtomicFacts(SaturationFlag.NoSaturation);
+                List<IAtomicFact> tfacts = T.GetAtomicFacts(SaturationFlag.FullSaturation);
+                List<IAtomicFact> tfacts3 = T.GetAtomicFacts(SaturationFlag.NoSaturation);
 
                 var constr5 = LePred(Arr(Var("A"), Var("y")), Arr(Var("B"), Var("y")));
                 var constr6 = EqPred(Arr(Var("A"), Var("x")), Arr(Var("A"), Var("y")));

@@ -22,7 +22,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain {
         public Set<T> Negative {
             get {
                 if (!AccValid) recomputeACC();
-                return ((Pair<Set<T>,Set<T>>)ACC).R;
+                return ACC.R;
             }
         }
 
@@ -32,7 +32,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain {
         public Set<T> Positive {
             get {
                 if (!AccValid) recomputeACC();
-                return ((Pair<Set<T>,Set<T>>)ACC).L;
+                return ACC.L;
             }
         }
 

@@ -299,7 +299,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
         public DisjunctElement Wrapper
         {
-            get { return new TypedDisjunct(this as CompositeDomain, null); }
+            get { return new TypedDisjunct(this, null); }
         }
 
         public CompositeDomain CreateUnknownUsingTemplate(List<TemplateParameters> Templates, int prgLoc, int disjLoc)

@@ -294,7 +294,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 IPredicate eq = EqualityPredicate(pVarInConstr, e);
                 List<Variable> varL = new List<Variable>();
                 varL.Add(pVarInConstr);
-                CDomElem postMeet = proj1.PostPredicate(eq) as CDomElem;
+                CDomElem postMeet = proj1.PostPredicate(eq);
                 proj2 = postMeet.EliminateVariables(postMeet, varL);
             }
             knownAtom = proj2;

@@ -29,7 +29,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             // Each GetEnumerator call replaces the stored enumerator, so CurrentComplement always
             // reads from the most recently started iteration.
             enumerator = new ElementEnumerator<T>(this);
-            return (IEnumerator)enumerator;
+            return enumerator;
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 // elements, maxSubsets is 7.
                 if (numElems >= 31)
                     throw new Exception("Too many elements");
-                maxSubsets = (int)((1 << numElems) - 1);
+                maxSubsets = (1 << numElems) - 1;
                 Reset();
             }
 
