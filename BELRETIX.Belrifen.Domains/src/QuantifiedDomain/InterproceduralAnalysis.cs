@@ -417,7 +417,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 CallStatement cstmt = s.AsCallStmt;
 
                 if ( cstmt.Output != null && (cstmt.Output as Variable).Equals(v))
-                    cstmt.Output = newV as Variable;
+                    cstmt.Output = newV;
 
                 List<Expr> args = new List<Expr>();
                 foreach (Expr e in cstmt.Arguments)
@@ -778,7 +778,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         {
             // Takes the first procedure with the called name. The name is expected to be unique.
             Procedure calledproc =  procInfo.Keys.ToList().FindAll(delegate(Procedure p) { return p.Name == call.CalledProcedureName; })[0];
-            if ((procInfo[calledproc] as ProcedureInfo).IsVoid)
+            if (procInfo[calledproc].IsVoid)
             {
                 if (call.HasReturnValue) throw new Exception("Void return value being assigned");
                 return new List<Variable>();
@@ -947,7 +947,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 // A new block is spliced in after the call's return block. It receives the moved
                 // result assignment and the global write-backs.
                 spliceABlockIn(container.Procedure, container, returnBlockStmt, out newblk);
-                CallStatement call = (stmt as Statement).AsCallStmt;
+                CallStatement call = stmt.AsCallStmt;
 
                 CallStatement newcall;
                 Variable newOutput;
@@ -969,7 +969,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 }
                 else
                 {
-                    newOutput = (stmt as Statement).AsCallStmt.Output as Variable;
+                    newOutput = stmt.AsCallStmt.Output as Variable;
 
                     // Assume invariant to contain Call; Assign; Rets in container, Assoc[Assign]-> newb
                     if (returnBlockStmt.Statements.Count == 0
@@ -1000,8 +1000,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             // callLocs is being enumerated.
             foreach (CallStatement call in callMap.Keys)
             {
-                (this.procInfo[calledProc] as ProcedureInfo).Calls.Remove(call);
-                (this.procInfo[calledProc] as ProcedureInfo).Calls.Add(callMap[call].L, callMap[call].R);
+                this.procInfo[calledProc].Calls.Remove(call);
+                this.procInfo[calledProc].Calls.Add(callMap[call].L, callMap[call].R);
             }
             return;
         }
