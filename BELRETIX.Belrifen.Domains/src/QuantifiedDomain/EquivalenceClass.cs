@@ -325,7 +325,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 this.spouses = spouses;
                 // The domain is taken from the first companion fact in list order, which assumes
                 // all companions share one domain. An empty set throws.
-                Dom = spouses.ToList()[0].DOM as CDom;
+                Dom = spouses.ToList()[0].DOM;
             }
 
 

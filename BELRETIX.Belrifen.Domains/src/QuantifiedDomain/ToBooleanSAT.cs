@@ -587,7 +587,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             }
             // Average weight per literal, so longer clauses are not favoured just for being long.
             // Negated literals never match a key, so only positive occurrences count.
-            imp = imp / ((double)clause.Count);
+            imp = imp / clause.Count;
             return imp;
         }
         internal void ReorderClauses()

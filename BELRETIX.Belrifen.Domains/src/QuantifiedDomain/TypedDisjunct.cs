@@ -84,8 +84,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 List<Variable> varSet;
                 Dictionary<Variable, int> varCoeffs;
                 int newCoeff;
-                varSet = (List<Variable>) varSetList[curCnjIndex];
-                varCoeffs = (Dictionary<Variable, int>)varCoeffsList[curCnjIndex];
+                varSet = varSetList[curCnjIndex];
+                varCoeffs = varCoeffsList[curCnjIndex];
                 //If varSet contains ALL_VAR = special variable introduced in the specification,
                 //then:
                 //              1. add all variables in  getDefVarSet(procName())
