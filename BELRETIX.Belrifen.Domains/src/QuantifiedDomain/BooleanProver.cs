@@ -294,7 +294,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 negOp = OperatorsFactory.GetInstance().NegOp;
             var orExprs = new List<Expr>();
             foreach (var v in sol.Keys)
-                orExprs.Add(sol[v] ? (Expr) v : efac.GetCompoundExpr(negOp, v));
+                orExprs.Add(sol[v] ? v : efac.GetCompoundExpr(negOp, v));
             // Builds !(l1 && l2 && ...), where each li is v or !v as in the solution, so only that
             // exact assignment is ruled out. Example: {a=true, b=false} gives !(a && !b). An empty
             // solution gives !(And()), which is false, so the next check is unsatisfiable.

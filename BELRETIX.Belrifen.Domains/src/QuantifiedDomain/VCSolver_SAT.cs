@@ -266,7 +266,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 destructBVar(v, out node, out pred);
                 if (nodes != null && !nodes.Contains(node))
                     continue;
-                args.Add(sat[v] ? (Expr)v : exprFact.GetCompoundExpr(opFact.NegOp, v));
+                args.Add(sat[v] ? v : exprFact.GetCompoundExpr(opFact.NegOp, v));
             }
             return exprFact.GetCompoundExpr(opFact.NegOp, exprFact.GetCompoundExpr(opFact.AndOp, args));
         }
