@@ -352,8 +352,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             List<GDCandUFSAtomicElement> namesWithVers = new List<GDCandUFSAtomicElement>();
             foreach (Expr expr in exprs)
                 namesWithVers.Add(new GDCandUFSAtomicElement(ExprGetter.makeVersioned(expr, version)));
-            IAbstractElement ret = new GDCandUFSElement(namesWithVers);
-            return ret;
+            return new GDCandUFSElement(namesWithVers);
         }
 
         public static IAbstractElement makeUnversioned(IAbstractElement pred)
@@ -362,8 +361,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             List<GDCandUFSAtomicElement> namesWithVers = new List<GDCandUFSAtomicElement>();
             foreach (Expr expr in exprs)
                 namesWithVers.Add(new GDCandUFSAtomicElement(ExprGetter.makeUnversioned(expr)));
-            IAbstractElement ret = new GDCandUFSElement(namesWithVers);
-            return ret;
+            return new GDCandUFSElement(namesWithVers);
         }
     }
 }

@@ -260,8 +260,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 var boolV = new List<Term>(variableMap.RevKeys);
                 Dictionary<Term, Boolean> decided;
                 CheckPartialSAT(z3, terms, boolV, out decided);
-                var dec = makeReadable(decided, variableMap);
-                return dec;
+                return makeReadable(decided, variableMap);
             }
         }
 

@@ -148,8 +148,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             private bool isValidSubstitution(IAbstractElement substElem)
             {
                 // A substitution is valid only if it is not implied by top.
-                var substElemIsValid = !GDC.GetTop().Implies(GDC.GetTop(), substElem as CDomElem);
-                return substElemIsValid;
+                return !GDC.GetTop().Implies(GDC.GetTop(), substElem as CDomElem);
             }
 
             //

@@ -322,8 +322,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             List<Term> clnTerms = new List<Term>();
             foreach (Term t in this.terms)
                 clnTerms.Add(t.Clone());
-            Expression e = new Expression(clnTerms);
-            return e;
+            return new Expression(clnTerms);
         }
 
         /// <summary>
