@@ -207,9 +207,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
             GDCandUFSElement newGDCandUFSElem = new GDCandUFSElement(newAtoms);
 
-            CDomElem newFactoid = newGDCandUFSElem.EliminateVariables(newGDCandUFSElem, new List<Variable> { newVar });
-
-            return newFactoid;
+            return newGDCandUFSElem.EliminateVariables(newGDCandUFSElem, new List<Variable> { newVar });
         }
 
         private CDomElem filterArrayUpdates(CDomElem factsCD)

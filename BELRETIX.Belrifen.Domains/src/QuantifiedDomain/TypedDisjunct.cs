@@ -280,8 +280,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     ksat.Meet(tmp);
 
                 }
-                TypedDisjunct newElem = new TypedDisjunct(ksat, satInst);
-                return newElem;
+                return new TypedDisjunct(ksat, satInst);
             }
             else
             {
@@ -297,8 +296,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 // The new unknown keeps its type, creed and conjunct count, but gets a shifted id;
                 // its templates are the renamed clones.
                 int newID = (getIDForUnknown() < 0 ? -1 : 1) * OFFSET + getIDForUnknown();
-                TypedDisjunct newElem = new TypedDisjunct(newID, getType, getCreed, numConjunctsInDisjunct, temp, satInst);
-                return newElem;                
+                return new TypedDisjunct(newID, getType, getCreed, numConjunctsInDisjunct, temp, satInst);
             }
         }
 

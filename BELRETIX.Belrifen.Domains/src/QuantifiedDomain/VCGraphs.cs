@@ -562,8 +562,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
         public bool getVCSat(int i)
         {
-            var toRet = VCSatisfied[i];
-            return toRet;
+            return VCSatisfied[i];
         }
 
         /// <summary>
