@@ -98,9 +98,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
           /// </summary>
           protected void getAllConstraintsWithTypes(Formula formula, Dictionary<Clause.ClauseType, List<Clause>> satConstr, Dictionary<Clause.ClauseType, List<Clause>> unsatConstr)
           {
-               foreach(Clause cl in formula.SatClauses)
+               foreach(Clause clause in formula.SatClauses)
                {
-                    Clause clause = (Clause) cl;
                     // Each clause must carry exactly one expression, because later steps read only
                     // Elements[0].
                     if (clause.Elements.Count != 1) throw new Exception("Was not expecting more than one expression in clause");
@@ -108,9 +107,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     satConstr[type].Add(clause);
                     if (this.printConstraints) Console.WriteLine(" {0} of type {1} ", clause, type);
                }
-               foreach (Clause cl in formula.UnsatClauses)
+               foreach (Clause clause in formula.UnsatClauses)
                {
-                    Clause clause = (Clause)cl;
                     if (clause.Elements.Count != 1) throw new Exception("Was not expecting more than one expression in clause");
                     Clause.ClauseType type = clause.LookupType(clause.Elements[0]);
                     unsatConstr[type].Add(clause);

@@ -144,16 +144,13 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 result.Add(range.Low + " <= " + v.ToString() + " <= " + range.High);
             }
 
-            Clause clause;
-            foreach (Clause s in satClauses)
+            foreach (Clause clause in satClauses)
             {
-                clause = (Clause)s;
                 result.Add(clause.ToString());
             }
 
-            foreach (Clause u in unsatClauses)
+            foreach (Clause clause in unsatClauses)
             {
-                clause = (Clause)u;
                 result.Add("! " + clause.ToString());
             }
 
