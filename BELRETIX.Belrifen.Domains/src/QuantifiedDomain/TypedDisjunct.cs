@@ -273,8 +273,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 CompositeDomain ksat = satInst.TOP;
                 foreach (BaseElement e in disjunct.GetBaseElements())
                 {
-                    BaseElement b = e as BaseElement;
-                    BaseElement tmp = b.Clone();
+                    BaseElement tmp = e.Clone();
                     foreach (Variable s in map.Keys)
                         tmp.applySubstitution(s, map[s].AsExpr);
                     ksat.Meet(tmp);
@@ -287,8 +286,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 List<BaseElement> temp = new List<BaseElement>();
                 foreach (BaseElement e in templates)
                 {
-                    BaseElement b = e as BaseElement;
-                    BaseElement tmp = b.Clone();
+                    BaseElement tmp = e.Clone();
                     foreach (Variable s in map.Keys)
                         tmp.applySubstitution(s, map[s].AsExpr);
                     temp.Add(tmp);

@@ -371,9 +371,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
             // Every unknown gets exactly one empty set, on exactly one side, so later lookups can
             // pick the side with ContainsKey.
-            foreach (var p in pol.Keys)
+            foreach (var n in pol.Keys)
             {
-                var n = p;
                 if (pol[n] == Polarity.Negative)
                     NegPreds.Add(n, new HybridSet<IAbstractElement>());
                 else
@@ -385,9 +384,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             var allBinders = new List<TopologyNode>(binders.Keys);
             var postBinders = new List<TopologyNode>();
 
-            foreach (var p in pol.Keys)
+            foreach (var n in pol.Keys)
             {
-                var n = p;
                 // Unknowns without a forall binder collect the unquantified predicates. Duplicates
                 // are not possible because pol is keyed by node.
                 if (!allBinders.Contains(n)) postBinders.Add(n);
@@ -416,9 +414,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 // that have no binder, each into the side that matches its polarity.
                 if (outsideForall)
                 {
-                    foreach (var b in postBinders) //add to everything
+                    foreach (var n in postBinders) //add to everything
                     {
-                        var n = b as TopologyNode;
                         var regexp = getRegexpFor(n, restrictions);
                         if (predSatisfiesRegexp(p, regexp))
                             if (PosPreds.ContainsKey(n)) PosPreds[n].Add(p);
