@@ -50,10 +50,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain {
             split(getPredicates(neg), out nodeSets, out predSets);
             InstantiateUnknowns iu1 = new InstantiateUnknowns(lhs), iu2 = new InstantiateUnknowns(rhs);
             SetSubsets<IAbstractElement> lattice = new SetSubsets<IAbstractElement>(predSets, CardinalityBound);
-            // Each lp holds one predicate subset per node, in the same order as nodeSets.
-            foreach (List<Set<IAbstractElement>> lp in lattice) {
-                var opt = lp;
-
+            // Each opt holds one predicate subset per node, in the same order as nodeSets.
+            foreach (List<Set<IAbstractElement>> opt in lattice) {
                 var check = combine(nodeSets, opt, True);
                 var lhs1 = iu1.InstantiateUsing(check);
                 var rhs1 = iu2.InstantiateUsing(check);
@@ -90,8 +88,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain {
             List<Set<IAbstractElement>> lol = new List<Set<IAbstractElement>>();
             foreach (string[] list in lists) {
                 Set<IAbstractElement> toAdd = new HybridSet<IAbstractElement>();
-                foreach (string obj in list) {
-                    string str = obj;
+                foreach (string str in list) {
                     toAdd.Add(AbstractElementUtils.sanitizeArrays(new GDCandUFSAtomicElement(parser.Parse(str)).ToAbstractElement(false)));
                 }
 

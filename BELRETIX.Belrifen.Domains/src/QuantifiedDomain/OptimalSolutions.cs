@@ -351,20 +351,18 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                         var E = new HybridSet<Variable>();
                         foreach (var x in posMapClone[n])
                         {
-                            IAbstractElement tmp = x;
-                            E.AddAll(AbstractElementUtils.extractSingleAtomFromAE(tmp).GetVariables());
+                            E.AddAll(AbstractElementUtils.extractSingleAtomFromAE(x).GetVariables());
                         }
                         
-                        foreach (var R in boundVarExprs)
+                        foreach (var boundVarExpr in boundVarExprs)
                         {
-                            IAbstractElement tmp = (R);
                             Set<Variable> T = new HybridSet<Variable>();
-                            T.AddAll(AbstractElementUtils.extractSingleAtomFromAE(tmp).GetVariables());
+                            T.AddAll(AbstractElementUtils.extractSingleAtomFromAE(boundVarExpr).GetVariables());
 
                             // A predicate is added only if it brings a variable that the node's
                             // current predicates lack.
                             if ((T - E).Count > 0)
-                                posMapClone[n].Add(tmp);
+                                posMapClone[n].Add(boundVarExpr);
                         }
                     }
                 }
