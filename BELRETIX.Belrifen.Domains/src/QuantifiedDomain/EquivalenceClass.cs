@@ -883,12 +883,10 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     colorBuckets[node.Second].Add(n);
                 }
 
-                SymBreak.Color c;
                 Bijection<SymBreak.SymNode, SymBreak.SymNode> symmap;
                 List<SymBreak.SymNode> lst;
-                foreach (SymBreak.Color col in colorBuckets.Keys)
+                foreach (SymBreak.Color c in colorBuckets.Keys)
                 {
-                    c = col;
                     if (colorBuckets[c].Count < 2)
                         continue;
                     // Only the first two nodes of each color bucket are kept, so every cycle built
@@ -901,9 +899,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 // All per-color swaps go into one bijection, so the result is at most one
                 // candidate permutation, which is validated as a whole. If no color has two or
                 // more nodes, the map is empty, yet it is still checked and can be returned.
-                foreach (SymBreak.Color col in colorBuckets.Keys)
+                foreach (SymBreak.Color c in colorBuckets.Keys)
                 {
-                    c = col;
                     lst = colorBuckets[c].ToList();
                     for (int i = 0; i < lst.Count - 1; i++)
                         symmap.Add(lst[i], lst[i + 1]);

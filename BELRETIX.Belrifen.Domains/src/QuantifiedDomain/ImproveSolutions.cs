@@ -294,17 +294,15 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             var retList = new List<int>();
             foreach (var edge in Program.Topology.Edges)
             {
-                var edg = edge;
-                if (edg.Dst.Equals(graphNode) || edg.Src.Equals(graphNode)) 
-                    retList.Add(edg.Weight);
+                if (edge.Dst.Equals(graphNode) || edge.Src.Equals(graphNode)) 
+                    retList.Add(edge.Weight);
             }
 
             /* Take all programs edges. Accounts for function calls. */
             var edgList = Program.Topology.getEdgesThatTraverse(graphNode);
             foreach (var edge in edgList)
             {
-                var edg = edge;
-                retList.Add(edg.Weight);
+                retList.Add(edge.Weight);
             }
             return retList;
         }

@@ -276,18 +276,16 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
                 foreach (Expr arrayName in currAccesses.Keys)
                 {
-                    Expr key = arrayName;
-                    if (!accesses.ContainsKey(key))
-                        accesses[key] = new List<Expr>();
+                    if (!accesses.ContainsKey(arrayName))
+                        accesses[arrayName] = new List<Expr>();
                     
-                    accesses[key].AddRange(currAccesses[arrayName]);
+                    accesses[arrayName].AddRange(currAccesses[arrayName]);
                 }
             }
 
             foreach (Expr arrayName in accesses.Keys)
             {
-                Expr key = arrayName;
-                result[key] = UniqueFilter<Expr>.Filter(accesses[key]);
+                result[arrayName] = UniqueFilter<Expr>.Filter(accesses[arrayName]);
             }
 
             return result;
