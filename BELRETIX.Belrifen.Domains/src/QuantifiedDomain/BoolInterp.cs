@@ -353,22 +353,19 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             if (!Solver.DebugMode)
                 return;
             Console.WriteLine("DEBUGGING: Sending a NOT because we can't find a solution");
-            TopologyNode bddNode;
             foreach (TopologyNode node in PRESENT.Keys)
             {
-                bddNode = node;
-                if (bddNode.CnjID < 0)
+                if (node.CnjID < 0)
                     continue;
-                foreach (IAbstractElement ae in PRESENT[bddNode])
-                    Console.WriteLine("Node Present: {0}->{1}", bddNode, ae);
+                foreach (IAbstractElement ae in PRESENT[node])
+                    Console.WriteLine("Node Present: {0}->{1}", node, ae);
             }
             foreach (TopologyNode node in ABSENT.Keys)
             {
-                bddNode = node;
-                if (bddNode.CnjID < 0)
+                if (node.CnjID < 0)
                     continue;
-                foreach (IAbstractElement ae in ABSENT[bddNode])
-                    Console.WriteLine("Node Absent: {0}->{1}", bddNode, ae);
+                foreach (IAbstractElement ae in ABSENT[node])
+                    Console.WriteLine("Node Absent: {0}->{1}", node, ae);
             }
             for (int i = 0; i < pos.Count; i++)
                 Console.WriteLine("Pos Node {0}->{1}", pos[i], tuple[i]);

@@ -688,16 +688,15 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 Console.Write(DebugMode ? "\n" : "\r");
                 // Snapshot taken under the lock, so workers adding constraints do not change the
                 // set being checked.
-                Set<Expr> cln = new HybridSet<Expr>(_VCs);
+                Set<Expr> snapshot = new HybridSet<Expr>(_VCs);
                 allBVars = VARS.Keys.ToList<Variable>();
-                Set<Expr> subset = cln;
                 try
                 {
-                    sat = BooleanProver.GetInstance().CheckPartial(subset);
+                    sat = BooleanProver.GetInstance().CheckPartial(snapshot);
                 }
                 catch(UnsatisfiableException e)
                 {
-                    debugUnsatToFile(subset);
+                    debugUnsatToFile(snapshot);
                     throw e;
                 }
                 _PRESENT = new Map<TopologyNode, Set<IAbstractElement>>();
@@ -710,11 +709,11 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 
                 // Above 32767 constraints, it also asks for up to 10 full solutions and reports
                 // when fewer exist.
-                if (cln.Count > 32767)
+                if (snapshot.Count > 32767)
                 {
                     List<Dictionary<Variable, bool>> sol;
                     int thresh = 10;
-                    int cnt = BooleanProver.GetInstance().GetAtmostKSols(cln, thresh, out sol);
+                    int cnt = BooleanProver.GetInstance().GetAtmostKSols(snapshot, thresh, out sol);
                     if (cnt < thresh) Console.WriteLine("# Sols less than threshold.");
                 }
             }
