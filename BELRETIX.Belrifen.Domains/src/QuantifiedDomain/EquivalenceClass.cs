@@ -103,7 +103,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 {
                     // Constraints whose left and right ids are both -42 are skipped when
                     // collecting guards.
-                    if (pc.LhsID == -42 && pc.RhsID == -42)
+                    if (pc.LhsID == FrontEndParams.ConstructedCnstr && pc.RhsID == FrontEndParams.ConstructedCnstr)
                         continue;
                     // The left side is assumed to be an LIAHeapDom. The cast result is used
                     // without a null check, so any other domain fails on the next line.

@@ -339,11 +339,11 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             {
                 if(strictlyAway)
                 {
-                    pc = new ProgramConstraint(strongTemplates[i], strongInsts[i], -42, -42);
+                    pc = new ProgramConstraint(strongTemplates[i], strongInsts[i], FrontEndParams.ConstructedCnstr, FrontEndParams.ConstructedCnstr);
                     endSt = getExpr(opFact.AndOp, getBIForSinglePC(pc));
                     inits.Add(endSt);
                 }
-                pc = new ProgramConstraint(strongInsts[i], strongTemplates[i], -42, -42);
+                pc = new ProgramConstraint(strongInsts[i], strongTemplates[i], FrontEndParams.ConstructedCnstr, FrontEndParams.ConstructedCnstr);
                 endIm = exprFact.GetCompoundExpr(opFact.NegOp, getExpr(opFact.AndOp, getBIForSinglePC(pc)));
                 inits.Add(endIm);
             }
@@ -367,11 +367,11 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             {
                 if(strictlyAway)
                 {
-                    pc = new ProgramConstraint(weakInsts[i], weakTemplates[i], -42, -42);
+                    pc = new ProgramConstraint(weakInsts[i], weakTemplates[i], FrontEndParams.ConstructedCnstr, FrontEndParams.ConstructedCnstr);
                     endSt = getExpr(opFact.AndOp, getBIForSinglePC(pc));
                     inits.Add(endSt);
                 }
-                pc = new ProgramConstraint(weakTemplates[i], weakInsts[i], -42, -42);
+                pc = new ProgramConstraint(weakTemplates[i], weakInsts[i], FrontEndParams.ConstructedCnstr, FrontEndParams.ConstructedCnstr);
                 endIm = exprFact.GetCompoundExpr(opFact.NegOp, getExpr(opFact.AndOp, getBIForSinglePC(pc)));
                 inits.Add(endIm);
             }
