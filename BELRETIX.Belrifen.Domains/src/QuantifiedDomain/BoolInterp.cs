@@ -273,11 +273,11 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         {
             if (translations != null)
             {
-                Expr traslatedVC;
+                Expr translatedVC;
                 foreach (Map<Expr, Expr> translation in translations)
                 {
-                    traslatedVC = ExprGetter.SubstituteExpr(vc, translation);
-                    sendVC(traslatedVC, pc);
+                    translatedVC = ExprGetter.SubstituteExpr(vc, translation);
+                    sendVC(translatedVC, pc);
                 }
             }
             // The clause is sent for this constraint and, with each substitution, for each similar
@@ -400,7 +400,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
             // The block clause is the conjunction of the chosen non-TRUE predicates, with primed
             // nodes mapped back to originals; it is null when every choice is TRUE.
-            blockClause = GenBC(orig(allPreds, rename));
+            blockClause = GenBC(getUnprimed(allPreds, rename));
 
             // With no negative unknowns the implication is fully instantiated, so a theorem prover
             // check decides it: failure forbids this choice and success records it as a valid lhs.
@@ -441,7 +441,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
                     foreach (Map<TopologyNode, Set<IAbstractElement>> solution in allNegSol)
                     {
-                        if ((conseq = GenBC(orig(solution, rename))) != null)
+                        if ((conseq = GenBC(getUnprimed(solution, rename))) != null)
                             conSeq.Add(conseq);
                     }
                     
@@ -489,14 +489,14 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
             return e.Clone(bij) as LIAHeapDom;
         }
-        private Map<TopologyNode, Set<IAbstractElement>> orig(Map<TopologyNode, Set<IAbstractElement>> preds, Bijection<UnknownConjunct, UnknownConjunct> bij)
+        private Map<TopologyNode, Set<IAbstractElement>> getUnprimed(Map<TopologyNode, Set<IAbstractElement>> preds, Bijection<UnknownConjunct, UnknownConjunct> bij)
         {
             // With an empty bijection nothing was renamed and the input map is returned as is, not
             // copied.
             if (bij.Count == 0) return preds;
 
             bool found;
-            Map<TopologyNode, Set<IAbstractElement>> orignals = new Map<TopologyNode, Set<IAbstractElement>>();
+            Map<TopologyNode, Set<IAbstractElement>> originals = new Map<TopologyNode, Set<IAbstractElement>>();
             foreach (TopologyNode node in preds.Keys)
             {
                 found = false;
@@ -505,14 +505,14 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     if (node.Equals(cnj))
                     {
                         found = true;
-                        orignals.Add(new TopologyNode(bij.LookupRev(cnj)), preds[node]);
+                        originals.Add(new TopologyNode(bij.LookupRev(cnj)), preds[node]);
                         break;
                     }
                 }
                 if (!found)
-                    orignals.Add(node, preds[node]);
+                    originals.Add(node, preds[node]);
             }
-            return orignals;
+            return originals;
         }
         private AllPossibleEnumerator<IAbstractElement> getPosTuples(List<TopologyNode> posNodes,
             Map<TopologyNode, Set<IAbstractElement>> posMap)
@@ -663,7 +663,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             Expr vc;
             Set<Map<TopologyNode, Set<IAbstractElement>>> allNegSol;
             OptimalNegativeSolver negSolver;
-            Map<TopologyNode, Set<IAbstractElement>> theeOne;
+            Map<TopologyNode, Set<IAbstractElement>> guardChoice;
             LIAHeapDom Lhs, iRhs;
 
             LIAHeapDom iLhs = new LIAHeapDom(guardEq.DOM, true);
@@ -676,14 +676,14 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             TopologyNode pos = guardEq.GuardNode;
             foreach (IAbstractElement ae in guardEq.GuardPreds)
             {
-                theeOne = new Map<TopologyNode, Set<IAbstractElement>>()
+                guardChoice = new Map<TopologyNode, Set<IAbstractElement>>()
                 {
                     {
                         pos, new HybridSet<IAbstractElement>() {ae}
                     }
                 };
 
-                iRhs = new InstantiateUnknowns(Lhs).InstantiateUsing(theeOne);
+                iRhs = new InstantiateUnknowns(Lhs).InstantiateUsing(guardChoice);
 
                 negSolver = new OptimalNegativeSolver(PREDS, ABSENT, PRESENT, Solver.DebugMode);
                 allNegSol = negSolver.GetOptimalNegativeSolutions(guardEq.OtherNodes, iLhs, iRhs);
