@@ -48,13 +48,13 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain {
                 return optNeg;
             List<TopologyNode> nodeSets; List<List<IAbstractElement>> predSets;
             split(getPredicates(neg), out nodeSets, out predSets);
-            InstantiateUnknowns iu1 = new InstantiateUnknowns(lhs), iu2 = new InstantiateUnknowns(rhs);
+            InstantiateUnknowns lhsInstantiator = new InstantiateUnknowns(lhs), rhsInstantiator = new InstantiateUnknowns(rhs);
             SetSubsets<IAbstractElement> lattice = new SetSubsets<IAbstractElement>(predSets, CardinalityBound);
             // Each opt holds one predicate subset per node, in the same order as nodeSets.
             foreach (List<Set<IAbstractElement>> opt in lattice) {
                 var check = combine(nodeSets, opt, True);
-                var lhs1 = iu1.InstantiateUsing(check);
-                var rhs1 = iu2.InstantiateUsing(check);
+                var lhs1 = lhsInstantiator.InstantiateUsing(check);
+                var rhs1 = rhsInstantiator.InstantiateUsing(check);
                 try
                 {
                     bool res = timedCheckImplication(lhs1, rhs1);
@@ -85,21 +85,21 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain {
             {
                 new []{"(_n > 0)"}
             };
-            List<Set<IAbstractElement>> lol = new List<Set<IAbstractElement>>();
+            List<Set<IAbstractElement>> expected = new List<Set<IAbstractElement>>();
             foreach (string[] list in lists) {
                 Set<IAbstractElement> toAdd = new HybridSet<IAbstractElement>();
                 foreach (string str in list) {
                     toAdd.Add(AbstractElementUtils.sanitizeArrays(new GDCandUFSAtomicElement(parser.Parse(str)).ToAbstractElement(false)));
                 }
 
-                lol.Add(toAdd);
+                expected.Add(toAdd);
             }
 
-            if (opt.Count != lol.Count)
+            if (opt.Count != expected.Count)
                 return false;
 
-            for (int i = 0; i < lol.Count; i++) {
-                if (!lol[i].Equals(opt[i]))
+            for (int i = 0; i < expected.Count; i++) {
+                if (!expected[i].Equals(opt[i]))
                     return false;
             }
 
