@@ -90,14 +90,14 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         {
             Dictionary<QuantifiedAtom, Set<GuardedFact>> guardMap = new Dictionary<QuantifiedAtom, Set<GuardedFact>>();
             List<TopologyNode> guards = new List<TopologyNode>(program.UnknownCreed.Keys).FindAll(delegate(TopologyNode n) { return program.UnknownCreed[n] == UnknownCreed.Guard; });
-            Set<GuardedFact> spouses, others;
+            Set<GuardedFact> companions, others;
             QuantifiedAtom guardAtom, atom;
             LIAHeapDom lhs;
             List<TopologyNode> lhsNodes;
 
             foreach (TopologyNode guard in guards)
             {
-                spouses = null;
+                companions = null;
                 guardAtom = null;
                 foreach (ProgramConstraint pc in program.Constraints)
                 {
@@ -126,16 +126,16 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     // Companion facts are intersected across all constraints that mention the
                     // guard. Only facts present alongside the guard every time survive, so the set
                     // can shrink to empty.
-                    if (spouses == null)
-                        spouses = others;
+                    if (companions == null)
+                        companions = others;
                     else
-                        spouses &= others;
+                        companions &= others;
                 }
                 // If no constraint mentions this guard, or its atom was never found, the guard is
                 // left out of the map.
                 if (guardAtom == null)
                     continue;
-                guardMap.Add(guardAtom, spouses);
+                guardMap.Add(guardAtom, companions);
             }
             return guardMap;
         }
@@ -293,19 +293,19 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         {
             private QuantifiedAtom guard;
             private Set<IAbstractElement> guardPreds;
-            private Set<GuardedFact> spouses;
+            private Set<GuardedFact> companions;
             private CDom Dom;
 
             public CDom DOM { get { return Dom; } }
             public QuantifiedAtom Guard { get { return guard; } }
             public TopologyNode GuardNode { get { return getNodeFromAtom(guard); } }
             public Set<IAbstractElement> GuardPreds { get { return guardPreds; } }
-            public Set<GuardedFact> OtherGFs { get { return spouses; } }
+            public Set<GuardedFact> OtherGFs { get { return companions; } }
             public Set<TopologyNode> OtherNodes
             {
                 get
                 {
-                    return new HybridSet<TopologyNode>(spouses.ToList().ConvertAll<TopologyNode>(getNodeFromGF));
+                    return new HybridSet<TopologyNode>(companions.ToList().ConvertAll<TopologyNode>(getNodeFromGF));
                 }
             }
 
@@ -314,18 +314,18 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 type = EqClassType.GUARD_MINIMAL;
                 guard = null;
                 guardPreds = null;
-                spouses = null;
+                companions = null;
                 Dom = null;
             }
 
-            internal void Add(QuantifiedAtom g, Set<IAbstractElement> gPreds, Set<GuardedFact> spouses)
+            internal void Add(QuantifiedAtom g, Set<IAbstractElement> gPreds, Set<GuardedFact> companions)
             {
                 guard = g;
                 guardPreds = gPreds;
-                this.spouses = spouses;
+                this.companions = companions;
                 // The domain is taken from the first companion fact in list order, which assumes
                 // all companions share one domain. An empty set throws.
-                Dom = spouses.ToList()[0].DOM;
+                Dom = companions.ToList()[0].DOM;
             }
 
 
