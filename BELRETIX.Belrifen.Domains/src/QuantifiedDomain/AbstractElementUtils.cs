@@ -35,10 +35,10 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         /// </summary>
         public static void printNodePredicates(bool strict, bool printKnown, BELRETIX.Belrifen.ProgramDS.Map<TopologyNode, BELRETIX.Belrifen.ProgramDS.Set<IAbstractElement>> predicatesMap, BELRETIX.Belrifen.ProgramDS.Map<TopologyNode, BELRETIX.Belrifen.ProgramDS.Set<IAbstractElement>> expectedMap)
         {
-            bool lexist = false;
+            bool anyMismatch = false;
             string breakLine = new string('-', 79) + "\n";
             string s = breakLine;
-            bool f;
+            bool missing;
             Set<IAbstractElement> e;
             Set<IAbstractElement> left, extra;
 
@@ -49,12 +49,12 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 s = s + "Node " + n + ":" + "\n";
                 // A node absent from the expected map is compared with itself, so it shows no "x"
                 // or "-" lines.
-                f = expectedMap != null && !expectedMap.ContainsKey(n);
-                e = ((f) || (expectedMap == null)) ? predicatesMap[n] : expectedMap[n];
+                missing = expectedMap != null && !expectedMap.ContainsKey(n);
+                e = ((missing) || (expectedMap == null)) ? predicatesMap[n] : expectedMap[n];
                 left = predicatesMap[n] & e;
                 extra = e - left;
                 Set<IAbstractElement> wrong = predicatesMap[n] - left;
-                if (f)
+                if (missing)
                     s += "(missing from expected)\n";
                 foreach (IAbstractElement p in left)
                 {
@@ -69,10 +69,10 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     s = s + "-\t" + p + "\n";
                 }
                 s = s + breakLine;
-                lexist |= (strict && ((extra.Count != 0) || (wrong.Count != 0)));
+                anyMismatch |= (strict && ((extra.Count != 0) || (wrong.Count != 0)));
             }
             Console.WriteLine(s);
-            if (lexist || ((expectedMap != null) && (predicatesMap.Count != expectedMap.Count)))
+            if (anyMismatch || ((expectedMap != null) && (predicatesMap.Count != expectedMap.Count)))
                 throw new InvalidSolutionException();
         }
 
@@ -95,8 +95,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             List<GDCandUFSAtomicElement> reducedList = new List<GDCandUFSAtomicElement>();
             foreach (IAtomicFact i in facts)
             {
-                bool compInc = false;
-                List<GDCandUFSAtomicElement> tempGreader = new List<GDCandUFSAtomicElement>();
+                bool impliedByKept = false;
+                List<GDCandUFSAtomicElement> nextReducedList = new List<GDCandUFSAtomicElement>();
                 foreach (GDCandUFSAtomicElement f in reducedList)
                 {
                     LatticeCompareOrder ret = compareFacts(i, f);
@@ -111,21 +111,21 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                         // The new fact is implied by f, so f stays and the new fact is not added.
                         case AbstractElementUtils.LatticeCompareOrder.Weaker:
                             {
-                                compInc = true;
-                                tempGreader.Add(f);
+                                impliedByKept = true;
+                                nextReducedList.Add(f);
                                 break;
                             }
                         case AbstractElementUtils.LatticeCompareOrder.Incomparable:
                             {
-                                tempGreader.Add(f);
+                                nextReducedList.Add(f);
                                 break;
                             }
                     }
                 }
 
-                if (!compInc)
-                    tempGreader.Add(i as GDCandUFSAtomicElement);
-                reducedList = tempGreader;
+                if (!impliedByKept)
+                    nextReducedList.Add(i as GDCandUFSAtomicElement);
+                reducedList = nextReducedList;
             }
             return new GDCandUFSElement(reducedList);
         }
@@ -180,11 +180,11 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         /// <summary>
         /// extract an atom from an abstract element which contains just one atom.
         /// </summary>
-        /// <param name="AElist"></param>
+        /// <param name="element"></param>
         /// <returns></returns>
-        public static GDCandUFSAtomicElement extractSingleAtomFromAE(IAbstractElement AElist)
+        public static GDCandUFSAtomicElement extractSingleAtomFromAE(IAbstractElement element)
         {
-            List<GDCandUFSAtomicElement> gdcAtomList = AbstractElementUtils.extractGDCAtoms(AElist);
+            List<GDCandUFSAtomicElement> gdcAtomList = AbstractElementUtils.extractGDCAtoms(element);
             if (gdcAtomList.Count != 1)
                 throw new Exception("More than one fact present. We will loose it.");
             return gdcAtomList[0];
@@ -358,10 +358,10 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         public static IAbstractElement makeUnversioned(IAbstractElement pred)
         {
             List<Expr> exprs = extractGDCAtoms(pred).ConvertAll<Expr>(atom => atom.ToExpr());
-            List<GDCandUFSAtomicElement> namesWithVers = new List<GDCandUFSAtomicElement>();
+            List<GDCandUFSAtomicElement> namesWithoutVers = new List<GDCandUFSAtomicElement>();
             foreach (Expr expr in exprs)
-                namesWithVers.Add(new GDCandUFSAtomicElement(ExprGetter.makeUnversioned(expr)));
-            return new GDCandUFSElement(namesWithVers);
+                namesWithoutVers.Add(new GDCandUFSAtomicElement(ExprGetter.makeUnversioned(expr)));
+            return new GDCandUFSElement(namesWithoutVers);
         }
     }
 }
