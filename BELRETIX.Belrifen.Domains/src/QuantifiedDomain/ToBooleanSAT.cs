@@ -63,13 +63,13 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         {
             get
             {
-                List<String> esses = new List<string>();
+                List<String> lines = new List<string>();
                 foreach (List<int> clause in rawSatClauses)
-                    esses.Add(ClauseToStr(clause));
+                    lines.Add(ClauseToStr(clause));
                 // DIMACS header "p cnf <vars> <clauses>". It is built after the clause strings so
                 // that the clause count is known.
-                esses.Insert(0, "p cnf " + NumVars + " " + esses.Count);
-                return esses;
+                lines.Insert(0, "p cnf " + NumVars + " " + lines.Count);
+                return lines;
             }
         }
 
@@ -548,14 +548,14 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             // Weights used to sort clauses. Sign bits and magnitude bits get separate weights
             // depending on the first letter of the variable name.
             importanceIndices = new Dictionary<int, double>();
-            Dictionary<char, double> siv = new Dictionary<char, double>();
-            Dictionary<char, double> mag = new Dictionary<char, double>();
-            siv.Add('c', 1);
-            mag.Add('c', 0.75);
-            siv.Add('z', 1);
-            mag.Add('z', 0.5);
-            siv.Add('i', 0.1);
-            mag.Add('i', 1);
+            Dictionary<char, double> signImportance = new Dictionary<char, double>();
+            Dictionary<char, double> magnitudeImportance = new Dictionary<char, double>();
+            signImportance.Add('c', 1);
+            magnitudeImportance.Add('c', 0.75);
+            signImportance.Add('z', 1);
+            magnitudeImportance.Add('z', 0.5);
+            signImportance.Add('i', 0.1);
+            magnitudeImportance.Add('i', 1);
             foreach (String name in SystemNumbers.Keys)
             {
                 if (name.StartsWith("+") || name.StartsWith("-")) continue;
@@ -566,10 +566,10 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     throw new Exception("Unexpected unknown name in system");
                 // Dictionary.Add throws if the same variable id appears twice. That cannot happen
                 // for fresh Number bits.
-                importanceIndices.Add(num.SignBit, siv[name[0]]); // the value is specific to the sign.
+                importanceIndices.Add(num.SignBit, signImportance[name[0]]); // the value is specific to the sign.
                 foreach (int magBit in num.MagnitudeBits)
                 {
-                    importanceIndices.Add(magBit, mag[name[0]]);
+                    importanceIndices.Add(magBit, magnitudeImportance[name[0]]);
                 }
             }
         }
