@@ -193,13 +193,13 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         {
             // try to find the two complement representation of this number.
             // if it doesn't exist, create one and store it.
-            List<int> oneComplment;
-            if (!sat.TwosComplements.TryGetValue(this.ID, out oneComplment))
+            List<int> thisTwos;
+            if (!sat.TwosComplements.TryGetValue(this.ID, out thisTwos))
             {
                 // The result has one bit more than the magnitude, since the sign becomes the top
                 // bit. It is cached per ID so repeated operations reuse the same gates.
-                oneComplment = TwosComplement(digits, sign);
-                sat.TwosComplements.Add(this.ID, oneComplment);
+                thisTwos = TwosComplement(digits, sign);
+                sat.TwosComplements.Add(this.ID, thisTwos);
             }
             // similarly for complement.
             List<int> two;
@@ -208,49 +208,49 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 two = TwosComplement(b.digits, b.sign);
                 sat.TwosComplements.Add(b.ID, two);
             }
-            // smaller is the larger of the two widths, so the loops below sign-extend the shorter
+            // width is the larger operand width, so the loops below sign-extend the shorter
             // operand. With preventOverflows it becomes one more, which sign-extends by buffering
             // the top bit.
-            oneComplment = new List<int>(oneComplment);
+            thisTwos = new List<int>(thisTwos);
             two = new List<int>(two);
-            int smaller = Math.Max(two.Count, oneComplment.Count);
-            if (preventOverflows) smaller += 1;
-            int beteqOneComp = -1;
-            for (int i = oneComplment.Count; i < smaller; i++)
+            int width = Math.Max(two.Count, thisTwos.Count);
+            if (preventOverflows) width += 1;
+            int topBit = -1;
+            for (int i = thisTwos.Count; i < width; i++)
             {
-                if (beteqOneComp == -1)
+                if (topBit == -1)
                 {
-                    beteqOneComp = oneComplment[i - 1];
+                    topBit = thisTwos[i - 1];
                 }
-                oneComplment.Add(sat.Gate_Buffer(beteqOneComp));
+                thisTwos.Add(sat.Gate_Buffer(topBit));
             }
             // work out the difference in size between these two numbers.
             // if we know that they are going to overflow, them allocate more
             // bits to represent the number.
-            beteqOneComp = -1;
-            for (int i = two.Count; i < smaller; i++)
+            topBit = -1;
+            for (int i = two.Count; i < width; i++)
             {
-                if (beteqOneComp == -1)
+                if (topBit == -1)
                 {
-                    beteqOneComp = two[i - 1];
+                    topBit = two[i - 1];
                 }
-                two.Add(sat.Gate_Buffer(beteqOneComp));
+                two.Add(sat.Gate_Buffer(topBit));
             }
             List<int> ans = new List<int>();
             // do the additions. 
             int sum, carry = ToBooleanSAT.INVALID;
             // Ripple-carry addition of the two two's-complement vectors. Only the first operand's
             // length is iterated, so two must be at least as long; the final carry is discarded.
-            for (int i = 0; i < oneComplment.Count; i++)
+            for (int i = 0; i < thisTwos.Count; i++)
             {
                 if (i == 0)
                 {
-                    sat.Full_Adder_Optimized(oneComplment[i], two[i],
+                    sat.Full_Adder_Optimized(thisTwos[i], two[i],
                                 ToBooleanSAT.ZERO, out sum, out carry);
                 }
                 else
                 {
-                    sat.Full_Adder_Optimized(oneComplment[i], two[i],
+                    sat.Full_Adder_Optimized(thisTwos[i], two[i],
                                 carry, out sum, out carry);
                 }
                 // store the sum bit.
@@ -438,26 +438,26 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             }
             List<int> ans = new List<int>();
             int sum;
-            int cup = ToBooleanSAT.INVALID;
-            int tempc = ToBooleanSAT.INVALID;
+            int carryOut = ToBooleanSAT.INVALID;
+            int carryIn = ToBooleanSAT.INVALID;
             // Add all the bits. and save the last carry
             for (int i = 0; i < thisTwos.Count; i++)
             {
-                if (i == 0) tempc = ToBooleanSAT.ZERO;
-                else tempc = cup;
-                // tempc keeps the carry into the top bit after the loop. That is what the overflow
+                if (i == 0) carryIn = ToBooleanSAT.ZERO;
+                else carryIn = carryOut;
+                // carryIn keeps the carry into the top bit after the loop. That is what the overflow
                 // check needs.
-                sat.Full_Adder_Optimized(thisTwos[i], negBTwos[i], tempc, out sum, out cup);
+                sat.Full_Adder_Optimized(thisTwos[i], negBTwos[i], carryIn, out sum, out carryOut);
                 ans.Add(sum);
             }
             int newsign = ans[ans.Count - 1];
             // compute the N
             N = newsign;
             // Carry
-            C = cup;
+            C = carryOut;
             // This explains how you detect an overflow. This works only in
             // the case of two's complement numbers. This is a well known hack.
-            V = sat.Gate_XOr(cup, tempc);
+            V = sat.Gate_XOr(carryOut, carryIn);
         }
     }
 }
