@@ -126,17 +126,17 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
         public string ToStringPretty(int tab)
         {
             // Nested levels indent by two more spaces each and put one child on each line.
-            string dummy = new string(' ', tab);
+            string indent = new string(' ', tab);
             if (IsAtomic)
             {
-                return dummy + "(" + atom.ToString() + ")";
+                return indent + "(" + atom.ToString() + ")";
             }
             else
             {
-                string s = dummy + "(" + op + "\n";
+                string s = indent + "(" + op + "\n";
                 foreach (BooleanConstraintQuantified a in args)
                     s = s + a.ToStringPretty(tab + 2) + "\n";
-                return s + dummy + ")";
+                return s + indent + ")";
             }
         }
     }

@@ -581,21 +581,21 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
                 var constr5 = LePred(Arr(Var("A"), Var("y")), Arr(Var("B"), Var("y")));
                 var constr6 = EqPred(Arr(Var("A"), Var("x")), Arr(Var("A"), Var("y")));
-                var stuff = (TOP as CDomElem).PostPredicate(constr5).PostPredicate(constr6);
+                var guard = (TOP as CDomElem).PostPredicate(constr5).PostPredicate(constr6);
 
                 var constr7 = GePred(Arr(Var("B"), Var("a1")), Arr(Var("A"), Var("a2")));
                 var relationToFill = (TOP as CDomElem).PostPredicate(constr7);
 
-                // The earlier values of stuff and relationToFill are replaced here, so only the j
+                // The earlier values of guard and relationToFill are replaced here, so only the j
                 // == i guard and the A[i] == A[j] target reach the first Cover. That pair should
                 // yield the index candidate i == j.
                 constr5 = EqPred(Var("j"), Var("i"));
-                stuff = (TOP as CDomElem).PostPredicate(constr5);
+                guard = (TOP as CDomElem).PostPredicate(constr5);
 
                 constr7 = EqPred(Arr(Var("A"), Var("i")), Arr(Var("A"), Var("j")));
                 relationToFill = (TOP as CDomElem).PostPredicate(constr7);
 
-                Cover myCover = new Cover(relationToFill, stuff);
+                Cover myCover = new Cover(relationToFill, guard);
 
                 foreach (var substObj in myCover)
                 {
@@ -605,12 +605,12 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
                 // This case needs the array-key index match: target A[tl] == A[cc] against a guard
                 // that mentions tl and cc only as plain variables.
-                stuff = (TOP as CDomElem).PostPredicate(NotEqPred(Var("hd"), Var("tl")))
+                guard = (TOP as CDomElem).PostPredicate(NotEqPred(Var("hd"), Var("tl")))
                                         .PostPredicate(LePred(Var("cc"), Var("n")));
                 constr7 = EqPred(Arr(Var("A"), Var("tl")), Arr(Var("A"), Var("cc")));
                 relationToFill = (TOP as CDomElem).PostPredicate(constr7);
 
-                myCover = new Cover(relationToFill, stuff);
+                myCover = new Cover(relationToFill, guard);
 
                 foreach (var substObj in myCover)
                 {
@@ -620,11 +620,11 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
                 // Field access is not an array read, constant or variable, so with this input the
                 // template matching throws.
-                stuff = (TOP as CDomElem).PostPredicate(EqPred(Field(Var("f"), Var("data")), Const(0)));
+                guard = (TOP as CDomElem).PostPredicate(EqPred(Field(Var("f"), Var("data")), Const(0)));
 
                 relationToFill = (TOP as CDomElem).PostPredicate(EqPred(Field(Var("y"), Var("data")), Const(0)));
 
-                myCover = new Cover(relationToFill, stuff);
+                myCover = new Cover(relationToFill, guard);
 
                 foreach (var substObj in myCover)
                 {
