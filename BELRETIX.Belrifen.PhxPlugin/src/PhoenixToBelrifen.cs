@@ -42,12 +42,12 @@ namespace BELRETIX.Belrifen.PhxPlugin
 	/// </summary>
 	private IPredicate GetPredicateFromCmpInstr(CompareInstruction instr)
 	{
-            if ((int)phxDebugLevel >= 5) log.Debug("----Parsing instruction:" + instr.ToString());
+            if (phxDebugLevel >= PhxDebugLevel.ExprDetails) log.Debug("----Parsing instruction:" + instr.ToString());
             Expr e1 = GetExpr(instr.SourceOperand1);
-            if ((int)phxDebugLevel >= 5) log.Debug("----Got Expr1:" + e1);
+            if (phxDebugLevel >= PhxDebugLevel.ExprDetails) log.Debug("----Got Expr1:" + e1);
 	    Expr e2 = GetExpr(instr.SourceOperand2);
-	    if ((int)phxDebugLevel >= 5) log.Debug("----Got Expr2:" + e2);
-	    if ((int)phxDebugLevel >= 5) log.Debug("----Finding operator:" +instr.ConditionCode);
+	    if (phxDebugLevel >= PhxDebugLevel.ExprDetails) log.Debug("----Got Expr2:" + e2);
+	    if (phxDebugLevel >= PhxDebugLevel.ExprDetails) log.Debug("----Finding operator:" +instr.ConditionCode);
 
 	    Operator op;
             switch(instr.ConditionCode)
@@ -88,9 +88,9 @@ namespace BELRETIX.Belrifen.PhxPlugin
                     log.Error("** Unsupported Condition Code: " + instr.ConditionCode);
                     throw new ArgumentException("This Condition code is not supported now: " +instr.ConditionCode);
 	    }
-            if ((int)phxDebugLevel >= 5) log.Debug("----Got op:" +op);
+            if (phxDebugLevel >= PhxDebugLevel.ExprDetails) log.Debug("----Got op:" +op);
 	    IPredicate pred = exprFactory.GetCompoundExpr(op, e1, e2) as IPredicate;
-            if ((int)phxDebugLevel >= 5) log.Debug("----Got Predicate:"+pred);
+            if (phxDebugLevel >= PhxDebugLevel.ExprDetails) log.Debug("----Got Predicate:"+pred);
 	    return pred;
 	}
 
@@ -140,7 +140,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 
 	private Expr GetExpr(Phx.IR.Operand opnd)
 	{
-        if ((int)phxDebugLevel >= 5) log.Debug("-----OpndKind is: "+ opnd.OperandKind);
+        if (phxDebugLevel >= PhxDebugLevel.ExprDetails) log.Debug("-----OpndKind is: "+ opnd.OperandKind);
 		switch(opnd.OperandKind)
 		{
 			case OperandKind.ImmediateOperand:
@@ -163,7 +163,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 			case OperandKind.VariableOperand:
                 VariableOperand varOpnd = opnd.AsVariableOperand;
 	        string str_cst = GetStringFromOperand(opnd);
-		if ((int)phxDebugLevel >= 5) log.Debug("Got a String :"+ 
+		if (phxDebugLevel >= PhxDebugLevel.ExprDetails) log.Debug("Got a String :"+ 
 		    (str_cst != null && str_cst != "" ? str_cst.ToString() : "null"));
 		// Operands that decode to a non-empty string become string constants. An empty result
 		// falls through and is named as a variable.
@@ -239,7 +239,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 
 	    Statement belrifenStatement = null;
 
-	    if((int)phxDebugLevel >= 3) log.Debug ("--Converting Assignment Instruction " + instr);
+	    if(phxDebugLevel >= PhxDebugLevel.Statements) log.Debug ("--Converting Assignment Instruction " + instr);
 
 	    // For these two opcodes the target is SourceOperand1 and the value is SourceOperand2, not
 	    // DestinationOperand. A null symbol is only logged, and conversion goes ahead.
@@ -252,9 +252,9 @@ namespace BELRETIX.Belrifen.PhxPlugin
 		    log.Warn ("Could it be "+GetExpr(instr.SourceOperand1));
 		}
 		lhsExpr = GetDestAsLValue(instr.SourceOperand1);
-		if ((int)phxDebugLevel >= 4) log.Debug("---Lvalue: " + lhsExpr);
+		if (phxDebugLevel >= PhxDebugLevel.StatementDetails) log.Debug("---Lvalue: " + lhsExpr);
                 rhsExpr = GetExpr(instr.SourceOperand2);
-		if ((int)phxDebugLevel >= 4) log.Debug("---Rvalue: " + rhsExpr);
+		if (phxDebugLevel >= PhxDebugLevel.StatementDetails) log.Debug("---Rvalue: " + rhsExpr);
                 belrifenStatement = stmtFactory.GetAssignmentStatement(lhsExpr as ILValue, rhsExpr);
 		log.Warn("--Statement: " + instr + " => " + belrifenStatement);
 		return belrifenStatement;
@@ -278,7 +278,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 	    }
 
 
-	    if ((int)phxDebugLevel >= 4) log.Debug("---Lvalue: " + lhsExpr);
+	    if (phxDebugLevel >= PhxDebugLevel.StatementDetails) log.Debug("---Lvalue: " + lhsExpr);
 	    if (instr.Opcode.Id == 34)
 	    {
                     // Ofcourse assignments!
@@ -423,7 +423,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 		Expr predExpr = GetExpr(instr.SourceOperand1);
 		Expr trueExpr = GetExpr(instr.SourceOperand2);
 		Expr falseExpr = GetExpr(instr.SourceOperand3);
-		if ((int)phxDebugLevel >= 5) log.Debug("----In question operator: pred:" + predExpr + ", trueVal:" + trueExpr + " falseVal:" + falseExpr);
+		if (phxDebugLevel >= PhxDebugLevel.ExprDetails) log.Debug("----In question operator: pred:" + predExpr + ", trueVal:" + trueExpr + " falseVal:" + falseExpr);
                 Operator op = exprFactory.Operators.TernaryOp;
                 rhsExpr = exprFactory.GetCompoundExpr(op, predExpr, trueExpr, falseExpr);
 	    }
@@ -436,9 +436,9 @@ namespace BELRETIX.Belrifen.PhxPlugin
                 log.Error("** Unsupported value operator in Value Expression:" + instr.Opcode.NameString + "\n");
                 throw new ArgumentException("Unsupported value operator in Value Expression:" + instr + ":" + instr.GetFileName() + ":"+instr.GetLineNumber());
 	    }
-	    if((int)phxDebugLevel >= 4) log.Debug("---Rvalue: "+rhsExpr);
+	    if(phxDebugLevel >= PhxDebugLevel.StatementDetails) log.Debug("---Rvalue: "+rhsExpr);
             belrifenStatement = stmtFactory.GetAssignmentStatement(lhsExpr as ILValue, rhsExpr);
-	    if((int)phxDebugLevel >= 3) log.Debug("--Statement: "+belrifenStatement);
+	    if(phxDebugLevel >= PhxDebugLevel.Statements) log.Debug("--Statement: "+belrifenStatement);
 
 	    return belrifenStatement;
 	}
@@ -453,7 +453,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 		funcName = instr.FunctionSymbol.NameString;
 	    else log.Warn("Cannot get function name from " +instr);
 
-	    if((int)phxDebugLevel >= 3) 
+	    if(phxDebugLevel >= PhxDebugLevel.Statements) 
 	    {
 	        log.Debug("--Converting Call statement: "+funcName);
 	    }
@@ -465,7 +465,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 	    foreach (Phx.IR.Operand opnd in Phx.IR.Operand.Iterator(instr.DestinationOperandList))
 		count++;
 
-	    if((int)phxDebugLevel >= 4) log.Debug("---Number of Destination Operands: "+count);
+	    if(phxDebugLevel >= PhxDebugLevel.StatementDetails) log.Debug("---Number of Destination Operands: "+count);
 	    // A call has at most two destination operands. The real result is used only when there are
 	    // exactly two.
 	    if (count > 2) throw new NotSupportedException("Invalid number of Dst operands");
@@ -478,16 +478,16 @@ namespace BELRETIX.Belrifen.PhxPlugin
 
 	    if (count == 2)
 	    {
-		if((int)phxDebugLevel >= 4) log.Debug("Converting destination");
+		if(phxDebugLevel >= PhxDebugLevel.StatementDetails) log.Debug("Converting destination");
 		dstVar = GetExpr(instr.DestinationOperand);
-		if((int)phxDebugLevel >= 4) log.Debug(". Dst is:" + dstVar);
+		if(phxDebugLevel >= PhxDebugLevel.StatementDetails) log.Debug(". Dst is:" + dstVar);
 	    }
 
 	    count = 0;
 	    foreach (Phx.IR.Operand opnd in Phx.IR.Operand.Iterator(instr.SourceOperandList))
 		count++;
 
-	    if((int)phxDebugLevel >= 4) log.Debug("---Number of src operands: "+count);
+	    if(phxDebugLevel >= PhxDebugLevel.StatementDetails) log.Debug("---Number of src operands: "+count);
 
 	    /*
 	     * Converting the sources of the call.
@@ -497,12 +497,12 @@ namespace BELRETIX.Belrifen.PhxPlugin
 	    List<Expr> args = new List<Expr>();
 	    for (int i = 1; i < count; i++)
 	    {
-		if((int)phxDebugLevel >= 4) log.Debug("---Converting source number:"+i+"="+currOperand);
-		if((int)phxDebugLevel >= 4) log.Debug("IsDataflow?="+currOperand.IsDataflow+" IsExplicit?="+currOperand.IsExplicit);
+		if(phxDebugLevel >= PhxDebugLevel.StatementDetails) log.Debug("---Converting source number:"+i+"="+currOperand);
+		if(phxDebugLevel >= PhxDebugLevel.StatementDetails) log.Debug("IsDataflow?="+currOperand.IsDataflow+" IsExplicit?="+currOperand.IsExplicit);
 		if (currOperand.IsExplicit)
 		{
 		    Expr srcVar = GetExpr(currOperand);
-		    if((int)phxDebugLevel >= 4)
+		    if(phxDebugLevel >= PhxDebugLevel.StatementDetails)
 		    {
 			log.Debug(". Src is:" + srcVar);
 		log.Debug("IsDataflow?="+currOperand.IsDataflow);
@@ -513,7 +513,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 	    }
 
             Statement callStmt=stmtFactory.GetCallStatement(funcName, args, dstVar as ILValue);
-	    if((int)phxDebugLevel >= 3) log.Debug("--Statement: " + callStmt);
+	    if(phxDebugLevel >= PhxDebugLevel.Statements) log.Debug("--Statement: " + callStmt);
 
             return callStmt;
 
@@ -521,7 +521,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 
 	private Statement ConvertSwitchInstruction(SwitchInstruction instr)
 	{
-	    if((int)phxDebugLevel >= 3) log.Debug("--Converting Switch statement");
+	    if(phxDebugLevel >= PhxDebugLevel.Statements) log.Debug("--Converting Switch statement");
 
 	    int num = 0;
 	    
@@ -537,11 +537,11 @@ namespace BELRETIX.Belrifen.PhxPlugin
 
 	    foreach (LabelOperand lblOpnd in LabelOperand.Iterator(currOperand))
 	    {
-		if((int)phxDebugLevel >= 4) log.Debug("---Working on label number: " + num + "  Lowerbound value:" + lblOpnd.LowerBoundValue);
+		if(phxDebugLevel >= PhxDebugLevel.StatementDetails) log.Debug("---Working on label number: " + num + "  Lowerbound value:" + lblOpnd.LowerBoundValue);
 		// Non-case labels, such as the default, add a successor but no case value. That is why
 		// successorList can be longer than caseList.
 		if (lblOpnd.IsCaseReference) {
-		      if((int)phxDebugLevel >= 4) log.Debug("---IsCaseRef is true");
+		      if(phxDebugLevel >= PhxDebugLevel.StatementDetails) log.Debug("---IsCaseRef is true");
 		      if (num >= 1)if (!lblOpnd.IsCaseReference){
 		          log.Warn("** Only the first case is allowed to be a default label. All others have to be case labels");
                 	  throw new ArgumentException("Only the first case is allowed to be a default label. All others have to be case labels");
@@ -556,7 +556,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 		num++;
 	    }
 
-	    if((int)phxDebugLevel >= 4) log.Debug("Num cases: " + caseList.Count + ", Num Successors: " + successorList.Count);
+	    if(phxDebugLevel >= PhxDebugLevel.StatementDetails) log.Debug("Num cases: " + caseList.Count + ", Num Successors: " + successorList.Count);
 
 	    return stmtFactory.GetSwitchStatement(GetExpr(instr.SourceOperand1), caseList, successorList);
 	}
@@ -564,10 +564,10 @@ namespace BELRETIX.Belrifen.PhxPlugin
 	private Statement ConvertCompareInstruction(CompareInstruction instr)
 	{
 	    Statement belrifenStatement = null;
-      if ((int)phxDebugLevel >= 3) log.Debug("--Converting CMP instruction:" + instr.ToString() +" Dst=" + instr.DestinationOperand );
+      if (phxDebugLevel >= PhxDebugLevel.Statements) log.Debug("--Converting CMP instruction:" + instr.ToString() +" Dst=" + instr.DestinationOperand );
 
 	    IPredicate pred = GetPredicateFromCmpInstr(instr);
-      if ((int)phxDebugLevel >= 4) log.Debug("---Predicate:"+pred);
+      if (phxDebugLevel >= PhxDebugLevel.StatementDetails) log.Debug("---Predicate:"+pred);
            // A compare that feeds the next branch becomes a conditional statement. Otherwise its
            // boolean result is assigned to the destination.
            if (instr.Next.IsBranchInstruction)
@@ -579,7 +579,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 	       // variable name. This needs the compare to be converted before any instruction that
 	       // reads its result.
 	       tmpPredicateMap[instr.DestinationOperand.TemporaryId] = pred;
-	    if((int)phxDebugLevel >= 3) log.Debug("--Statement: " + belrifenStatement);
+	    if(phxDebugLevel >= PhxDebugLevel.Statements) log.Debug("--Statement: " + belrifenStatement);
             return belrifenStatement;
 	}
 
@@ -592,7 +592,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 	    for (FlowEdge outEdge = instr.BasicBlock.SuccessorEdgeList; outEdge != null; outEdge = outEdge.NextSuccessorEdge)
 	    	successorList.Add(basicBlockMap[outEdge.SuccessorNode]);
 
-	    if((int)phxDebugLevel >= 2) log.Debug("Instr " + instr + " has branching targets " + successorList);
+	    if(phxDebugLevel >= PhxDebugLevel.BasicBlocks) log.Debug("Instr " + instr + " has branching targets " + successorList);
 
 	    switch(instr.Opcode.Id)
 	    {
@@ -617,7 +617,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 	/// </summary>
 	internal Statement ConvertInstrToStatement(Phx.IR.Instruction instr)
 	{
-      if ((int)phxDebugLevel > 3)  log.Debug("---Converting instruction: " + instr);
+      if (phxDebugLevel > PhxDebugLevel.Statements)  log.Debug("---Converting instruction: " + instr);
 
 	    switch(instr.InstructionKind)
 	    {
@@ -658,19 +658,19 @@ namespace BELRETIX.Belrifen.PhxPlugin
 	{
       	    foreach(Phx.Symbols.Symbol item in symTable.AllSymbols)
 	    {
-    		if((int)phxDebugLevel >= 5) 
+    		if(phxDebugLevel >= PhxDebugLevel.ExprDetails) 
     		{
 		    log.Debug("Symbol: " + item + ", Type: " + item.Type);
 
 		}
 	    	if(item.Name.IsNull)
     		{
-            	    if((int)phxDebugLevel >= 5) log.Warn("Unnamed symbol .. ignoring");
+            	    if(phxDebugLevel >= PhxDebugLevel.ExprDetails) log.Warn("Unnamed symbol .. ignoring");
             	    continue;
     		}
     		VariableSymbol vSym = item as VariableSymbol;
     		if (vSym == null) {
-	            if((int)phxDebugLevel >= 5) log.Warn("Wrong assumption, sym "+item+ " not a variable symbol!");
+	            if(phxDebugLevel >= PhxDebugLevel.ExprDetails) log.Warn("Wrong assumption, sym "+item+ " not a variable symbol!");
 		    continue;
 	    	}
 
@@ -701,7 +701,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 		                Variable glbVar = exprFactory.GetVariable(globalSym.NameString) as Variable;
 	                        program.AddGlobal(glbVar);
 				globalsRW.Add(glbVar);
-            		        if((int)phxDebugLevel >= 5) log.Debug("Added global symbol " + globalSym);
+            		        if(phxDebugLevel >= PhxDebugLevel.ExprDetails) log.Debug("Added global symbol " + globalSym);
             		        break;
             		    }
             		    default:
@@ -709,7 +709,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 				    && ! globalSym.IsDllImportPointer
 				    && ! globalSym.IsToolGenerated)
 				    globalsRW.Add (exprFactory.GetVariable(globalSym.NameString) as Variable);
-            		        if((int)phxDebugLevel >= 5) 
+            		        if(phxDebugLevel >= PhxDebugLevel.ExprDetails) 
             		        {
                 		    log.Debug("Not adding symbol " + globalSym);
 				    log.Debug("Visibility " + globalSym.Visibility
@@ -767,7 +767,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 				unwind_block = phxBlock;
 	                if (instr.IsLabelInstruction)
         	        {
-            		    if((int)phxDebugLevel >= 4) log.Debug("Label found: "+instr.AsLabelInstruction.LabelId + " points to: " + phxBlock.Id);
+            		    if(phxDebugLevel >= PhxDebugLevel.StatementDetails) log.Debug("Label found: "+instr.AsLabelInstruction.LabelId + " points to: " + phxBlock.Id);
                 	    labelId2BlockMap[(int)instr.AsLabelInstruction.LabelId] = phxBlock;
 		    	}
 
@@ -781,17 +781,17 @@ namespace BELRETIX.Belrifen.PhxPlugin
             		}
 			// Reaching here means the instruction is neither real nor a label, unless the loop has
 			// already broken out.
-			if (!instr.IsLabelInstruction) if ((int)phxDebugLevel >= 2) log.Warn ("What is this strange instruction? "+instr);
+			if (!instr.IsLabelInstruction) if (phxDebugLevel >= PhxDebugLevel.BasicBlocks) log.Warn ("What is this strange instruction? "+instr);
         	    }
 		    if (hasRealInstrs) {
                       basicBlockMap[phxBlock] = new BELRETIX.Belrifen.ProgramDS.BasicBlock(proc);
                     } else {
 		      basicBlockMap[phxBlock]=null;
-		      if (((Node)phxBlock).SuccessorCount > 1 && (int)phxDebugLevel >= 2) log.Warn("Found a block with id="+((Node)phxBlock).Id+" without a CMP instruction but more than one successor");
+		      if (((Node)phxBlock).SuccessorCount > 1 && phxDebugLevel >= PhxDebugLevel.BasicBlocks) log.Warn("Found a block with id="+((Node)phxBlock).Id+" without a CMP instruction but more than one successor");
 		    }
                	}
 
-            if((int)phxDebugLevel >= 2) log.Info("-- Got list of basic blocks");
+            if(phxDebugLevel >= PhxDebugLevel.BasicBlocks) log.Info("-- Got list of basic blocks");
 
 	}
 
@@ -849,7 +849,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 	    basicBlockMap.Clear();
 	    labelId2BlockMap.Clear();
 	    tmpPredicateMap.Clear();
-	    if((int)phxDebugLevel >= 1) log.Info("Parsing function: " + funcUnit.NameString);
+	    if(phxDebugLevel >= PhxDebugLevel.Functions) log.Info("Parsing function: " + funcUnit.NameString);
 	    Procedure procedure = new Procedure(funcUnit.NameString, GetProgram, locals, paramList);
 	    procedure.SrcLineNumber = funcUnit.FirstInstruction.GetLineNumber();
 
@@ -883,7 +883,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 		    }
 		    Phx.Graphs.BasicBlock oldBlock = testBaseBlock;
 		    testBaseBlock = testBaseBlock.NthSuccessorNode(0) as Phx.Graphs.BasicBlock;
-		    if((int)phxDebugLevel > 2) log.Debug ("Mapping successor from "+oldBlock+" to "+testBaseBlock);
+		    if(phxDebugLevel > PhxDebugLevel.BasicBlocks) log.Debug ("Mapping successor from "+oldBlock+" to "+testBaseBlock);
 		}
 		// A chain that ends at a block with no successors, or runs into a cycle, without reaching
 		// a kept block is redirected to whatever the last flow-graph block maps to. For this
@@ -901,7 +901,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 	    procedure.ExitBlock = basicBlockMap[exit_block];
 	    procedure.UnwindBlock = basicBlockMap[unwind_block];
 	    
-	    if((int)phxDebugLevel >= 2) log.Debug ("-- Rearranged predecessors and successors");
+	    if(phxDebugLevel >= PhxDebugLevel.BasicBlocks) log.Debug ("-- Rearranged predecessors and successors");
 
 	    // The test for a kept block must match the one in CreateBasicBlocks exactly, or AddBlock
 	    // would receive null, or a kept block would never be filled.
@@ -923,7 +923,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 	            BELRETIX.Belrifen.ProgramDS.BasicBlock currBlock = basicBlockMap[baseBlock];
 		    procedure.AddBlock(currBlock);
 
-		    if((int)phxDebugLevel >= 2) 
+		    if(phxDebugLevel >= PhxDebugLevel.BasicBlocks) 
 		    {
                 	foreach(Phx.IR.Instruction instr in Phx.IR.Instruction.Iterator(baseBlock))
                     	    log.Debug(instr);
@@ -960,7 +960,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 			// CreateBasicBlocks filled.
 			int label_t = (int) instr.Next.SourceOperand2.LabelId;
             		int label_f = (int) instr.Next.SourceOperand3.LabelId;
-            	    	if((int)phxDebugLevel >= 4) log.Debug("---True label is "+label_t + " false label is "+label_f);
+            	    	if(phxDebugLevel >= PhxDebugLevel.StatementDetails) log.Debug("---True label is "+label_t + " false label is "+label_f);
 	  		if (labelId2BlockMap.ContainsKey(label_t)) {
 			    
 				BasicBlock targetInstr = labelId2BlockMap[label_t];
@@ -1012,13 +1012,13 @@ namespace BELRETIX.Belrifen.PhxPlugin
 			}
 
 		    }
-	            if((int)phxDebugLevel >= 2) log.Debug("--Converted Basic block\n"+currBlock);
+	            if(phxDebugLevel >= PhxDebugLevel.BasicBlocks) log.Debug("--Converted Basic block\n"+currBlock);
 		}
 	    }
 	    System.Console.WriteLine ("*** Done iterating over BBs");
     	    funcUnit.DeleteFlowGraph();
-    	    if((int)phxDebugLevel >= 2) log.Info("-- Finished Converting All basic blocks");
-    	    if((int)phxDebugLevel >= 1) log.Info("-Function Done.\n" + procedure);
+    	    if(phxDebugLevel >= PhxDebugLevel.BasicBlocks) log.Info("-- Finished Converting All basic blocks");
+    	    if(phxDebugLevel >= PhxDebugLevel.Functions) log.Info("-Function Done.\n" + procedure);
 	    
 	    System.Console.WriteLine ("*** Adding procedure to program:" + procedure.Name);
 	    program.AddProcedure(procedure);
