@@ -1057,15 +1057,15 @@ namespace BELRETIX.Belrifen.PhxPlugin
 
                         if (sym.Type.IsPointerType)
                         {
-                            retval.Add((Expr)lookup[st], BELRETIX.Belrifen.ProgramDS.ProgramType.Pointer);
+                            retval.Add(lookup[st], BELRETIX.Belrifen.ProgramDS.ProgramType.Pointer);
                             if (sym.Type.AsPointerType.ReferentType.IsAggregateType)
                                 addFieldsFrom(lookup[st], sym.Type.AsPointerType.ReferentType.AsAggregateType, retval, 0);
                         } else if (sym.Type.IsInt)
-                        { retval.Add((Expr)lookup[st], BELRETIX.Belrifen.ProgramDS.ProgramType.Int); }
+                        { retval.Add(lookup[st], BELRETIX.Belrifen.ProgramDS.ProgramType.Int); }
                         else if (sym.Type.IsBoolean)
-                        { retval.Add((Expr)lookup[st], BELRETIX.Belrifen.ProgramDS.ProgramType.Boolean); }
+                        { retval.Add(lookup[st], BELRETIX.Belrifen.ProgramDS.ProgramType.Boolean); }
                         else if (sym.Type.IsArray)
-                        { retval.Add((Expr)lookup[st], BELRETIX.Belrifen.ProgramDS.ProgramType.Array); }
+                        { retval.Add(lookup[st], BELRETIX.Belrifen.ProgramDS.ProgramType.Array); }
                         else
                         {
                             System.Console.WriteLine("Unrecognized type: {0} for variable {1}", sym.Type, st);
