@@ -223,8 +223,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 		    else
 		        varName = (string)opnd.Symbol.Name;
 
-		    Expr var = exprFactory.GetVariable(varName);
-		    return var;
+		    return exprFactory.GetVariable(varName);
 	        default:
 			throw new NotSupportedException(String.Format("This operand({0}) is not supported currently. {1}:{2}",
 			    opnd.OperandKind, opnd.Instruction.GetFileName(), opnd.Instruction.GetLineNumber()));
