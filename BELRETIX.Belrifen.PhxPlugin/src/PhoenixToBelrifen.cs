@@ -371,9 +371,9 @@ namespace BELRETIX.Belrifen.PhxPlugin
 		// An arithmetic right shift by a constant n is modelled as division by 2^n. For example, a
 		// shift of 3 gives x / 8. The shift amount must be an immediate; n of 31 or more overflows
 		// int.
-		int shlIntVal = instr.SourceOperand2.AsImmediateOperand.IntValue32;
+		int shiftAmount = instr.SourceOperand2.AsImmediateOperand.IntValue32;
 		int divIntVal = 1;
-		for (int i=0; i<shlIntVal; i++){
+		for (int i=0; i<shiftAmount; i++){
 
 		    divIntVal = divIntVal * 2;
 		}
@@ -386,9 +386,9 @@ namespace BELRETIX.Belrifen.PhxPlugin
                     // example, a shift of 4 gives x * 16. The same limits on the immediate apply.
                     Operator op = exprFactory.Operators.MulOp;
 		    // what if opcode1 is not an intImmediate? CL?
-		    int shrIntVal = instr.SourceOperand2.AsImmediateOperand.IntValue32;
+		    int shiftAmount = instr.SourceOperand2.AsImmediateOperand.IntValue32;
 		    int mulIntVal = 1;
-		    for (int i=0; i<shrIntVal; i++){
+		    for (int i=0; i<shiftAmount; i++){
 
 		    mulIntVal = mulIntVal * 2;
 		}
@@ -944,7 +944,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 			    || (instr.IsBranchInstruction && instr.Opcode.Id != 89) 
 			     )
             	    	{
-			    bool hasInstruction = false;
+			    bool dropStatement = false;
 			    Statement currBelrifenStatement = ConvertInstrToStatement(instr);
 			    currBelrifenStatement.LineNumber = instr.GetLineNumber();
 			    currBelrifenStatement.SourceFileName = (string)instr.GetFileName();
@@ -953,7 +953,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 			    {
 			    if (instr.Next.IsBranchInstruction 
 				    && instr.Next.IsBranchInstruction) {
-		        BELRETIX.Belrifen.ProgramDS.ConditionalStatement conditionalInstruction = currBelrifenStatement as BELRETIX.Belrifen.ProgramDS.ConditionalStatement;
+		        BELRETIX.Belrifen.ProgramDS.ConditionalStatement conditionalStmt = currBelrifenStatement as BELRETIX.Belrifen.ProgramDS.ConditionalStatement;
 			// The branch after a compare carries its true label in SourceOperand2 and its false
 			// label in SourceOperand3. Labels are looked up through labelId2BlockMap, which
 			// CreateBasicBlocks filled.
@@ -962,25 +962,24 @@ namespace BELRETIX.Belrifen.PhxPlugin
             	    	if(phxDebugLevel >= PhxDebugLevel.StatementDetails) log.Debug("---True label is "+label_t + " false label is "+label_f);
 	  		if (labelId2BlockMap.ContainsKey(label_t)) {
 			    
-				BasicBlock targetInstr = labelId2BlockMap[label_t];
-				conditionalInstruction.TrueSuccessor = basicBlockMap[targetInstr];
-			} else conditionalInstruction.TrueSuccessor = null;
+				BasicBlock targetBlock = labelId2BlockMap[label_t];
+				conditionalStmt.TrueSuccessor = basicBlockMap[targetBlock];
+			} else conditionalStmt.TrueSuccessor = null;
 
 	  		if (labelId2BlockMap.ContainsKey(label_f)) {
 			    
-				BasicBlock targetInstr = labelId2BlockMap[label_f];
-				conditionalInstruction.FalseSuccessor = basicBlockMap[targetInstr];
-			} else conditionalInstruction.FalseSuccessor = null;
+				BasicBlock targetBlock = labelId2BlockMap[label_f];
+				conditionalStmt.FalseSuccessor = basicBlockMap[targetBlock];
+			} else conditionalStmt.FalseSuccessor = null;
 
 
                     	    // If neither label resolves, the conditional is not added at all and
-                    	    // the branch after it is converted as usual. hasInstruction here means
-                    	    // "drop this statement".
-                    	    if (conditionalInstruction.TrueSuccessor == null
-                    	        && conditionalInstruction.FalseSuccessor == null)
+                    	    // the branch after it is converted as usual.
+                    	    if (conditionalStmt.TrueSuccessor == null
+                    	        && conditionalStmt.FalseSuccessor == null)
 
                     	    {
-                    		hasInstruction = true;
+                    		dropStatement = true;
                     	    }
                     	    else
                     	    isSkipped = true;
@@ -988,7 +987,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 			    }
 			
 			
-			    if (! hasInstruction) {
+			    if (! dropStatement) {
 				currBlock.AddStatement(currBelrifenStatement);
 			    }
 			    
