@@ -458,7 +458,6 @@ namespace BELRETIX.Belrifen.PhxPlugin
 	    }
 
 	    Phx.IR.Operand currOperand = instr.SourceOperandList;
-	    Phx.IR.Operand tmpOperand = instr.DestinationOperandList;
 
 	    int count = 0;
 	    foreach (Phx.IR.Operand opnd in Phx.IR.Operand.Iterator(instr.DestinationOperandList))
