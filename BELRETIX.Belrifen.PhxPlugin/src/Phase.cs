@@ -3,7 +3,6 @@ using Phx.Controls;
 using Phx.Phases;
 using System;
 using System.IO;
-using Debug = System.Diagnostics.Debugger;
 using log4net;
 
 namespace BELRETIX.Belrifen.PhxPlugin
@@ -108,8 +107,8 @@ namespace BELRETIX.Belrifen.PhxPlugin
 		if (unit.FlowGraph != null)
 		  unit.AsFunctionUnit.DeleteFlowGraph();
 		// Breaks into the debugger on every failed unit, but only when one is already attached.
-		if (Debug.IsAttached)
-		  Debug.Break();
+		if (System.Diagnostics.Debugger.IsAttached)
+		  System.Diagnostics.Debugger.Break();
 	  }
 	  // This line also runs after a failure, so a discarded unit is still logged as completed.
 	  log.Info(unit + ": Completed succesfully");
