@@ -126,7 +126,7 @@ namespace BELRETIX.Belrifen.PhxPlugin
 	  log.Info("Is the logging working?");
 
 	  // get the module name and store it if it's not in place already
-      string name = ((object)unit.ParentUnit).ToString();
+      string name = unit.ParentUnit.ToString();
       // The first function unit fixes the module name; a later mismatch is only logged, and the
       // output file keeps the first name.
       if (modulename == null)
