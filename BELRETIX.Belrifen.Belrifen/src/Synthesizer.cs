@@ -112,7 +112,6 @@ namespace BELRETIX.Belrifen.Belrifen
             bool isLogging = Verbosity > 0;
 
             #region run_PINS
-            int endcount = endCount;
             // These tuning values are fixed here; only endCount comes from the command line.
             int endLengthBound = 4; // spec: "Max number of times to unroll each loop"
             int end_tests = 1; // stop after getting endState tests.
@@ -173,7 +172,7 @@ namespace BELRETIX.Belrifen.Belrifen
                                                         directUseOfInputInEncoding,
                                                         sDATA,
                                                         isLogging,
-                                                        endcount,
+                                                        endCount,
                                                         endLengthBound
                                                      );
 
