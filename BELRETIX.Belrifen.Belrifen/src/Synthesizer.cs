@@ -286,7 +286,7 @@ namespace BELRETIX.Belrifen.Belrifen
 
                 // scan prgText to locate all the include files.
 
-                bool copiedCommonH = false;
+                bool copiedLocalInclude = false;
 
                 foreach (string line in prgText)
                 {
@@ -317,7 +317,7 @@ namespace BELRETIX.Belrifen.Belrifen
 
                         // Set for any quoted include, not only common.h; it just records that a
                         // local header was copied.
-                        copiedCommonH = true;
+                        copiedLocalInclude = true;
                     }
                 }
 
@@ -329,7 +329,7 @@ namespace BELRETIX.Belrifen.Belrifen
                 // for now, copy over "common.h" too. But only if some file was included...
                 // Even if this file does not exists, the result should not stop the algorithm.
 
-                if (copiedCommonH)
+                if (copiedLocalInclude)
                     if(File.Exists(cdir+SEP + "common.h")){
                         Console.WriteLine("Some file was included and common.h exists. Copying it over."); 
                         File.Copy(cdir+SEP + "common.h", dir+SEP + "common.h", true);}
