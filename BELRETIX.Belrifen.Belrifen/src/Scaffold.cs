@@ -36,7 +36,7 @@ namespace BELRETIX.Belrifen.Belrifen
 
         private List<String> readScaffold(String filename)
         {
-            List<String> altProg = new List<string>();
+            List<String> lines = new List<string>();
 
             try
             {
@@ -51,10 +51,10 @@ namespace BELRETIX.Belrifen.Belrifen
                 {
                     String line = sr.ReadLine();
 
-                    altProg.Add(line);
+                    lines.Add(line);
                 }
                 sr.Close();
-                return altProg;
+                return lines;
             }
             catch (Exception e)
             {
