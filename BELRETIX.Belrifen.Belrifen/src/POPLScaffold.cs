@@ -369,8 +369,7 @@ namespace BELRETIX.Belrifen.Belrifen
                 else if (body[end] == '(') parenCount++;
                 end++;
             }
-            int[] ret = {i + 1, end - 1};
-            return ret;
+            return new int[] {i + 1, end - 1};
         }
 
         /// <summary>
@@ -392,8 +391,7 @@ namespace BELRETIX.Belrifen.Belrifen
                 else if (body[end] == '{') parenCount++;
                 end++;
             }
-            int[] ret = { i + 1, end - 1};
-            return ret;
+            return new int[] { i + 1, end - 1};
         }
         /// <summary>
         /// This is a plain global substring replacement, with no regard for token boundaries.
