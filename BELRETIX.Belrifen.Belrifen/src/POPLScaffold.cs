@@ -290,13 +290,13 @@ namespace BELRETIX.Belrifen.Belrifen
         {
             
             string body = origbody;
-            int[] procbody;
+            int[] assumeArg;
             int ind = 0;
             string[] vars = scaffoldData[ScaffoldFields.R_stack][0].Split(',');
-            while ((procbody = getNextAssume(body, ind)) != null)
+            while ((assumeArg = getNextAssume(body, ind)) != null)
             {
-                int beg = procbody[0];
-                int end = procbody[1];
+                int beg = assumeArg[0];
+                int end = assumeArg[1];
                 string myStr = "\"(" + changeAllVars(body.Substring(beg, end - beg), vars) + ")\"";
                 body = body.Remove(beg, end - beg);
                 body = body.Insert(beg, myStr);
