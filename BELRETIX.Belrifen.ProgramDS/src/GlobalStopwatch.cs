@@ -10,55 +10,55 @@ namespace BELRETIX.Belrifen.ProgramDS
     /// </summary>
     public class GlobalStopwatch
     {
-        private static Map<int, Map<string,Stopwatch>> sw = new Map<int, Map<string,Stopwatch>>();
+        private static Map<int, Map<string,Stopwatch>> stopwatches = new Map<int, Map<string,Stopwatch>>();
         
         public static void Start(String which)
         {
-            int nt = Thread.CurrentThread.GetHashCode();
-            if (!sw.ContainsKey(nt))
-                sw[nt] = new Map<string, Stopwatch>();
-            if (!sw[nt].ContainsKey(which))
-                sw[nt][which] = new Stopwatch();
+            int threadKey = Thread.CurrentThread.GetHashCode();
+            if (!stopwatches.ContainsKey(threadKey))
+                stopwatches[threadKey] = new Map<string, Stopwatch>();
+            if (!stopwatches[threadKey].ContainsKey(which))
+                stopwatches[threadKey][which] = new Stopwatch();
             // Reset comes before Start so that a restarted stopwatch measures only the new
             // interval instead of adding to the old one.
-            sw[nt][which].Reset();
-            sw[nt][which].Start();
+            stopwatches[threadKey][which].Reset();
+            stopwatches[threadKey][which].Start();
         }
 
         public static void Stop(String which)
         {
-            int nt = Thread.CurrentThread.GetHashCode();
+            int threadKey = Thread.CurrentThread.GetHashCode();
             // Stop needs a stopwatch that is running, so a second Stop without a Start between
             // them throws.
-            if (!sw.ContainsKey(nt) || !sw[nt].ContainsKey(which) || !sw[nt][which].IsRunning)
+            if (!stopwatches.ContainsKey(threadKey) || !stopwatches[threadKey].ContainsKey(which) || !stopwatches[threadKey][which].IsRunning)
                 throw new Exception("Start not called.");
-            sw[nt][which].Stop();
+            stopwatches[threadKey][which].Stop();
         }
 
         public static void Reset(String which)
         {
-            int nt = Thread.CurrentThread.GetHashCode();
-            if (!sw.ContainsKey(nt) || !sw[nt].ContainsKey(which))
+            int threadKey = Thread.CurrentThread.GetHashCode();
+            if (!stopwatches.ContainsKey(threadKey) || !stopwatches[threadKey].ContainsKey(which))
                 throw new Exception("Start not called.");
-            sw[nt][which].Reset();
+            stopwatches[threadKey][which].Reset();
         }
 
         public static TimeSpan Elapsed(String which)
         {
             // This throws KeyNotFoundException if this thread never called Start for this name.
-            return sw[Thread.CurrentThread.GetHashCode()][which].Elapsed;
+            return stopwatches[Thread.CurrentThread.GetHashCode()][which].Elapsed;
         }
 
         public static long ElapsedMilliseconds(String which)
         {
-            return sw[Thread.CurrentThread.GetHashCode()][which].ElapsedMilliseconds;
+            return stopwatches[Thread.CurrentThread.GetHashCode()][which].ElapsedMilliseconds;
         }
 
         public static Boolean IsRunning(String which)
         {
-            int nt = Thread.CurrentThread.GetHashCode();
+            int threadKey = Thread.CurrentThread.GetHashCode();
             // This returns false instead of throwing when no such stopwatch exists.
-            return sw.ContainsKey(nt) && sw[nt].ContainsKey(which) && sw[nt][which].IsRunning;
+            return stopwatches.ContainsKey(threadKey) && stopwatches[threadKey].ContainsKey(which) && stopwatches[threadKey][which].IsRunning;
         }
     }
 }
