@@ -129,7 +129,7 @@ namespace BELRETIX.Belrifen.ProgramDS
 			if(a == null && b == null)
 				return null;
 			else if(a == null)
-				return (ISet<T>)b.Intersect(a);
+				return b.Intersect(a);
 			else
 				return a.Intersect(b);
 		}
