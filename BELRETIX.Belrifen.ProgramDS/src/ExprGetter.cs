@@ -194,8 +194,7 @@ namespace BELRETIX.Belrifen.ProgramDS
         public static Set<Variable> GetVariableSet(Expr e)
         {
             // The set removes the duplicates that getAllVariables keeps.
-            Set<Variable> allVars = new HybridSet<Variable>(getAllVariables(e));
-            return allVars;
+            return new HybridSet<Variable>(getAllVariables(e));
         }
 
         /// <summary>

@@ -202,8 +202,7 @@ namespace BELRETIX.Belrifen.ProgramDS
                 caseExprs.Add(convertedExpr);
             }
             List<BasicBlock> successors = switchStatement.Successors;
-            SwitchStatement convStmt = stmtFactory.GetSwitchStatement(switchExpr, caseExprs, successors) as SwitchStatement;
-            return convStmt;
+            return stmtFactory.GetSwitchStatement(switchExpr, caseExprs, successors);
             
         }
 
