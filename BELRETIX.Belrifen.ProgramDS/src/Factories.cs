@@ -512,11 +512,9 @@ namespace BELRETIX.Belrifen.ProgramDS
         {
             lock (this)
             {
-                Expr e;
                 if (!mapForVariables.ContainsKey(name))
                     mapForVariables[name] = new Variable(name);
-                e = mapForVariables[name];
-                return e;
+                return mapForVariables[name];
             }
         }
 
@@ -524,21 +522,18 @@ namespace BELRETIX.Belrifen.ProgramDS
         {
             lock (this)
             {
-                Expr e;
                 // The name comes from the total count of plain variables. With five variables
                 // already made, it is "fv-5". If a variable with that name was already created
                 // through GetVariable, that existing object is returned instead of a new one.
                 string freshVariableName = FreshVariablePrefix + mapForVariables.Count;
                 if (!mapForVariables.ContainsKey(freshVariableName))
                     mapForVariables[freshVariableName] = new Variable(freshVariableName);
-                e = mapForVariables[freshVariableName];
-                return e;
+                return mapForVariables[freshVariableName];
             }
         }
 
         public Expr GetVersionedVariable(string name, int version)
         {
-            Expr e;
             lock (this)
             {
                 // For example, name "x" with version 3 gives the key "x:3". The versionless form
@@ -546,14 +541,12 @@ namespace BELRETIX.Belrifen.ProgramDS
                 string versionedName = name + ":" + version;
                 if (!mapForVersionedVariables.ContainsKey(versionedName))
                     mapForVersionedVariables[versionedName] = new VersionedVar(name, version);
-                e = mapForVersionedVariables[versionedName];
-                return e;
+                return mapForVersionedVariables[versionedName];
             }
         }
 
         public Expr GetVersionedVariable(string name)
         {
-            Expr e;
             lock (this)
             {
                 // -1 marks a variable that has no version. The "[]" suffix keeps its key apart
@@ -561,8 +554,7 @@ namespace BELRETIX.Belrifen.ProgramDS
                 string versionedName = name + ":[]";
                 if (!mapForVersionedVariables.ContainsKey(versionedName))
                     mapForVersionedVariables[versionedName] = new VersionedVar(name, -1);
-                e = mapForVersionedVariables[versionedName];
-                return e;
+                return mapForVersionedVariables[versionedName];
             }
         }
 
@@ -660,12 +652,10 @@ namespace BELRETIX.Belrifen.ProgramDS
                 throw new Exception("Valid versions >= 0");
             lock (this)
             {
-                Expr e;
                 string name = "U" + id + ":" + version;
                 if (!mapForUnknowns.ContainsKey(name))
                     mapForUnknowns[name] = new UnknownExpression(id, version);
-                e = mapForUnknowns[name];
-                return e;
+                return mapForUnknowns[name];
             }
         }
         public Expr GetUnknownPredicate(int id, int version)
@@ -674,25 +664,21 @@ namespace BELRETIX.Belrifen.ProgramDS
                 throw new Exception("Valid versions >= 0");
             lock (this)
             {
-                Expr e;
                 string name = "U" + id + ":" + version;
                 if (!mapForUnknowns.ContainsKey(name))
                     mapForUnknowns[name] = new UnknownRelationalExpression(id, version);
-                e = mapForUnknowns[name];
-                return e;
+                return mapForUnknowns[name];
             }
         }
 
         public Expr GetUnknownExpression(int id)
         {
-            Expr e;
             lock (this)
             {
                 string name = "U" + id + ":[]";
                 if (!mapForUnknowns.ContainsKey(name))
                     mapForUnknowns[name] = new UnknownExpression(id, -1);
-                e = mapForUnknowns[name];
-                return e;
+                return mapForUnknowns[name];
             }
         }
 
@@ -702,14 +688,12 @@ namespace BELRETIX.Belrifen.ProgramDS
         /// </summary>
         public Expr GetUnknownPredicate(int id)
         {
-            Expr e;
             lock (this)
             {
                 string name = "U" + id + ":[]";
                 if (!mapForUnknowns.ContainsKey(name))
                     mapForUnknowns[name] = new UnknownRelationalExpression(id, -1);
-                e = mapForUnknowns[name];
-                return e;
+                return mapForUnknowns[name];
             }
         }
     }
