@@ -164,20 +164,18 @@ namespace BELRETIX.Belrifen.ProgramDS
 
             Dictionary<BasicBlock, INode> allNodes = new Dictionary<BasicBlock, INode>();
 
-            BasicBlock bb;
             INode n;
             // All nodes are created before any edge is added, so an edge to a block that comes
             // later in the list still finds its node.
-            foreach (BasicBlock bb2 in basicBlockList)
-            {   bb = bb2;
+            foreach (BasicBlock bb in basicBlockList)
+            {
                 n = new GraphNode(bb);
                 allNodes.Add(bb, n);
                 tmap.addNode(n);
             }
 
-            foreach (BasicBlock bb2 in basicBlockList)
+            foreach (BasicBlock bb in basicBlockList)
             {
-                bb = bb2;
                 
                 // Every edge gets weight 1, so only the shape of the graph matters to the loop
                 // search.
