@@ -146,8 +146,8 @@ namespace BELRETIX.Belrifen.ProgramDS
         public void TagHeaders()
         {
             INode start;
-            TopologyMap<GraphNode, GraphEdge> tmp = getBBTopology(out start);
-            GenerateSCC<GraphNode, GraphEdge> algo = new GenerateSCC<GraphNode,GraphEdge>(tmp);
+            TopologyMap<GraphNode, GraphEdge> topology = getBBTopology(out start);
+            GenerateSCC<GraphNode, GraphEdge> algo = new GenerateSCC<GraphNode,GraphEdge>(topology);
             IEnumerable<BasicBlock> headers = algo.GetAllHeaders(start as GraphNode).ConvertAll<BasicBlock>(getBasicBlockFromNode);
             foreach (BasicBlock header in headers)
                 header.IsHeader = true;
