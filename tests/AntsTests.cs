@@ -4,6 +4,10 @@ using BELRETIX.Belrifen.Domains.Paths;
 using BELRETIX.Belrifen.Domains.QuantifiedDomain;
 using Xunit;
 
+// The program's factories, symbol table and provers are process-wide singletons, so the test
+// classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     public class AntsTests
