@@ -33,6 +33,14 @@ namespace Tests
             Assert.Contains("OK. Left files alone:", output);
             Assert.Contains("{-(_x,_y)}", File.ReadAllText(Path.Combine(temp, "add-inv.c.phx.soln")));
             Assert.True(File.Exists(Path.Combine(temp, "add-inv.c.phx.stats")));
+
+            // With the hole on one side only, the other side fails its assertion whatever the
+            // hole holds: the run ends with no solution.
+            File.WriteAllText(Path.Combine(temp, "one-side.c"), File.ReadAllText(Path.Combine(Examples, "branch-inv.c"))
+                .Replace("x = x + 1; else x = x + 2;\nx = TEMPLATE(0);", "x = TEMPLATE(0); else x = x + 2;"));
+            output = run("\nn\n", Path.Combine(temp, "one-side.c"), "/T", temp, "/P", ClDir);
+            Assert.Contains("Success.", output);
+            Assert.DoesNotContain("Solution: ", output);
             Directory.Delete(temp, true);
         }
 

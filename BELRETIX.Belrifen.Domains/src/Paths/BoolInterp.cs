@@ -440,14 +440,14 @@ namespace BELRETIX.Belrifen.Domains.Paths
             List<Unknown> relevantUnkns = getRelevantUnknowns(eraseVersions(-u), l, r);
 
             // With no negative unknowns left in the instantiated sides, the implication either
-            // holds or fails outright. On failure the tuple is ruled out with NOT nec; on success
-            // nec is collected in validLhs.
+            // holds or fails outright. On failure the tuple is ruled out with NOT nec, or with false
+            // when nec is null; on success nec is collected in validLhs.
             if (relevantUnkns.Count == 0)
             {
                 if (!implies(l, r))
                 {
                     implies(l, r);
-                    return EF.GetCompoundExpr(NOT, nec);
+                    return nec == null ? EF.GetConstant(false) : EF.GetCompoundExpr(NOT, nec);
                 }
                 else
                 {
@@ -468,14 +468,14 @@ namespace BELRETIX.Belrifen.Domains.Paths
             gatherStats(optSolutions);
             
             // When no negative solution exists, the current tuple cannot satisfy the constraint,
-            // so its choice is forbidden.
+            // so its choice is forbidden (with no tuple condition, the constraint cannot hold).
             if (optSolutions.Count == 0)
             {
                 #region Debug block
                 debugEmpty(pos, tuple);
                 #endregion
                 //This should not reach in the original framework.
-                return EF.GetCompoundExpr(NOT, nec);
+                return nec == null ? EF.GetConstant(false) : EF.GetCompoundExpr(NOT, nec);
             }
             else
             {

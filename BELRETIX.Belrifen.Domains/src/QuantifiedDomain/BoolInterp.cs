@@ -403,12 +403,13 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
             blockClause = GenBC(getUnprimed(allPreds, rename));
 
             // With no negative unknowns the implication is fully instantiated, so a theorem prover
-            // check decides it: failure forbids this choice and success records it as a valid lhs.
+            // check decides it: failure forbids this choice (false when every choice is TRUE) and
+            // success records it as a valid lhs.
             if ((-u).Count == 0)
             {
                 /* positive concrete constraint*/
                 if (!implies(iLhs, iRhs))
-                    return EF.GetCompoundExpr(NOT, blockClause);
+                    return blockClause == null ? EF.GetConstant(false) : EF.GetCompoundExpr(NOT, blockClause);
                 else
                 {
                     if (blockClause != null)
@@ -432,7 +433,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 if (allNegSol.Count == 0)
                 {
                     debugEmpty(pos, tuple);
-                    return EF.GetCompoundExpr(NOT, blockClause);
+                    return blockClause == null ? EF.GetConstant(false) : EF.GetCompoundExpr(NOT, blockClause);
                 }
                 else
                 {

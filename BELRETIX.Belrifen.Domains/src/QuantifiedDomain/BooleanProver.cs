@@ -501,7 +501,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
         /// <summary>
         /// Records each distinct Variable once in vars, so callers can read back its value or its
-        /// forced status. Any expression that is not a Variable or a Boolean compound is rejected.
+        /// forced status. Any expression that is not a Variable, a Boolean constant or a Boolean
+        /// compound is rejected.
         /// </summary>
         private Term ParseBoolean(Expr expr, Bijection<Variable, Term> vars)
         {
@@ -512,7 +513,9 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 if (!(vars.ContainsFwdKey(expr as Variable)))
                     vars.Add(expr as Variable, ret);
                 return ret;
-            } else if (expr is BooleanCompoundExpression)
+            } else if (expr is ConstantExpr<bool>)
+                return (expr as ConstantExpr<bool>).Value ? TRUE : FALSE;
+            else if (expr is BooleanCompoundExpression)
             {
                 Operator boperator = (expr as BooleanCompoundExpression).Operator;
                 List<Term> args = (expr as BooleanCompoundExpression).Arguments.ConvertAll(e => ParseBoolean(e, vars));
