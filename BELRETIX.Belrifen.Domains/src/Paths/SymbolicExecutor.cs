@@ -189,8 +189,8 @@ namespace BELRETIX.Belrifen.Domains.Paths
             throw new NotImplementedException();
         }
         /// <summary>
-        /// Starts one ant inside each loop and waits until every ant spawned from them has reported
-        /// success. One constraint is then built per finished ant.
+        /// Starts one ant inside each loop and waits until every ant spawned from them has ended.
+        /// One constraint is then built per ant that reported success.
         /// </summary>
         private List<Cnstr> exploreLiveness(Procedure proc, Dictionary<Loop, BasicBlock> loops,
                                                    int maxPathLen, bool addInvariant, bool addGuards, ref int startID)
@@ -232,7 +232,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
 
         /// <summary>
         /// Starts one CommunicatingAnts ant holding every procedure's entry block, then waits until
-        /// numPaths non-trivial paths have been collected.
+        /// numPaths non-trivial paths have been collected or every walk has ended.
         /// </summary>
         private List<Cnstr> exploreParallelSafety(List<Procedure> proc, Map<Expr,Expr> cFns, int numPaths, int maxPathLen,
                                                   ref List<Path> excludePaths, ref int startID)
@@ -246,6 +246,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 this.ParNumPathsDesired = numPaths;
                 this.ParInterpreter = new SymbolicTraverser(maxPathLen, cb, excludePaths);
                 this.ParEndEvent = new System.Threading.ManualResetEvent(false);
+                this.Walks = new int[1];
             }
 
             // Start positions keep the order of proc.
@@ -338,12 +339,16 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 this.ParIncrNumPathsDesired = numPaths;
                 this.ParIncrInterpreter = new SymbolicTraverser(maxPathLen, cb, excludePaths);
                 this.ParIncrEndEvent = new System.Threading.ManualResetEvent(false);
+                // One count is held while the start walks are queued, so the first cannot end the run.
+                this.Walks = new int[] { 1 };
             }
 
             List<AntPosition> startPts = proc.ConvertAll<AntPosition>(delegate(Procedure p) { return new AntPosition(p.EntryBlock); });
 
             foreach (Solution m in maps)
                 addParIncrWorkerAnt(new CommBisimulationAnts(startPts, cFns, m.Map));
+            if (Interlocked.Decrement(ref Walks[0]) == 0)
+                ParIncrEndEvent.Set();
 
             ParIncrEndEvent.WaitOne(Timeout.Infinite, true);
             lock (this) { this.ParIncrSafetyDone = true; }
@@ -480,7 +485,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
 
         public void addParWorkerAnt(Ants ant)
         {
-            lock (this) { ThreadPool.QueueUserWorkItem(new WaitCallback(ParInterpreter.WalkAnt), ant); }
+            lock (this) { queueWalk(ParInterpreter, ParEndEvent, ant); }
         }
         public void addParSuccessAnt(Ants ant)
         {
@@ -544,7 +549,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
 
         public void addParIncrWorkerAnt(Ants ant)
         {
-            lock (this) { ThreadPool.QueueUserWorkItem(new WaitCallback(ParIncrInterpreter.WalkAnt), ant); }
+            lock (this) { queueWalk(ParIncrInterpreter, ParIncrEndEvent, ant); }
         }
         public void addParIncrSuccessAnt(Ants ant)
         {
@@ -569,35 +574,35 @@ namespace BELRETIX.Belrifen.Domains.Paths
         }
 
         /// <summary>
-        /// The counter goes up inside the same lock that the success callback takes. A queued walk
+        /// The counter goes up inside the same lock that the decrement takes. A queued walk
         /// therefore cannot decrement it before this increment happens, which keeps it from
-        /// touching zero early.
+        /// touching zero early. Each ended walk lowers the count, also one stopped at the length
+        /// limit that never reports success. Ants spawned during walks add to it first, so zero
+        /// means every ant has finished.
         /// </summary>
         public void addLivenessWorkerAnt(Ants ant)
         {
         #region LocksAndEvents
             lock (this)
             {
-                ThreadPool.QueueUserWorkItem(new WaitCallback(LivenessInterpreter.WalkAnt), ant);
+                SymbolicTraverser walker = LivenessInterpreter;
+                ThreadPool.QueueUserWorkItem(a =>
+                {
+                    walker.WalkAnt(a);
+                    lock (this)
+                        if (System.Threading.Interlocked.Decrement(ref NumLivenessAnts) == 0)
+                            LivenessEndEvent.Set();
+                }, ant);
                 System.Threading.Interlocked.Increment(ref NumLivenessAnts);
             }
         #endregion
         }
-        /// <summary>
-        /// Each finished ant lowers the count. Ants spawned during walks add to it first, so zero
-        /// means every ant has finished.
-        /// </summary>
         public void addLivenessSuccessAnt(Ants ant)
         {
             #region LocksAndEvents
             lock (this)
             {
                 LivenessAnts.Add(ant);
-                System.Threading.Interlocked.Decrement(ref NumLivenessAnts);
-                if (NumLivenessAnts == 0)
-                {
-                    LivenessEndEvent.Set();
-                }
             }
             #endregion
         }
