@@ -2558,7 +2558,8 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
 
         /// <summary>
         /// Builds the formula once and reuses it across iterations. Each solution adds clauses
-        /// through addGetNextSolutionToFormula, so the next call must find a different model.
+        /// through addGetNextSolutionToFormula, so the next call must find a different model. It runs
+        /// once per entry of iterArray (at least once) and returns the last model found.
         /// Unsatisfiable ends the run with null.
         /// </summary>
         public Dictionary<string, int> solveConstraints(QuantifiedConstraints constraints, string prefix, int maxNonZeroConsts, int[] iterArray)
@@ -2622,7 +2623,7 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                     }
                     addGetNextSolutionToFormula(solution, formula);
                     iteration++;
-                } while (iterArray.Length != 0);
+                } while (iteration < iterArray.Length);
                 return solution;
             }
             catch (Unsatisfiable)
