@@ -25,8 +25,8 @@ namespace BELRETIX.Belrifen.Domains.Paths
         public List<Expr> EndAsserts { get { return this.endAsserts; } }
 
         /// <summary>
-        /// The sndRcvFns argument is not stored; the field stays null here. Clocks, end assertions
-        /// and MID start empty so markers can append to them.
+        /// The sndRcvFns pairs are stored by their string forms. Clocks, end assertions and MID
+        /// start empty so markers can append to them.
         /// </summary>
         public CommunicatingAnts(List<AntPosition> starts, Map<Expr, Expr> sndRcvFns) : base(null)
         {
@@ -34,7 +34,7 @@ namespace BELRETIX.Belrifen.Domains.Paths
             this.pcIndex = 0;
             this.reachedEnd = false;
             this.positions = starts;
-            this.sndRcvFns = null;
+            this.sndRcvFns = getPairs(sndRcvFns);
             this.MID = new List<Expr>();
             this.clocks = new List<Variable>();
             this.endAsserts = new List<Expr>();
