@@ -163,9 +163,12 @@ namespace BELRETIX.Belrifen.Domains.QuantifiedDomain
                 qfList.Add(qf.Clone(b));
             foreach (PredicateFact pf in predFacts)
                 pfList.Add(pf.Clone(b));
-            // The unknown bookkeeping is copied unchanged; only the facts are renamed through the
-            // bijection.
-            return new LIAHeapDom(Dom, copyList, qfList, pfList, this.containedUnknownConjuncts, this.containedUnknownConjunctsData);
+            // The unknown bookkeeping is renamed through the bijection as the facts are.
+            List<UnknownConjunct> ucList = containedUnknownConjuncts.ConvertAll(uc => b.ContainsFwdKey(uc) ? b.LookupFwd(uc) : uc);
+            Dictionary<UnknownConjunct, Tuple<Polarity, string, CDomElem>> ucData = new Dictionary<UnknownConjunct, Tuple<Polarity, string, CDomElem>>();
+            foreach (UnknownConjunct uc in containedUnknownConjunctsData.Keys)
+                ucData.Add(b.ContainsFwdKey(uc) ? b.LookupFwd(uc) : uc, containedUnknownConjunctsData[uc]);
+            return new LIAHeapDom(Dom, copyList, qfList, pfList, ucList, ucData);
         }
 
 
