@@ -15,14 +15,16 @@ namespace BELRETIX.Belrifen.Domains.Paths
         private ExpressionFactory EF;
         private Operator OR, AND, NOT, IMPLIES, IFF;
         private Map<Unknown, Set<Fact>> FACTS;
-        private Map<Unknown, Set<Fact>> PRESENT, ABSENT;
+        // The workers queued on one BoolInterp run at once, so what each of them builds is kept
+        // per thread.
+        [ThreadStatic] private static Map<Unknown, Set<Fact>> PRESENT, ABSENT;
         private CnstrSolver Solver;
         private Statistics Stats;
-        private Set<Expr> VC;
-        private Set<Expr> VCAcc;
+        [ThreadStatic] private static Set<Expr> VC;
+        [ThreadStatic] private static Set<Expr> VCAcc;
         private int pcDispatchedCount;
         private int pcMax;
-        private int lastPulled;
+        [ThreadStatic] private static int lastPulled;
 
         private CallBacks_SAT CB;
         #endregion
