@@ -51,7 +51,6 @@ namespace BELRETIX.Belrifen.Domains.Paths
         private int IncrNumPathsDesired;
         private int ParNumPathsDesired;
         private int ParIncrNumPathsDesired;
-        private int NumLivenessAnts;
         private System.Threading.ManualResetEvent EndEvent;
         private System.Threading.ManualResetEvent LivenessEndEvent;
         private System.Threading.ManualResetEvent IncrEndEvent;
@@ -208,21 +207,15 @@ namespace BELRETIX.Belrifen.Domains.Paths
                 LivenessAnts = new List<Ants>();
                 LivenessInterpreter = new SymbolicTraverser(maxPathLen, cb);
                 LivenessEndEvent = new System.Threading.ManualResetEvent(false);
+                // Starts at one so the counter cannot return to zero while loop ants are still
+                // being queued; that extra count is released once all of them are queued.
+                this.Walks = new int[] { 1 };
             }
 
-            // Starts at one so the counter cannot return to zero while loop ants are still being
-            // queued; that extra count is released once all of them are queued.
-            NumLivenessAnts = 1;
             foreach (Loop l in loops.Keys)
                 addLivenessWorkerAnt(getNewAnt(l, loops[l], vars));
-            lock (this)
-            {
-                System.Threading.Interlocked.Decrement(ref NumLivenessAnts);
-                if (NumLivenessAnts == 0)
-                {
-                    LivenessEndEvent.Set();
-                }
-            }
+            if (Interlocked.Decrement(ref Walks[0]) == 0)
+                LivenessEndEvent.Set();
             LivenessEndEvent.WaitOne(Timeout.Infinite, true);
 
             System.Console.WriteLine("Finished LIVENESS.");
@@ -574,27 +567,14 @@ namespace BELRETIX.Belrifen.Domains.Paths
         }
 
         /// <summary>
-        /// The counter goes up inside the same lock that the decrement takes. A queued walk
-        /// therefore cannot decrement it before this increment happens, which keeps it from
-        /// touching zero early. Each ended walk lowers the count, also one stopped at the length
-        /// limit that never reports success. Ants spawned during walks add to it first, so zero
-        /// means every ant has finished.
+        /// Each ended walk lowers the count, also one stopped at the length limit that never
+        /// reports success. Ants spawned during walks add to it first, so zero means every ant has
+        /// finished.
         /// </summary>
         public void addLivenessWorkerAnt(Ants ant)
         {
         #region LocksAndEvents
-            lock (this)
-            {
-                SymbolicTraverser walker = LivenessInterpreter;
-                ThreadPool.QueueUserWorkItem(a =>
-                {
-                    walker.WalkAnt(a);
-                    lock (this)
-                        if (System.Threading.Interlocked.Decrement(ref NumLivenessAnts) == 0)
-                            LivenessEndEvent.Set();
-                }, ant);
-                System.Threading.Interlocked.Increment(ref NumLivenessAnts);
-            }
+            lock (this) { queueWalk(LivenessInterpreter, LivenessEndEvent, ant); }
         #endregion
         }
         public void addLivenessSuccessAnt(Ants ant)
